@@ -1,0 +1,281 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using RadZen.DCMQ.Database.Services;
+
+#nullable disable
+
+namespace DCMQ.Database.Sqlite.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ApplicationDbContext))]
+    [Migration("20240205100858_Schema_1_10")]
+    public class Schema_1_10 : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateIndex(
+                name: "IX_QueueEntry_QueueID_FileID",
+                table: "QueueEntry",
+                columns: new[] { "QueueID", "FileID" },
+                unique: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropIndex(
+                name: "IX_QueueEntry_QueueID_FileID",
+                table: "QueueEntry");
+        }
+
+        /// <inheritdoc />
+        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        {
+#pragma warning disable 612, 618
+            modelBuilder.HasAnnotation("ProductVersion", "7.0.13");
+
+            modelBuilder.Entity("RadZen.DCMQ.Common.Data.DataTransformRule", b =>
+                {
+                    b.Property<string>("RuleID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Action")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("QueueID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("TagName")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("TagPath")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Value")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("RuleID");
+
+                    b.HasIndex("QueueID");
+
+                    b.ToTable("DataTransformRule");
+                });
+
+            modelBuilder.Entity("RadZen.DCMQ.Common.Data.QueueDefinition", b =>
+                {
+                    b.Property<string>("QueueID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("EnableTCPNoDelay")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("IdleEchoIntervalSecs")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("IdleWaitIntervalMillisecs")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("IgnoreSSLPolicyErrors")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("ImagePath")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("LocalAETitle")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("MasqueradeAETitle")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("MaxAsyncOpsInvoked")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("MaxAsyncOpsPerformed")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("MaxImageSizeKilobytes")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("MaxPDVsPerPDU")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("MaxRetries")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("MinSendDurationSecs")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Name")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("RemoteAETitle")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("RemoteHost")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("RemotePort")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("RequireTLS")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("SendTimeoutSecs")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("TransmissionRate")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("QueueID");
+
+                    b.HasIndex("Name");
+
+                    b.ToTable("QueueDefinition");
+                });
+
+            modelBuilder.Entity("RadZen.DCMQ.Common.Data.QueueEntry", b =>
+                {
+                    b.Property<string>("QueueEntryID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DestAETitle")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DestHost")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("DestPort")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("ErrorMessage")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("FileID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("FileSize")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Filename")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("InstanceUID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("PatientID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("PatientName")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Priority")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("QueueID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("ReceivedDateTime")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("RetriesLeft")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("SOPClassName")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("SOPClassUID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("SendDuration")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("SentDateTime")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("SourceAETitle")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("SourceHost")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Status")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("StudyID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("StudyUID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("TransferSyntaxName")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("TransferSyntaxUID")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("QueueEntryID");
+
+                    b.HasIndex("Filename");
+
+                    b.HasIndex("QueueID");
+
+                    b.HasIndex("Status");
+
+                    b.HasIndex("StudyID");
+
+                    b.HasIndex("QueueID", "FileID")
+                        .IsUnique();
+
+                    b.HasIndex("QueueID", "SentDateTime");
+
+                    b.HasIndex("StudyUID", "InstanceUID");
+
+                    b.ToTable("QueueEntry");
+                });
+
+            modelBuilder.Entity("RadZen.DCMQ.Common.Data.RoutingRule", b =>
+                {
+                    b.Property<string>("RuleID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DestAETitle")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("QueueID")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("SourceAETitle")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("RuleID");
+
+                    b.HasIndex("DestAETitle");
+
+                    b.HasIndex("QueueID");
+
+                    b.HasIndex("SourceAETitle");
+
+                    b.ToTable("RoutingRule");
+                });
+
+            modelBuilder.Entity("RadZen.DCMQ.Common.Data.DataTransformRule", b =>
+                {
+                    b.HasOne("RadZen.DCMQ.Common.Data.QueueDefinition", "QueueDefinition")
+                        .WithMany("DataTransformRules")
+                        .HasForeignKey("QueueID")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.Navigation("QueueDefinition");
+                });
+
+            modelBuilder.Entity("RadZen.DCMQ.Common.Data.QueueDefinition", b =>
+                {
+                    b.Navigation("DataTransformRules");
+                });
+#pragma warning restore 612, 618
+        }
+    }
+}

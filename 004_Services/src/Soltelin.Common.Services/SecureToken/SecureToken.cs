@@ -1,0 +1,7 @@
+namespace Soltelin.Common.Services.SecureToken
+{
+    public class SecureToken
+    {
+        public string Token { get; set; }
+    }
+}

@@ -1,0 +1,25 @@
+namespace Soltelin.Common.Models.EmailNotification
+{
+    public enum EmailContentType
+    {
+        plain,
+        text,
+        html
+    };
+
+    public class EmailContent
+    {
+        public string Content { get; set; } = "";
+        public EmailContent()
+        {
+        }
+
+        public EmailContent(EmailContentType type, string content)
+        {
+            Type = type;
+            Content = content;
+        }
+
+        public EmailContentType Type { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RadZen.Common.Storage.UI
+{
+    public class _Imports : Microsoft.AspNetCore.Components.ComponentBase
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace Soltelin.Common.Generate.Processors
+{
+    public enum LogLevelEnum
+    {
+        none,
+        info,
+        warn,
+        debug,
+        error
+    }
+}

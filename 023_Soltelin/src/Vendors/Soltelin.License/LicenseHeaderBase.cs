@@ -1,0 +1,7 @@
+namespace Soltelin.Common.License.Validators
+{
+    public class LicenseHeaderBase
+    {
+        public int V { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RadZen.Identity.UI
+{
+    public class _Imports : Microsoft.AspNetCore.Components.ComponentBase
+    {
+    }
+}

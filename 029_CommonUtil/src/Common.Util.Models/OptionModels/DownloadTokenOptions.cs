@@ -1,0 +1,6 @@
+namespace RadZen.Common.Models.OptionModels
+{
+  public class DownloadTokenOptions : Soltelin.Common.Services.OptionModels.SecureTokenOptions
+  {
+  }
+}

@@ -1,0 +1,9 @@
+namespace RadZen.Common.Models
+{
+  public class LogFileModel
+  {
+    public string Filename { get; set; }
+
+    public LogFileModel() { }
+  }
+}

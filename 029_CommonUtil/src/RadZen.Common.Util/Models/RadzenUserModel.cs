@@ -1,0 +1,30 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.Collections.Generic;
+
+namespace RadZen.Common.Models
+{
+	public class RadzenUserModel
+	{
+		[Required(ErrorMessage = "User ID is required.")]
+		[MinLength(3, ErrorMessage = "User ID must be at least 3 characters long.")]
+		[MaxLength(80, ErrorMessage = "User ID cannot be longer than 80 characters.")]
+		public string UserID { get; set; }
+		[Required(ErrorMessage = "Full name is required.")]
+		[MaxLength(200, ErrorMessage = "Full name cannot be longer than 200 characters.")]
+		public string FullName { get; set; }
+		[EmailAddress]
+		[MaxLength(200, ErrorMessage = "Email address cannot be longer than 200 characters.")]
+		public string Email { get; set; }
+		[MaxLength(80, ErrorMessage = "Password cannot be longer than 80 characters.")]
+		public string Password { get; set; }
+		[MaxLength(80, ErrorMessage = "Password cannot be longer than 80 characters.")]
+		public string PasswordAgain { get; set; }
+		public List<string> Roles { get; set; }
+		public bool IsNew { get; set; }
+		public bool Enable2FA { get; set; }
+		public DateTimeOffset? LockoutEndDate { get; set; }
+
+		public RadzenUserModel() { }
+	}
+}

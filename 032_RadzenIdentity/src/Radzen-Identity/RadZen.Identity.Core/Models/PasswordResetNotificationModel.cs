@@ -1,0 +1,7 @@
+namespace RadZen.Identity.Core.Models
+{
+    public class PasswordResetNotificationModel: IdentityNotificationModel
+    {
+        public string CallbackUrl { get; set; }
+    }
+}

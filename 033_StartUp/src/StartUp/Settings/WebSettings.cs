@@ -1,0 +1,32 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Soltelin.Common.StartUp.Settings
+{
+    public class WebSettings
+    {
+        public WebHostBuilderSettings WebHostBuilderSettings { get; set; }
+
+        public WebSettings()
+        {
+            WebHostBuilderSettings = new WebHostBuilderSettings();
+        }
+
+        public static WebSettings Load()
+        {
+            var config = JsonConvert.DeserializeObject<WebSettings>(new StreamReader(File.OpenRead(Path.Combine(Directory.GetCurrentDirectory(), @"websettings.json"))).ReadToEnd());
+            return config;
+        }
+    }
+
+    public class WebHostBuilderSettings
+    {
+        public ICollection<string> UseUrls { get; set; }
+
+        public WebHostBuilderSettings()
+        {
+            UseUrls = new List<string>();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace RadZen.Common.Models
+{
+    public class LogFileModel
+    {
+        public string Filename { get; set; }
+    }
+}

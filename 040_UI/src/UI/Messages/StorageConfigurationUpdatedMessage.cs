@@ -1,0 +1,5 @@
+using Soltelin.EventBus;
+
+namespace RadZen.Common.Storage.UI.Messages;
+
+public class StorageConfigurationUpdatedMessage : IMessage;

@@ -1,0 +1,17 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using Microsoft.AspNetCore;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Soltelin.EventBus;
+using Soltelin.Patternfly.Components;
+using Soltelin.Patternfly.Components.ChipGroup;
+using Soltelin.Patternfly.DependencyInjection;
+using RadZen.Common.Housekeeper.DependencyInjection;
+using RadZen.Common.Storage.DependencyInjection;
+using RadZen.Common.Storage.UI;
+using RadZen.Common.UI;

@@ -1,0 +1,26 @@
+namespace RadZen.Common.TemplateService.HTML
+{
+    public abstract class HTMLContainer
+    {
+
+        private HTMLContainer parent;
+
+        public HTMLContainer()
+        {
+        }
+
+        public HTMLContainer Parent
+        {
+            get => this.parent;
+            set
+            {
+                this.parent = value;
+            }
+        }
+
+        protected virtual void CloneTo(HTMLContainer container)
+        {
+        }
+
+    }
+}

@@ -1,0 +1,29 @@
+using System.Net.Http;
+
+namespace RadZen.Common.TemplateService.HTML
+{
+    public enum MatchKindEnum
+    {
+        none,
+        openingTag,
+        closingTag,
+        selfClosingTag,
+        text,
+        xmlDeclaration,
+        htmlDeclaration,
+        cdata,
+        xmlComment
+    };
+
+    public interface IHTMLText
+    {
+        string Value { get; }
+    }
+
+    public enum QuoteStyleEnum
+    {
+        singleQuote,
+        doubleQuote,
+        none
+    };
+}

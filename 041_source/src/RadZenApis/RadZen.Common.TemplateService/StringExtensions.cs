@@ -1,0 +1,17 @@
+using System.Text;
+
+namespace RadZen.Common.TemplateService
+{
+    public static class StringExtensions
+    {
+        public static string Splice(this string source, int start, int length, string replacement) {
+            StringBuilder builder = new StringBuilder();
+
+            builder.Append(source.Substring(0, start));
+            builder.Append(replacement);
+            builder.Append(source.Substring((start + length)));
+
+            return builder.ToString();
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace RadZen.Common.TemplateService.HTML
+{
+    public class HTMLParserException : System.Exception
+    {
+        public HTMLParserException(string msg) : base(msg)
+        {
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+
+namespace RadZen.Common.TemplateService.Evaluator
+{
+	public class AndFunction : EvaluationFunction
+	{
+		private EvaluationFunction left;
+		private EvaluationFunction right;
+
+		public AndFunction(EvaluationFunction left, EvaluationFunction right)
+		{
+			this.left = left;
+			this.right = right;
+		}
+
+		public override object Result(System.Collections.Generic.IDictionary<string, object> variables)
+		{
+			return CoerceFunctions(variables, this.left, this.right, (left, right) =>
+			{
+				if (!(left is bool))
+				{
+					left = (left != null);
+				}
+				if (!(right is bool))
+				{
+					right = (right != null);
+				}
+				return left && right;
+			});
+		}
+	}
+}
