@@ -109,7 +109,7 @@ namespace RadZen.Common.Configuration
             return new LiteDatabase(connectionString);
         }
 
-        private LiteCollection<BsonDocument> GetConfigCollection(LiteDatabase db)
+        private ILiteCollection<BsonDocument> GetConfigCollection(LiteDatabase db)
         {
             logger.LogDebug($"Retrieving configuration collection.");
             var configCollection = db.GetCollection("config");
@@ -204,7 +204,7 @@ namespace RadZen.Common.Configuration
 
             if (configs.Count() > 1)
             {
-                configCollection.Delete(c => c["Name"].AsString == typeName);
+                configCollection.DeleteMany(c => c["Name"].AsString == typeName);
                 config = null;
             }
 
@@ -232,7 +232,7 @@ namespace RadZen.Common.Configuration
                 using (var db = LoadDatabase())
                 {
                     var configCollection = GetConfigCollection(db);
-                    configCollection.Delete(c => c["Name"].AsString == typeName);
+                    configCollection.DeleteMany(c => c["Name"].AsString == typeName);
                 }
                 semaphore.Release();
 

@@ -4,7 +4,12 @@ namespace Soltelin.Common.Models.EmailNotification
     {
         plain,
         text,
-        html
+        html,
+        Markdown,
+        PlainText = plain,
+        Text = plain,
+        Html = html,
+        HTML = html
     };
 
     public class EmailContent
