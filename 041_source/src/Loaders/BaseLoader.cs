@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 
-namespace RadZen.Common.TemplateService.Loaders
+namespace Soltelin.Common.Generate.Loaders
 {
     public abstract class BaseLoader : ILoader
     {

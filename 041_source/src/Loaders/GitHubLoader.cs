@@ -4,7 +4,7 @@ using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 
-namespace RadZen.Common.TemplateService.Loaders
+namespace Soltelin.Common.Generate.Loaders
 {
     public class GitHubLoader : BaseLoader
     {

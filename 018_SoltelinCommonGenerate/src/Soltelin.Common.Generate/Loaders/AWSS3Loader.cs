@@ -12,7 +12,7 @@ namespace Soltelin.Common.Generate.Loaders
         private string internalPath;
         private string awsEndpoint = "s3.amazonaws.com";
 
-        FileContentCache cache = new FileContentCache(refreshCountLimit: 10, refreshIntervalLimit: 100);
+        FileContentCache cache = new FileContentCache(validityMinutes: 10, flushCycle: 100);
 
         public AWSS3Loader(string internalPath = null, string awsEndpoint = "s3.amazonaws.com")
         {

@@ -1,7 +1,7 @@
 using System;
 
 
-namespace RadZen.Common.TemplateService.HTML
+namespace Soltelin.Common.Generate.HTML
 {
     public class HTMLAttribute
     {

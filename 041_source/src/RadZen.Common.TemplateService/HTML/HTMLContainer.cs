@@ -1,4 +1,4 @@
-namespace RadZen.Common.TemplateService.HTML
+namespace Soltelin.Common.Generate.HTML
 {
     public abstract class HTMLContainer
     {

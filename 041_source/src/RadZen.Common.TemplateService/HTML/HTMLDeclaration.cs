@@ -1,6 +1,6 @@
 using System;
 
-namespace RadZen.Common.TemplateService.HTML
+namespace Soltelin.Common.Generate.HTML
 {
     public class HTMLDeclaration 
     {

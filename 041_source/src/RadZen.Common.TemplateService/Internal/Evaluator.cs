@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
-namespace RadZen.Common.TemplateService.Evaluator
+namespace Soltelin.Common.Generate.Evaluator
 {
     /* Evaluation function building blocks */
 

@@ -7,7 +7,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 
-namespace RadZen.Common.TemplateService.Loaders
+namespace Soltelin.Common.Generate.Loaders
 {
     public class HybridLoader : BaseLoader, ILoader
     {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 
-namespace RadZen.Common.TemplateService.Loaders
+namespace Soltelin.Common.Generate.Loaders
 {
     public class OverrideLoader : ILoader
     {

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace RadZen.Common.TemplateService.Loaders
+namespace Soltelin.Common.Generate.Loaders
 {
     public class StaticContent
     {

@@ -1,6 +1,6 @@
 using System.Net.Http;
 
-namespace RadZen.Common.TemplateService.HTML
+namespace Soltelin.Common.Generate.HTML
 {
     public enum MatchKindEnum
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace RadZen.Common.TemplateService.HTML
+namespace Soltelin.Common.Generate.HTML
 {
     /// <summary>
     /// Represents the value of a CDATA section of an HTML document.

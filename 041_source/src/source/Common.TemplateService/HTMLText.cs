@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-namespace RadZen.Common.TemplateService.HTML
+namespace Soltelin.Common.Generate.HTML
 {
     /// <summary>
     /// This class represents a string of text from

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace RadZen.Common.TemplateService.HTML
+namespace Soltelin.Common.Generate.HTML
 {
     /// <summary>
     /// This class takes a string and returns a parsed
@@ -148,7 +148,7 @@ namespace RadZen.Common.TemplateService.HTML
                 }
                 else if (workingStack.Peek() == WorkingPlaceEnum.inTag && match.Length > 1 && c == '>')
                 {
-                    if (match.Kind == MatchKindEnum.nothing)
+                    if (match.Kind == MatchKindEnum.none)
                     {
                         match.Kind = MatchKindEnum.openingTag;
                     }

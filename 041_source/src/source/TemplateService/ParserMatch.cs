@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace RadZen.Common.TemplateService.HTML
+namespace Soltelin.Common.Generate.HTML
 {
     public class ParserMatch
     {

@@ -29,7 +29,7 @@ namespace Soltelin.Common.Generate.Processors.Definition
             HTMLAttribute attr = null;
             string name = element.Name.ToLower();
             HTMLElement newElement = new HTMLElement(element);
-            pageContext.Append(newElement, targetParentElement, locateRoot: true);
+            pageContext.Append(newElement, targetParentElement, consolidate: true);
             await base.Process(context, pageContext, newElement);
             if (handlesHref.Contains(name))
             {
