@@ -143,7 +143,7 @@ namespace RadZen.Common.Housekeeper
                         await housekeeperService.Cleanup(storageServiceManager.GetStorageService(), configuration, allFiles);
 
                         TotalStorageUsed = allFiles.Sum(f => f.SizeBytes);
-                        if (TotalStorageUsed > StorageSizeThresholdMB * MB)
+                        if (housekeeperService.IsStorageSizeThresholdEnforced && TotalStorageUsed > StorageSizeThresholdMB * MB)
                         {
                             logger.LogInformation("Storage size exceeds threshold, starting cleanup.");
                             long deletedTotal = await housekeeperService.OversizeCleanup(storageServiceManager.GetStorageService(), configuration, allFiles, TotalStorageUsed);

@@ -29,5 +29,7 @@ namespace RadZen.Common.Housekeeper
         /// <summary>Get status.</summary>
         /// <param name="status">Current status model.</param>
         IHousekeeperStatusModel GetStatus(HousekeeperStatusModel status);
+        /// <summary>If false, the storage size threshold never triggers <see cref="OversizeCleanup"/>.</summary>
+        bool IsStorageSizeThresholdEnforced => true;
     }
 }

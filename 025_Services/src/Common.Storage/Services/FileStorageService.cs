@@ -84,7 +84,7 @@ public class FileStorageService : IStorageService
         return fullPath.StartsWith(trimmedRoot + Path.DirectorySeparatorChar, comparison);
     }
 
-    public async Task DeleteObject(string key)
+    public async Task<bool> DeleteObject(string key)
     {
         var path = NormalisePath(key);
         var rootDir = Path.GetDirectoryName(path);
@@ -101,6 +101,7 @@ public class FileStorageService : IStorageService
         }
 
         await Task.Yield();
+        return true;
     }
 
     public async Task<StorageObject> GetObject(string key, string versionID = null)

@@ -1,0 +1,29 @@
+using RadZen.Common.Storage.Models;
+
+namespace RadZen.Common.Storage;
+
+/// <summary>An object store: local disk, Amazon S3 or Azure Blob.</summary>
+public interface IStorageService
+{
+    string Name { get; }
+
+    bool IsVersioningSupported { get; }
+
+    bool IsUnlimitedCapacity { get; }
+
+    bool IsCloudBased { get; }
+
+    long GetAvailableFreeSpace();
+
+    long GetTotalSize();
+
+    Task<bool> DeleteObject(string key);
+
+    Task<StorageObject> GetObject(string key, string versionID = null);
+
+    Task<IEnumerable<StorageObjectMetadata>> ListObjects(string path, bool recursive = false);
+
+    Task<bool> ObjectExists(string key);
+
+    Task<StorageObjectMetadata> PutObject(string key, Stream stream);
+}
