@@ -22,9 +22,11 @@ namespace RadZen.Common.DataTransform
         }
 
         public static ValidateResult ValidateDataTransformRule(
+            string tagPath,
             string tagName,
             string actionName,
-            string valueExpression)
+            string valueExpression,
+            IEnumerable<string> allowedSymbols = null)
         {
             bool IsValid = true;
             IList<string> messages = new List<string>();
@@ -39,6 +41,22 @@ namespace RadZen.Common.DataTransform
                 try
                 {
                     GetTagByName(tagName);
+                }
+                catch (Exception e)
+                {
+                    messages.Add(e.Message);
+                    IsValid = false;
+                }
+            }
+
+            foreach (string sequenceName in (tagPath ?? string.Empty).Split('.', StringSplitOptions.RemoveEmptyEntries))
+            {
+                try
+                {
+                    if (!GetTagByName(sequenceName).DictionaryEntry.ValueRepresentations.Any(vr => vr.Code == "SQ"))
+                    {
+                        throw new Exception("Tag [" + sequenceName + "] is not a Sequence.");
+                    }
                 }
                 catch (Exception e)
                 {
@@ -62,7 +80,7 @@ namespace RadZen.Common.DataTransform
                         action == DicomDataTransformAction.Suffix ||
                         action == DicomDataTransformAction.SetValue)
                     {
-                        ValidateResult validateResult = ValidateExpression(valueExpression);
+                        ValidateResult validateResult = ValidateExpression(valueExpression, allowedSymbols);
 
                         IsValid = IsValid && validateResult.IsValid;
 
@@ -89,7 +107,7 @@ namespace RadZen.Common.DataTransform
 
             try
             {
-                Regex regex = new Regex(@"\$\{([a-zA-Z0-9]+[a-zA-Z0-9.]*)\}");
+                Regex regex = new Regex(@"\$\{([a-zA-Z0-9_]+[a-zA-Z0-9.]*)\}");
 
                 string[] pnSegmentNames = new string[] { "First", "Last", "Middle", "Prefix", "Suffix" };
 
@@ -169,7 +187,7 @@ namespace RadZen.Common.DataTransform
             Dictionary<string, object> variables = null)
         {
             string result = expression;
-            Regex regex = new Regex(@"\$\{([a-zA-Z0-9]+[a-zA-Z0-9.]*)\}");
+            Regex regex = new Regex(@"\$\{([a-zA-Z0-9_]+[a-zA-Z0-9.]*)\}");
             Dictionary<string, object> symbols = new Dictionary<string, object>();
             
             foreach (Match match in regex.Matches(expression))

@@ -59,6 +59,13 @@ namespace RadZen.Common.DataTransform
 
         public void Transform(DicomDataset dataset)
         {
+            Transform(null, dataset, null);
+        }
+
+        public void Transform(ICollection<IDicomDataTransformRule> rules, DicomDataset dataset, Dictionary<string, object> variables)
+        {
+            rules ??= this.rules;
+
             if (rules.Any())
             {
                 DicomTransformRuleSet ruleSet = new DicomTransformRuleSet();
@@ -78,10 +85,10 @@ namespace RadZen.Common.DataTransform
                             ruleSet.Add(new TrimCharactersDicomTransformRule(t, DicomTrimPosition.Both, new char[] { '\0', ' ', '\t', '\n', '\r' }));
                             break;
                         case DicomDataTransformAction.Prefix:
-                            ruleSet.Add(new PrefixDicomTransformRule(t, evaluator.Evaluate(dataset, r.Value)));
+                            ruleSet.Add(new PrefixDicomTransformRule(t, evaluator.Evaluate(dataset, r.Value, null, variables)));
                             break;
                         case DicomDataTransformAction.Suffix:
-                            ruleSet.Add(new AppendDicomTransformRule(t, evaluator.Evaluate(dataset, r.Value)));
+                            ruleSet.Add(new AppendDicomTransformRule(t, evaluator.Evaluate(dataset, r.Value, null, variables)));
                             break;
                         case DicomDataTransformAction.Trim:
                             ruleSet.Add(new TrimCharactersDicomTransformRule(t, DicomTrimPosition.Both));
@@ -107,7 +114,7 @@ namespace RadZen.Common.DataTransform
                         case DicomDataTransformAction.SetValue:
                             if (dataset.Contains(t))
                             {
-                                ruleSet.Add(new SetValueDicomTransformRule(t, evaluator.Evaluate(dataset, r.Value, SanitizeValue)));
+                                ruleSet.Add(new SetValueDicomTransformRule(t, evaluator.Evaluate(dataset, r.Value, SanitizeValue, variables)));
                             }
                             break;
                     }
@@ -119,7 +126,7 @@ namespace RadZen.Common.DataTransform
                 {
                     foreach (DicomDataset item in seqItem.Items)
                     {
-                        Transform(item);
+                        Transform(rules, item, variables);
                     }
                 }
             }

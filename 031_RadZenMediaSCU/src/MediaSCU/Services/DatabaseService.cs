@@ -17,9 +17,9 @@ namespace RadZen.MediaSCU.Services
         private string dbFilename;
         private LiteDatabase db;
 
-        private LiteCollection<DestinationProfile> destinationProfileCollection;
-        private LiteCollection<QueueEntry> queueEntryCollection;
-        private LiteCollection<BsonDocument> configCollection;
+        private ILiteCollection<DestinationProfile> destinationProfileCollection;
+        private ILiteCollection<QueueEntry> queueEntryCollection;
+        private ILiteCollection<BsonDocument> configCollection;
 
         #region Properties
         private static string DefaultStoragePath =>
@@ -51,7 +51,7 @@ namespace RadZen.MediaSCU.Services
             dbFilename = Path.Combine(storagePath, "mediascu.db");
 
             db = new LiteDatabase(dbFilename);
-            db.Shrink();
+            db.Rebuild();
 
             #region Destination Profile
 
@@ -90,6 +90,7 @@ namespace RadZen.MediaSCU.Services
 
         public void SaveConfig(Configuration config)
         {
+            config.Id ??= ObjectId.NewObjectId();
             var bsonDoc = db.Mapper.ToDocument(config);
             configCollection.Upsert(bsonDoc);
         }
@@ -165,7 +166,7 @@ namespace RadZen.MediaSCU.Services
 
         public void DeleteQueueEntry(string queueEntryId)
         {
-            queueEntryCollection.Delete(r => r.QueueEntryID == queueEntryId);
+            queueEntryCollection.DeleteMany(r => r.QueueEntryID == queueEntryId);
         }
 
         public void DeleteQueueEntry(ObjectId entryId)

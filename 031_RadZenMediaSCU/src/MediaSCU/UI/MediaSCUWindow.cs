@@ -7,7 +7,7 @@ namespace RadZen.MediaSCU.UI
 {
     public class MediaSCUWindow : Window 
     {
-        protected readonly ILogger<MediaSCUWindow> logger;
+        protected readonly ILogger<MediaSCUWindow> logger = Soltelin.DependencyInjection.ContainerManager.Instance.Resolve<ILogger<MediaSCUWindow>>();
 
         protected void ValidateInteger(string name, string value, int minValue, int maxValue)
         {

@@ -86,6 +86,7 @@ namespace RadZen.MediaSCU.Engine
             {
                 profile.ProfileID = Guid.NewGuid().ToString();
                 isNewProfile = true;
+                DestinationProfiles.Add(profile);
             }
 
             databaseService.SaveDestinationProfile(profile);

@@ -27,9 +27,9 @@ namespace RadZen.MediaSCU.Engine
         private static readonly IDictionary<QueuePriority, DicomPriority> priorityMap
         = new Dictionary<QueuePriority, DicomPriority>()
         {
-            { QueuePriority.Low,    DicomPriority.LOW },
-            { QueuePriority.Medium, DicomPriority.MEDIUM },
-            { QueuePriority.High,   DicomPriority.HIGH },
+            { QueuePriority.Low,    DicomPriority.Low },
+            { QueuePriority.Medium, DicomPriority.Medium },
+            { QueuePriority.High,   DicomPriority.High },
         };
 
         private static readonly IDictionary<string, DicomTag> tagDictionary = new Dictionary<string, DicomTag>

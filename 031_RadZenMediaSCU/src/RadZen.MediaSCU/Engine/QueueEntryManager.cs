@@ -146,7 +146,7 @@ namespace RadZen.MediaSCU.Engine
             }
 
             databaseService.SaveQueueEntry(entry);
-            this.OnQueueEntriesChanged(isNew ? QueueEntriesChangeAction.Create : QueueEntriesChangeAction.Update, entry.ToModel());
+            this.OnQueueEntriesChanged(isNew ? QueueEntriesChangeAction.Add : QueueEntriesChangeAction.Update, entry.ToModel());
         }
 
         /// <summary>
