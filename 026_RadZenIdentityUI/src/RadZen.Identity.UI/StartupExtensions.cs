@@ -136,6 +136,7 @@ namespace RadZen.Identity.UI
 				.AddEntityFrameworkStores<TIdentityDbContext>()
 				.AddDefaultTokenProviders()
 				.AddSignInManager();
+			services.ConfigureApplicationCookie(options => options.LoginPath = "/Identity/Account/Login");
 
 			services.AddScoped<Microsoft.AspNetCore.Components.Authorization.AuthenticationStateProvider, RevalidatingIdentityAuthenticationStateProvider<TIdentityUser>>();
 
@@ -156,7 +157,7 @@ namespace RadZen.Identity.UI
 		/// Initialize database and seed default users
 		/// </summary>
 		/// <param name="app">Application host <see cref="IHost"/></param>
-		public static async void InitializeIdentityDb<TIdentityDbContext, TIdentityUser>(this IHost app)
+		public static async Task InitializeIdentityDb<TIdentityDbContext, TIdentityUser>(this IHost app)
 			where TIdentityDbContext : IdentityDbContext
 			where TIdentityUser : IdentityUser, new()
         {
@@ -183,10 +184,11 @@ namespace RadZen.Identity.UI
 				adminUser = new TIdentityUser()
 				{
 					UserName = "admin",
+					EmailConfirmed = true,
 					NormalizedUserName = userManager.NormalizeName("admin")
 				};
 
-				var result = await userManager.CreateAsync(adminUser, "<DEFAULT_ADMIN_PASSWORD>");
+				var result = await userManager.CreateAsync(adminUser, services.GetRequiredService<IConfiguration>().GetIdentityConfiguration()["DefaultAdminPassword"] ?? string.Empty);
 
 				if (!result.Succeeded)
 				{

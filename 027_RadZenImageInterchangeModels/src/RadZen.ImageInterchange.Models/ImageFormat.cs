@@ -33,6 +33,13 @@ namespace RadZen.ImageInterchange.Models
         /// <summary>
         /// Uncompressed TIFF image format (TIFF).
         /// </summary>
-        TIFF
+        TIFF,
+
+        Dicom = DICOM,
+        Bmp = BMP,
+        Jpeg = JPEG,
+        Png = PNG,
+        Gif = GIF,
+        Tiff = TIFF
     }
 }

@@ -1,8 +1,8 @@
 using LiteDB;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
+using JsonSerializer = Newtonsoft.Json.JsonSerializer;
 using Npgsql;
-using Npgsql.Logging;
 using RadZen.ImageInterchange.Common.Data;
 using RadZen.ImageInterchange.Services.Database;
 using Serilog;
@@ -39,7 +39,7 @@ namespace RadZen.ImageInterchange.Services
                 if (fromType?.ToLower() == "litedb")
                 {
                     Log.Information("Loading SOURCE LiteDB database.");
-                    fromLiteDb = new LiteDatabase(fromConnectionString, null, null);
+                    fromLiteDb = new LiteDatabase(fromConnectionString, null);
                 }
 
                 if (efDbTypes.Contains(fromType?.ToLower()))
@@ -58,7 +58,7 @@ namespace RadZen.ImageInterchange.Services
                     targetDbContext.Database.Migrate();
                 }
 
-                NpgsqlLogManager.Provider = new NpgsqlConsoleLoggingProvider(NpgsqlLogLevel.Info);
+                NpgsqlLoggingConfiguration.InitializeLogging(new Serilog.Extensions.Logging.SerilogLoggerFactory());
                 jsonSerializer = JsonSerializer.CreateDefault();
             }
             catch (Exception e)

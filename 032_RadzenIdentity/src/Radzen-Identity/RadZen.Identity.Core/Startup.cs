@@ -26,6 +26,7 @@ namespace RadZen.Identity.Core
         {
             services.Configure<RadzenIdentityOptions>(configuration.GetIdentityConfiguration());
             services.AddScoped<SignInManager<TIdentityUser>>();
+            services.AddSingleton<AuditLoggingService<TIdentityUser, TKey>>();
         }
 
         public static void AddRadzenIdentityDb(this IServiceCollection serviceCollection, IConfiguration configuration)

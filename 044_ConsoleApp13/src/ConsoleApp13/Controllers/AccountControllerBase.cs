@@ -184,12 +184,12 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         if (result.Succeeded)
         {
             auditLogger.LogAudit(user, clientIp, "Email successfully confirmed");
-            statusView = new StatusViewModel("Email Confirmation", Url.RouteUrl(new { page = "login" }), "Login", true, "Thank you for confirming your email.");
+            statusView = new StatusViewModel("Email Confirmation", Url.Action("Login"), "Login", true, "Thank you for confirming your email.");
         }
         else
         {
             auditLogger.LogAudit(user, clientIp, "Failed to confirm user email address: {Errors}", string.Join(". ", result.Errors.Select(e => e.Description)));
-            statusView = new StatusViewModel("Email Confirmation", Url.RouteUrl(new { page = "login" }), "Login", false, "Error confirming your email.");
+            statusView = new StatusViewModel("Email Confirmation", Url.Action("Login"), "Login", false, "Error confirming your email.");
         }
 
         return View("StatusView", statusView);
@@ -202,7 +202,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         IPAddress clientIp = HttpContext.Connection.RemoteIpAddress;
         if (string.IsNullOrEmpty(userId) || string.IsNullOrEmpty(email) || string.IsNullOrEmpty(code))
         {
-            return RedirectToPage("/Index");
+            return LocalRedirect("/");
         }
 
         using var scope = serviceProvider.CreateScope();
@@ -224,7 +224,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         if (!changeResult.Succeeded)
         {
             auditLogger.LogAudit(user, clientIp, "Failed to confirm email change for user: {Errors}", string.Join(". ", changeResult.Errors.Select(e => e.Description)));
-            var statusView = new StatusViewModel("Confirm email", Url.RouteUrl(new { page = "login" }), "Login", false, "Error changing email.");
+            var statusView = new StatusViewModel("Confirm email", Url.Action("Login"), "Login", false, "Error changing email.");
 
             return View("StatusView", statusView);
         }
@@ -232,7 +232,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         auditLogger.LogAudit(user, clientIp, "Email address successfully confirmed");
 
         await signInManager.RefreshSignInAsync(user);
-        var viewModel = new StatusViewModel("Confirm Email", Url.RouteUrl(new { page = "login" }), "Login", true, "Thank you for confirming your email change.");
+        var viewModel = new StatusViewModel("Confirm Email", Url.Action("Login"), "Login", true, "Thank you for confirming your email change.");
 
         return View("StatusView", viewModel);
     }
@@ -241,7 +241,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
     [ActionName("Lockout")]
     public IActionResult LockoutGet()
     {
-        var viewModel = new StatusViewModel("Locked Out", Url.RouteUrl(new { page = "login" }), "Login", false, "This account has been locked out, please try again later.");
+        var viewModel = new StatusViewModel("Locked Out", Url.Action("Login"), "Login", false, "This account has been locked out, please try again later.");
         return View("StatusView", viewModel);
     }
 
@@ -249,7 +249,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
     [ActionName("ExternalLogin")]
     public IActionResult ExternalLoginGet()
     {
-        return RedirectToRoute("login");
+        return RedirectToAction("Login");
     }
 
     [HttpPost]
@@ -280,7 +280,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         {
             auditLogger.LogAudit(clientIp, "External login failed - Remote Error: {RemoteError}", remoteError);
 
-            var errorStatusView = new StatusViewModel("External Login Failed", Url.RouteUrl(new { page = "login" }), "Login", false, "Error from external provider: " + remoteError);
+            var errorStatusView = new StatusViewModel("External Login Failed", Url.Action("Login"), "Login", false, "Error from external provider: " + remoteError);
 
             return View("StatusView", errorStatusView);
         }
@@ -296,7 +296,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         if (info == null)
         {
             auditLogger.LogAudit(clientIp, "External login failed - failed to retrieve external login info");
-            var errorStatusView = new StatusViewModel("External Login Failed", Url.RouteUrl(new { page = "login" }), "Login", false, "Error loading external login information.");
+            var errorStatusView = new StatusViewModel("External Login Failed", Url.Action("Login"), "Login", false, "Error loading external login information.");
             return View("StatusView", errorStatusView);
         }
 
@@ -318,7 +318,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
 
             auditLogger.LogAudit(user, clientIp, "External login with [{LoginProvider}] failed due to user being locked out", info.LoginProvider);
 
-            return RedirectToRoute("Lockout");
+            return RedirectToAction("Lockout");
         }
 
         // If the user does not have an account, then ask the user to create an account.
@@ -356,7 +356,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         {
             auditLogger.LogAudit(clientIp, "External login failed. Failed to retrieve external login info");
             
-            var statusView = new StatusViewModel("External Login Failed", Url.RouteUrl(new { page = "login" }), "Login", false, "Error loading external login information during confirmation.");
+            var statusView = new StatusViewModel("External Login Failed", Url.Action("Login"), "Login", false, "Error loading external login information during confirmation.");
             return View("StatusView", statusView);
         }
 
@@ -386,7 +386,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
 
                     if (userManager.Options.SignIn.RequireConfirmedAccount)
                     {
-                        var statusView = new StatusViewModel("Confirm Registration", Url.RouteUrl(new { page = "login" }), "Login", true, "Please check your email to confirm your account.");
+                        var statusView = new StatusViewModel("Confirm Registration", Url.Action("Login"), "Login", true, "Please check your email to confirm your account.");
                         return View("StatusView", statusView);
                     }
                     else
@@ -422,7 +422,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
 
         var model = new ResetPasswordModel
         {
-            Code = Encoding.UTF8.GetString(WebEncoders.Base64UrlDecode(code))
+            Code = code
         };
 
         return View("ResetPassword", model);
@@ -454,7 +454,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         if (user == null || string.IsNullOrEmpty(model.Code))
         {
             auditLogger.LogAudit(clientIp, "Password reset failed - no such user [{UserId}]", model.Email);
-            var statusView = new StatusViewModel("Password Reset", Url.RouteUrl(new { page = "login" }), "Login", true, "Your password has been reset, please login again.");
+            var statusView = new StatusViewModel("Password Reset", Url.Action("Login"), "Login", true, "Your password has been reset, please login again.");
             return View("StatusView", statusView);
         }
 
@@ -465,7 +465,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         if (result.Succeeded)
         {
             auditLogger.LogAudit(user, clientIp, "Password reset successfully");
-            var statusView = new StatusViewModel("Password Reset", Url.RouteUrl(new { page = "login" }), "Login", true, "Your password has been reset, please login again.");
+            var statusView = new StatusViewModel("Password Reset", Url.Action("Login"), "Login", true, "Your password has been reset, please login again.");
             return View("StatusView", statusView);
         }
 
@@ -599,7 +599,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
 
                 if (userManager.Options.SignIn.RequireConfirmedAccount)
                 {
-                    var statusView = new StatusViewModel("Confirm Registration", Url.RouteUrl(new { page = "login" }), "Login", true, "Please check your email to confirm your account.");
+                    var statusView = new StatusViewModel("Confirm Registration", Url.Action("Login"), "Login", true, "Please check your email to confirm your account.");
                     return View("StatusView", statusView);
                 }
                 else
@@ -679,7 +679,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         else if (result.IsLockedOut)
         {
             auditLogger.LogAudit(user, clientIp, "Login with 2FA failed - account locked out");
-            return RedirectToRoute("Lockout");
+            return RedirectToAction("Lockout");
         }
         else
         {
@@ -719,7 +719,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
 
         if (!ModelState.IsValid)
         {
-            return View("LoginWithRecoveryCode");
+            return View("LoginWithRecoveryCode", model);
         }
 
         using var scope = serviceProvider.CreateScope();
@@ -748,7 +748,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
         else if (result.IsLockedOut)
         {
             auditLogger.LogAudit(user, clientIp, "Login with recovery code failed - account locked out");
-            return RedirectToRoute("Lockout");
+            return RedirectToAction("Lockout");
         }
         else
         {

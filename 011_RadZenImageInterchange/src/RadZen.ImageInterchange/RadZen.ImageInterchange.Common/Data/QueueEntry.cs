@@ -9,7 +9,10 @@ namespace RadZen.ImageInterchange.Common.Data
         InProgress,
         Sent,
         Cancelled,
-        Error
+        Error,
+        New = Queued,
+        Pending = Queued,
+        Failed = Error
     }
 
     public class QueueEntry : LiteDBEntity

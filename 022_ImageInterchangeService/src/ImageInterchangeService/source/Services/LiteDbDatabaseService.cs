@@ -57,7 +57,7 @@ namespace RadZen.ImageInterchange.Services
             dbMaintenanceSemaphore.Wait();
             try
             {
-                db.Shrink();
+                db.Rebuild();
             }
             finally
             {
@@ -74,7 +74,7 @@ namespace RadZen.ImageInterchange.Services
                 Directory.CreateDirectory(directory);
             }
 
-            db = new LiteDatabase(connectionString, null, null);
+            db = new LiteDatabase(connectionString, null);
 
             var queueEntriesCollection = GetQueueEntriesCollection(db);
             queueEntriesCollection.EnsureIndex(x => x.QueueEntryID, false);
@@ -83,7 +83,7 @@ namespace RadZen.ImageInterchange.Services
             queueEntriesCollection.EnsureIndex(x => x.InstanceUID, false);
         }
 
-        public LiteCollection<QueueEntry> GetQueueEntriesCollection(LiteDatabase db)
+        public ILiteCollection<QueueEntry> GetQueueEntriesCollection(LiteDatabase db)
         {
             dbMaintenanceSemaphore.Wait();
             try
@@ -98,7 +98,7 @@ namespace RadZen.ImageInterchange.Services
 
         public IEnumerable<QueueEntry> ListQueueEntries()
         {
-            LiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
+            ILiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
             if (col.Count() > 0)
             {
                 return col.FindAll().ToList();
@@ -108,7 +108,7 @@ namespace RadZen.ImageInterchange.Services
 
         public IEnumerable<QueueEntry> ListQueueEntriesByStatus(QueueStatus status)
         {
-            LiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
+            ILiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
             if (col.Count() > 0)
             {
                 return col.Find(Query.EQ(nameof(QueueEntry.Status), status.ToString())).ToList();
@@ -118,7 +118,7 @@ namespace RadZen.ImageInterchange.Services
 
         public IEnumerable<QueueEntry> ListQueueEntriesByStatus(IEnumerable<QueueStatus> status)
         {
-            LiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
+            ILiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
             if (col.Count() > 0)
             {
                 IEnumerable<BsonValue> sArray = status.Select(s => new BsonValue(s.ToString()));
@@ -129,7 +129,7 @@ namespace RadZen.ImageInterchange.Services
 
         public IEnumerable<QueueEntry> ListQueueEntriesByFilename(string filename)
         {
-            LiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
+            ILiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
             if (col.Count() > 0)
             {
                 return col.Find(Query.EQ(nameof(QueueEntry.Filename), filename)).ToList();
@@ -139,7 +139,7 @@ namespace RadZen.ImageInterchange.Services
 
         public IEnumerable<QueueEntry> ListQueueEntriesByUIDs(string studyUID, string instanceUID)
         {
-            LiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
+            ILiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
             if (col.Count() > 0)
             {
                 return col.Find(Query.And(
@@ -151,7 +151,7 @@ namespace RadZen.ImageInterchange.Services
 
         public QueueEntry GetQueueEntry(string entryId)
         {
-            LiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
+            ILiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
             if (col.Count() > 0)
             {
                 return col.FindOne(Query.EQ(nameof(QueueEntry.QueueEntryID), entryId));

@@ -8,10 +8,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Npgsql.Logging;
+using Npgsql;
 using Soltelin.EventBus;
 using System;
-using NpgsqlLogManager = Npgsql.Logging.NpgsqlLogManager;
 
 namespace RadZen.ImageInterchange.Services
 {
@@ -25,7 +24,7 @@ namespace RadZen.ImageInterchange.Services
 
             if (dbType == "postgres" || dbType == "npgsql")
             {
-                NpgsqlLogManager.Provider = new NpgsqlSerilogLoggingProvider(loggerFactory);
+                NpgsqlLoggingConfiguration.InitializeLogging(loggerFactory);
                 services.AddDbContext<ApplicationDbContext>(options => options.UseNpgsql(connectionString),
                     ServiceLifetime.Scoped, ServiceLifetime.Scoped);
                 services.AddScoped<IDatabaseService, EntityFrameworkDatabaseService>();
