@@ -4,9 +4,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using RadZen.Common.Models;
-using RadZen.Common.SecureTokens;
-using RadZen.Common.SecureTokens.Models;
-using RadZen.Common.SecureTokens.OptionModels;
+using Soltelin.Common.Services;
+using Soltelin.Common.Services.SecureToken;
+using RadZen.Common.Models.OptionModels;
 using RadZen.DCMQ.Common;
 using RadZen.DCMQ.Common.Data;
 using RadZen.DCMQ.Database.Services;
@@ -325,7 +325,7 @@ namespace RadZen.DCMQ.Engine.Services
             {
                 var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
 
-                string? _queueId = (queueId == "orphan") ? null : queueId;
+                string? _queueId = queueId;
                 if (db.QueueEntries.AsNoTracking().FirstOrDefault(r => r.QueueID == _queueId && r.QueueEntryID == entryId) == null)
                 {
                     throw new Exception("Not found.");

@@ -6,6 +6,7 @@ using RadZen.Common.EmailNotifier.Models;
 using RadZen.DCMQ.Common.Data;
 using RadZen.DCMQ.Engine.Services;
 using RadZen.DCMQ.Models;
+using Soltelin.Common.Models.EmailNotification;
 
 namespace RadZen.DCMQ.Engine
 {

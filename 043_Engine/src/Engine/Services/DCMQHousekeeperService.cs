@@ -84,7 +84,7 @@ namespace RadZen.DCMQ.Engine.Services
                     }
                     else
                     {
-                        bool hasActiveEntry = matchingEntries.Where(e => e.Status == QueueStatus.Open.ToString() || e.Status == QueueStatus.Deferred.ToString() || e.Status == QueueStatus.Processing.ToString()).Any();
+                        bool hasActiveEntry = matchingEntries.Where(e => e.StatusValue == QueueStatus.Open || e.StatusValue == QueueStatus.Deferred || e.StatusValue == QueueStatus.Processing).Any();
                         if (!hasActiveEntry)
                         {
                             logger.LogDebug("File does not have active entries.");
