@@ -8,6 +8,7 @@ using Soltelin.Patternfly.Components.Card;
 using Soltelin.Patternfly.Components.DescriptionList;
 using Soltelin.Patternfly.Components.Loading;
 using Soltelin.Patternfly.Components.Utilities;
+using static Soltelin.Patternfly.Components.Utilities.Icon;
 
 using RadZen.Common.DicomServer.Models;
 using RadZen.Common.DicomServer.UI.Messages;

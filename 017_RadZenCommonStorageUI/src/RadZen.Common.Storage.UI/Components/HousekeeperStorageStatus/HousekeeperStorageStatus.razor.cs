@@ -8,7 +8,6 @@ using RadZen.Common.Housekeeper;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Logging;
 using Soltelin.EventBus;
-using RadZen.Common.Storage.UI.Components.HousekeeperStorageConfiguration;
 
 namespace RadZen.Common.Storage.UI.Components.HousekeeperStorageStatus
 {
