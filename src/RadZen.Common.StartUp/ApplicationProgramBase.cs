@@ -19,16 +19,12 @@ namespace RadZen.Common.StartUp
     {
         private static IConfiguration configuration;
 
-        public static IConfiguration Configuration
-        {
-            get => configuration ??= ConfigurationHelper.LoadAppSettings();
-            set => configuration = value;
-        }
+        public static IConfiguration Configuration => configuration ??= ConfigurationHelper.LoadAppSettings();
 
         /// <summary>Writes to whatever Serilog.Log.Logger is at the time, so loggers made before ConfigureLogger follow it.</summary>
         public static ILoggerFactory LoggerFactory { get; } = new SerilogLoggerFactory(new CurrentLogger());
 
-        public static ServiceControlOptions ApplicationServiceControlOptions { get; set; }
+        public static ServiceControlOptions ApplicationServiceControlOptions { get; private set; }
 
         public static string ServiceName { get; set; }
 
@@ -42,13 +38,20 @@ namespace RadZen.Common.StartUp
             Directory.SetCurrentDirectory(path ?? AppContext.BaseDirectory);
         }
 
-        /// <summary>Parses the given verbs and the service-control verbs; no arguments means a normal run.</summary>
+        /// <summary>Parses the given verbs and the service-control verbs; no arguments means a normal run, unparsed arguments end the process.</summary>
         public static ParserResult<object> ParseCommandLine(string[] args, params Type[] verbTypes)
         {
             var types = verbTypes.Concat(new[] { typeof(InstallServiceOptions), typeof(UninstallServiceOptions), typeof(StartServiceOptions), typeof(StopServiceOptions) }).ToArray();
             using var parser = new Parser(s => { s.HelpWriter = args.Length == 0 ? null : Console.Error; s.CaseInsensitiveEnumValues = true; });
             ApplicationServiceControlOptions = null;
-            return parser.ParseArguments(args, types).WithParsed<ServiceControlOptions>(o => ApplicationServiceControlOptions = o);
+            var result = parser.ParseArguments(args, types).WithParsed<ServiceControlOptions>(o => ApplicationServiceControlOptions = o);
+            if (args.Length > 0 && result is NotParsed<object> notParsed)
+            {
+                // Help or version was shown, or the arguments are wrong: do not start the service.
+                Environment.Exit(notParsed.Errors.All(e => e.StopsProcessing) ? 0 : 1);
+            }
+
+            return result;
         }
 
         public static void ExecuteServiceControlAction()

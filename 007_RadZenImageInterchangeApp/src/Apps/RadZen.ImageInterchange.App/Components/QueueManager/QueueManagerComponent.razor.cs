@@ -13,6 +13,7 @@ using RadZen.ImageInterchange.Models;
 
 namespace RadZen.ImageInterchange.App.Components.QueueManager
 {
+    using QueueStatus = RadZen.ImageInterchange.Common.Data.QueueStatus;
 
     public partial class QueueManagerComponent : RadzenComponentBase
     {

@@ -1,0 +1,7 @@
+using Soltelin.EventBus;
+
+namespace RadZen.ImageInterchange.App.Messages;
+
+public class QueueConfigurationUpdatedMessage : IMessage
+{
+}
