@@ -17,6 +17,8 @@ namespace Soltelin.Common.Generate.Tests
         [InlineData("2 + 3 * 4", "14")]
         [InlineData("(2 + 3) * 4", "20")]
         [InlineData("12 / 4", "3")]
+        [InlineData("10 - 2 + 3", "11")]
+        [InlineData("2 * 3 / 4", "1")]
         [InlineData("7 % 4", "3")]
         [InlineData("1.5 + 1", "2.5")]
         [InlineData("1 < 2", "True")]

@@ -421,17 +421,11 @@ namespace Soltelin.Common.Generate.Evaluator
 
             // order of operations
 
-            // Handle divide
-            ReduceTupple("/", functions, (left, right) => new DivideFunction(left, right));
+            // Handle divide and multiply, left to right
+            ReduceTupple("/", functions, (left, right) => new DivideFunction(left, right), "*", (left, right) => new MultiplyFunction(left, right));
 
-            // Handle multiply
-            ReduceTupple("*", functions, (left, right) => new MultiplyFunction(left, right));
-
-            // Handle add
-            ReduceTupple("+", functions, (left, right) => new AddFunction(left, right));
-
-            // Handle subtract
-            ReduceTupple("-", functions, (left, right) => new SubtractFunction(left, right));
+            // Handle add and subtract, left to right
+            ReduceTupple("+", functions, (left, right) => new AddFunction(left, right), "-", (left, right) => new SubtractFunction(left, right));
 
             // Handle modulus
             ReduceTupple("%", functions, (left, right) => new ModulusFunction(left, right));
@@ -478,28 +472,30 @@ namespace Soltelin.Common.Generate.Evaluator
             return functions.First();
         }
 
-        static void ReduceTupple(string v, IList<EvaluationFunction> functions, Func<EvaluationFunction, EvaluationFunction, EvaluationFunction> p)
+        static void ReduceTupple(string v, IList<EvaluationFunction> functions, Func<EvaluationFunction, EvaluationFunction, EvaluationFunction> p, string v2 = null, Func<EvaluationFunction, EvaluationFunction, EvaluationFunction> p2 = null)
         {
             for (var x = 0; x < functions.Count; x++)
             {
                 if (functions[x] is PlaceholderFunction placeholder)
                 {
-                    if (placeholder.Result(null).ToString() == v)
+                    var op = placeholder.Result(null).ToString();
+
+                    if (op == v || op == v2)
                     {
                         if (x < 1)
                         {
-                            throw new ParserException("Tupple " + v + " has no left expression.");
+                            throw new ParserException("Tupple " + op + " has no left expression.");
                         }
 
                         if (x >= functions.Count - 1)
                         {
-                            throw new ParserException("Tupple " + v + " has no right expression");
+                            throw new ParserException("Tupple " + op + " has no right expression");
                         }
 
                         EvaluationFunction left = functions[x - 1];
                         EvaluationFunction right = functions[x + 1];
 
-                        functions[x] = p(left, right);
+                        functions[x] = (op == v ? p : p2)(left, right);
 
                         functions.RemoveAt(x + 1);
                         functions.RemoveAt(x - 1);
