@@ -1,4 +1,5 @@
-// Stand-in for Soltelin.EventBus (not served): one in-process bus; a message goes to every subscriber of its type or a base type.
+// Stand-in for Soltelin.EventBus (not served): one in-process bus; a message goes to every subscriber of its type or a base type,
+// but one published inside a Blazor renderer (circuit) skips the subscribers of other renderers.
 using Microsoft.Extensions.Logging;
 
 namespace Soltelin.EventBus
@@ -17,7 +18,7 @@ namespace Soltelin.EventBus
 
         public ISubscriber Subscribe<T>(Func<EventContext, T, Task> handler) where T : IMessage
         {
-            var subscriber = new Subscriber(typeof(T), (context, message) => handler(context, (T)message));
+            var subscriber = new Subscriber(typeof(T), (context, message) => handler(context, (T)message), Circuit());
             lock (subscribers)
             {
                 subscribers.Add(subscriber);
@@ -41,9 +42,10 @@ namespace Soltelin.EventBus
             }
 
             Subscriber[] targets;
+            var circuit = Circuit();
             lock (subscribers)
             {
-                targets = subscribers.Where(s => s.MessageType.IsInstanceOfType(message)).ToArray();
+                targets = subscribers.Where(s => s.MessageType.IsInstanceOfType(message) && (circuit == null || s.Circuit == null || s.Circuit == circuit)).ToArray();
             }
 
             var context = new EventContext();
@@ -60,6 +62,9 @@ namespace Soltelin.EventBus
             }
         }
 
-        private sealed record Subscriber(Type MessageType, Func<EventContext, object, Task> Handler) : ISubscriber;
+        private static SynchronizationContext Circuit() =>
+            SynchronizationContext.Current is { } context && context.GetType().Name == "RendererSynchronizationContext" ? context : null;
+
+        private sealed record Subscriber(Type MessageType, Func<EventContext, object, Task> Handler, SynchronizationContext Circuit) : ISubscriber;
     }
 }

@@ -13,7 +13,8 @@ namespace Soltelin.Patternfly.Components.Utilities
 
         private ISubscriber subscriber;
 
-        protected override void OnInitialized() => subscriber = EventBus.Subscribe<IMessage>(LogAsync);
+        // Not awaited: a circuit whose browser has gone waits on the JS call and would hold up every publisher.
+        protected override void OnInitialized() => subscriber = EventBus.Subscribe<IMessage>((context, message) => { _ = LogAsync(context, message); return Task.CompletedTask; });
 
         private async Task LogAsync(EventContext context, IMessage message)
         {
