@@ -16,6 +16,8 @@ namespace RadZen.ImageInterchange.App.Tests
     /// <summary>The app's host as Program.Main builds it (engine left idle), in a temp working folder, signed in as the seeded admin.</summary>
     public class AppFactory : WebApplicationFactory<Controllers.QueueEntryController>
     {
+        public const string Collection = "App";
+
         private readonly string previousDirectory = Directory.GetCurrentDirectory();
 
         public string Folder { get; } = Directory.CreateTempSubdirectory("interchange-app-").FullName;
@@ -67,6 +69,11 @@ namespace RadZen.ImageInterchange.App.Tests
             ContainerManager.Instance.ServiceProvider = null;
             Directory.SetCurrentDirectory(previousDirectory);
             try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+
+        [CollectionDefinition(Collection)]
+        public class AppCollection : ICollectionFixture<AppFactory>
+        {
         }
 
         public class IdleEngine : IApplicationEngine

@@ -11,7 +11,8 @@ using RadZen.ImageInterchange.Services;
 
 namespace RadZen.ImageInterchange.App.Tests
 {
-    public class AppTests : IClassFixture<AppFactory>
+    [Collection(AppFactory.Collection)]
+    public class AppTests
     {
         private readonly AppFactory factory;
 

@@ -1,4 +1,8 @@
+using ClinikoApi;
 using Dicom;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Logging.Abstractions;
+using RadZen.Common.ClinikoAPI;
 using RadZen.Common.EmailNotifier;
 using RadZen.Common.EmailNotifier.Models;
 using RadZen.Common.EmailNotifier.Tests;
@@ -20,6 +24,31 @@ namespace RadZen.ImageInterchange.Tests
                 IsMetadataFileRequired = true, MetadataFilename = "${PatientID}.txt", MetadataTemplate = "${PatientName}|${ImageFilename}"
             });
         }
+
+        private const string ClinikoPatients = """
+            [{ "id": 1001, "first_name": "John", "last_name": "Smith", "date_of_birth": "1970-01-31", "sex": "Male", "old_reference_id": "MRN1001" },
+             { "id": 1002, "first_name": "John", "last_name": "Smith", "date_of_birth": "1970-01-31", "sex": "Female", "old_reference_id": "MRN1002" }]
+            """;
+        private static readonly string[] ClinikoRules = { ClinikoPatientMatchingRule.PATIENT_ID, ClinikoPatientMatchingRule.PATIENT_NAME_BIRTHDATE_GENDER };
+
+        /// <summary>Starts the Cliniko stand-in (stubs/ClinikoApi) seeded with ClinikoPatients and selects the Cliniko processor pointed at it.</summary>
+        internal static async Task<WebApplication> ConfigureCliniko(TestEngine engine, string filename, params string[] rules)
+        {
+            File.WriteAllText(Path.Combine(engine.Folder, "patients.json"), ClinikoPatients);
+            var cliniko = ClinikoApiServer.Create(new[] { "--seed", Path.Combine(engine.Folder, "patients.json"), "--urls", "http://127.0.0.1:0" });
+            await cliniko.StartAsync();
+            var queueManager = engine.Get<IQueueManager>();
+            queueManager.SaveQueueConfiguration(new QueueConfigurationModel { ProcessorTypeID = "cliniko", RunIntervalSeconds = 1, MaxRetries = 0 });
+            queueManager.SaveQueueProcessorConfiguration(new ClinikoProcessorConfigurationModel
+            {
+                APIEndpoint = cliniko.Urls.First(), APIKey = ClinikoApiServer.DefaultApiKey, ReplaceExisting = true,
+                UploadFilename = filename, UploadFileDescription = "Study ${StudyDate}",
+                PatientMatchingRules = rules.Select((rule, i) => new ClinikoPatientMatchingRuleModel(i + 1, rule)).ToList()
+            });
+            return cliniko;
+        }
+
+        internal static ClinikoClient ClinikoClient(WebApplication cliniko) => new ClinikoClient(NullLogger<ClinikoClient>.Instance, null) { APIEndpoint = cliniko.Urls.First(), APIKey = ClinikoApiServer.DefaultApiKey };
 
         private static async Task<QueueEntryModel> ProcessUntil(TestEngine engine, string entryId, Func<QueueEntryModel, bool> done)
         {
@@ -95,6 +124,60 @@ namespace RadZen.ImageInterchange.Tests
             var result = await ProcessUntil(engine, entry.QueueEntryID, e => e.StatusValue == expected);
 
             Assert.Equal(expectedRetriesLeft, result.RetriesLeft);
+        }
+
+        [Fact]
+        public async Task ClinikoEntry_IsAttachedAsJpegToThePatientMatchedByNameBirthDateAndSex()
+        {
+            using var engine = new TestEngine();
+            await using var cliniko = await ConfigureCliniko(engine, "${PatientName}_${SOPInstanceUID}.jpg", ClinikoRules);
+            var entry = engine.Receive(TestEngine.Image("X-77", sex: "F"));
+
+            var sent = await ProcessUntil(engine, entry.QueueEntryID, e => e.StatusValue is QueueStatus.Sent or QueueStatus.Error);
+
+            var client = ClinikoClient(cliniko);
+            Assert.Equal(QueueStatus.Sent, sent.StatusValue);
+            Assert.Empty((await client.ListPatientAttachmentsForPatient(1001)).patient_attachments);
+            var attachment = Assert.Single((await client.ListPatientAttachmentsForPatient(1002)).patient_attachments);
+            Assert.Equal(($"Smith_John_{entry.InstanceUID}.jpg", "Study 20240102"), (attachment.filename, attachment.description));
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("test-api-key:"u8.ToArray()));
+            var jpeg = await http.GetByteArrayAsync($"{cliniko.Urls.First()}/v1/patient_attachments/{attachment.id}/contents");
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, jpeg[..2]);
+        }
+
+        [Fact]
+        public async Task ClinikoUnmatchedPatient_EndsTheEntryInErrorWithItsMessage()
+        {
+            using var engine = new TestEngine();
+            await using var cliniko = await ConfigureCliniko(engine, "${PatientName}_${SOPInstanceUID}.jpg", ClinikoRules);
+            var entry = engine.Receive(TestEngine.Image("999", "Nobody^Known"));
+
+            var failed = await ProcessUntil(engine, entry.QueueEntryID, e => e.StatusValue is QueueStatus.Sent or QueueStatus.Error);
+
+            Assert.Equal(QueueStatus.Error, failed.StatusValue);
+            Assert.Equal("Unable to match DICOM image with a patient in Cliniko.", failed.ErrorMessage);
+        }
+
+        [Fact]
+        public async Task ClinikoSameNamedAttachment_IsDeletedBeforeTheUpload()
+        {
+            using var engine = new TestEngine();
+            await using var cliniko = await ConfigureCliniko(engine, "${PatientName}_${SOPInstanceUID}.jpg", ClinikoRules);
+            var client = ClinikoClient(cliniko);
+            var file = TestEngine.Image();
+            var filename = $"Smith_John_{file.Dataset.GetString(DicomTag.SOPInstanceUID)}.jpg";
+            var old = await client.UploadPatientAttachment(1001, filename.ToUpperInvariant(), new MemoryStream(new byte[] { 1 }));
+            var other = await client.UploadPatientAttachment(1001, "other.jpg", new MemoryStream(new byte[] { 2 }));
+            var entry = engine.Receive(file);
+
+            var sent = await ProcessUntil(engine, entry.QueueEntryID, e => e.StatusValue is QueueStatus.Sent or QueueStatus.Error);
+
+            Assert.Equal(QueueStatus.Sent, sent.StatusValue);
+            var left = (await client.ListPatientAttachmentsForPatient(1001)).patient_attachments;
+            Assert.Equal(new[] { "other.jpg", filename }, left.Select(a => a.filename).Order());
+            Assert.DoesNotContain(left, a => a.id == old.id);
+            Assert.Contains(left, a => a.id == other.id);
         }
     }
 }

@@ -1,5 +1,3 @@
-using ClinikoApi;
-using Microsoft.Extensions.Logging.Abstractions;
 using RadZen.Common.ClinikoAPI;
 using RadZen.ImageInterchange.Common.Data;
 using RadZen.ImageInterchange.Engine;
@@ -10,29 +8,14 @@ namespace RadZen.ImageInterchange.Tests
 {
     public class RuleTests
     {
-        private const string Patients = """
-            [{ "id": 1001, "first_name": "Jane", "last_name": "Smith", "date_of_birth": "1982-06-15", "sex": "Male", "old_reference_id": "MRN1001" },
-             { "id": 1002, "first_name": "Jane", "last_name": "Smith", "date_of_birth": "1982-06-15", "sex": "Female", "old_reference_id": "MRN1002" }]
-            """;
-
         [Theory]
         [InlineData(ClinikoPatientMatchingRule.PATIENT_ID_REFERENCE_NUMBER, "MRN1001", "", "", "", 1001)]
         [InlineData(ClinikoPatientMatchingRule.PATIENT_ID, "MRN1003", "", "", "", 0)]
-        [InlineData(ClinikoPatientMatchingRule.PATIENT_NAME_BIRTHDATE_GENDER, "X", "Smith^Jane", "19820615", "O", 0)]
+        [InlineData(ClinikoPatientMatchingRule.PATIENT_NAME_BIRTHDATE_GENDER, "X", "Smith^John", "19700131", "O", 0)]
         public async Task ClinikoProcessor_MatchesThePatientByRule(string rule, string patientId, string name, string birthDate, string sex, long expectedPatient)
         {
             using var engine = new TestEngine();
-            File.WriteAllText(Path.Combine(engine.Folder, "patients.json"), Patients);
-            await using var cliniko = ClinikoApiServer.Create(new[] { "--seed", Path.Combine(engine.Folder, "patients.json"), "--urls", "http://127.0.0.1:0" });
-            await cliniko.StartAsync();
-            var queueManager = engine.Get<IQueueManager>();
-            queueManager.SaveQueueConfiguration(new QueueConfigurationModel { ProcessorTypeID = "cliniko" });
-            queueManager.SaveQueueProcessorConfiguration(new ClinikoProcessorConfigurationModel
-            {
-                APIEndpoint = cliniko.Urls.First(), APIKey = ClinikoApiServer.DefaultApiKey,
-                UploadFilename = "${PatientID}.jpg", UploadFileDescription = "Study ${StudyDate}",
-                PatientMatchingRules = { new ClinikoPatientMatchingRuleModel(1, rule) }
-            });
+            await using var cliniko = await QueueProcessorTests.ConfigureCliniko(engine, "${PatientID}.jpg", rule);
             var processor = engine.Get<IQueueProcessorServiceRegistry>().GetProcessor("cliniko");
             var entry = new QueueEntryModel { QueueEntryID = Guid.NewGuid().ToString(), RetriesLeft = 3 };
             var file = TestEngine.Image(patientId, name, birthDate, sex);
@@ -45,8 +28,7 @@ namespace RadZen.ImageInterchange.Tests
             }
             await processor.ProcessEntry(entry, file);
 
-            var client = new ClinikoClient(NullLogger<ClinikoClient>.Instance, null) { APIEndpoint = cliniko.Urls.First(), APIKey = ClinikoApiServer.DefaultApiKey };
-            var attachment = (await client.ListPatientAttachmentsForPatient(expectedPatient)).patient_attachments.Single();
+            var attachment = (await QueueProcessorTests.ClinikoClient(cliniko).ListPatientAttachmentsForPatient(expectedPatient)).patient_attachments.Single();
             Assert.Equal((patientId + ".jpg", "Study 20240102"), (attachment.filename, attachment.description));
         }
 
