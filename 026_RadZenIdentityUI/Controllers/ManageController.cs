@@ -4,11 +4,9 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.WebUtilities;
-using Microsoft.Extensions.Options;
 using Soltelin.EventBus;
 using RadZen.Identity.Core.Messages;
 using RadZen.Identity.Core.Models;
-using RadZen.Identity.Core.Options;
 
 namespace RadZen.Identity.UI.Controllers;
 
@@ -20,38 +18,33 @@ public class ManageController : Controller
     private readonly UserManager<IdentityUser> userManager;
     private readonly SignInManager<IdentityUser> signInManager;
     private readonly IClientEventBus eventBus;
-    private readonly IOptions<RadzenIdentityOptions> identityOptions;
 
-    public ManageController(UserManager<IdentityUser> userManager, SignInManager<IdentityUser> signInManager, IClientEventBus eventBus, IOptions<RadzenIdentityOptions> identityOptions)
+    public ManageController(UserManager<IdentityUser> userManager, SignInManager<IdentityUser> signInManager, IClientEventBus eventBus)
     {
         this.userManager = userManager;
         this.signInManager = signInManager;
         this.eventBus = eventBus;
-        this.identityOptions = identityOptions;
     }
 
     private Task<IdentityUser> CurrentUser() => userManager.GetUserAsync(User);
 
-    private IActionResult Status(string message)
+    /// <summary>Shows the message on the given page (this action's page unless told).</summary>
+    private IActionResult Status(string message, string action = null)
     {
         TempData["StatusMessage"] = message;
-        return RedirectToAction(ControllerContext.ActionDescriptor.ActionName);
+        return RedirectToAction(action ?? ControllerContext.ActionDescriptor.ActionName);
     }
 
-    private IActionResult Errors(IdentityResult result, string view, object model)
+    private IActionResult Errors(IdentityResult result, object model)
     {
         foreach (var error in result.Errors)
         {
             ModelState.AddModelError(string.Empty, error.Description);
         }
-        return View(view, model);
+        return View(model);
     }
 
-    public async Task<IActionResult> Index() => View(new ManageIndexModel
-    {
-        HasExternalLoginProviders = (await signInManager.GetExternalAuthenticationSchemesAsync()).Any(),
-        RegistrationEnabled = identityOptions.Value.EnableRegistration
-    });
+    public IActionResult Index() => View();
 
     [HttpGet]
     public async Task<IActionResult> Email()
@@ -88,7 +81,7 @@ public class ManageController : Controller
         var result = await userManager.ChangePasswordAsync(user, model.OldPassword, model.NewPassword);
         if (!result.Succeeded)
         {
-            return Errors(result, nameof(ChangePassword), model);
+            return Errors(result, model);
         }
         await signInManager.RefreshSignInAsync(user);
         return Status("Your password has been changed.");
@@ -133,8 +126,7 @@ public class ManageController : Controller
         var user = await CurrentUser();
         await userManager.SetTwoFactorEnabledAsync(user, false);
         await userManager.ResetAuthenticatorKeyAsync(user);
-        TempData["StatusMessage"] = "Two-factor authentication has been disabled.";
-        return RedirectToAction(nameof(TwoFactorAuthentication));
+        return Status("Two-factor authentication has been disabled.", nameof(TwoFactorAuthentication));
     }
 
     [HttpGet]
@@ -163,8 +155,7 @@ public class ManageController : Controller
         var user = await CurrentUser();
         var info = await signInManager.GetExternalLoginInfoAsync(user.Id);
         var result = info == null ? IdentityResult.Failed() : await userManager.AddLoginAsync(user, info);
-        TempData["StatusMessage"] = result.Succeeded ? "The external login was added." : "The external login was not added.";
-        return RedirectToAction(nameof(ExternalLogins));
+        return Status(result.Succeeded ? "The external login was added." : "The external login was not added.", nameof(ExternalLogins));
     }
 
     [HttpPost]
@@ -173,8 +164,7 @@ public class ManageController : Controller
         var user = await CurrentUser();
         var result = await userManager.RemoveLoginAsync(user, model.LoginProvider, model.ProviderKey);
         await signInManager.RefreshSignInAsync(user);
-        TempData["StatusMessage"] = result.Succeeded ? "The external login was removed." : "The external login was not removed.";
-        return RedirectToAction(nameof(ExternalLogins));
+        return Status(result.Succeeded ? "The external login was removed." : "The external login was not removed.", nameof(ExternalLogins));
     }
 
     [HttpGet]
@@ -206,7 +196,7 @@ public class ManageController : Controller
         var result = await userManager.DeleteAsync(user);
         if (!result.Succeeded)
         {
-            return Errors(result, nameof(PersonalData), model);
+            return Errors(result, model);
         }
         await signInManager.SignOutAsync();
         return LocalRedirect("/");
