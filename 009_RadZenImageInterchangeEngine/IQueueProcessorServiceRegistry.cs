@@ -6,7 +6,6 @@ namespace RadZen.ImageInterchange.Engine
     public interface IQueueProcessorServiceRegistry
     {
         IQueueProcessorService GetProcessor(string typeId);
-        QueueProcessorServiceTypeModel GetProcessorInfo(string typeId);
         QueueProcessorServiceTypeModel GetProcessorServiceInfo(IQueueProcessorService serviceInstance);
         IEnumerable<QueueProcessorServiceTypeModel> ListProcessorTypes();
     }

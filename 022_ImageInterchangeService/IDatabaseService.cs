@@ -14,7 +14,6 @@ namespace RadZen.ImageInterchange.Services
         void CreateQueueEntry(QueueEntry entry);
         void UpdateQueueEntry(QueueEntry entry);
         void DeleteQueueEntry(QueueEntry entry);
-        void DeleteAllQueueEntries();
         void PerformDatabaseMaintenance();
     }
 }

@@ -5,17 +5,9 @@ namespace RadZen.Common.Storage;
 /// <summary>An object store: local disk, Amazon S3 or Azure Blob.</summary>
 public interface IStorageService
 {
-    string Name { get; }
-
-    bool IsVersioningSupported { get; }
-
     bool IsUnlimitedCapacity { get; }
 
-    bool IsCloudBased { get; }
-
     long GetAvailableFreeSpace();
-
-    long GetTotalSize();
 
     Task<bool> DeleteObject(string key);
 

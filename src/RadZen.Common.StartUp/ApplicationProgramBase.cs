@@ -127,7 +127,7 @@ namespace RadZen.Common.StartUp
             await host.RunAsync();
         }
 
-        private class EngineHostedService<TEngine> : BackgroundService where TEngine : IApplicationEngine
+        public class EngineHostedService<TEngine> : BackgroundService where TEngine : IApplicationEngine
         {
             private readonly TEngine engine;
 

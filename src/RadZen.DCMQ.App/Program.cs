@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using RadZen.Common.Models.OptionModels;
+using RadZen.Common.StartUp;
 using RadZen.DCMQ.Database.Services;
 using RadZen.DCMQ.Engine;
 using Soltelin.DependencyInjection;
@@ -18,7 +19,7 @@ namespace RadZen.DCMQ.App
             builder.Services.Configure<ImageTokenOptions>(builder.Configuration.GetSection("ImageToken"));
             builder.Services.AddApplicationSharedServices(builder.Configuration);
             builder.Services.AddApplicationEngineServices(builder.Configuration);
-            builder.Services.AddHostedService<EngineService>();
+            builder.Services.AddHostedService<ApplicationProgramBase.EngineHostedService<IDCMQEngine>>();
 
             using var host = builder.Build();
             ContainerManager.Instance.ServiceProvider = host.Services;
@@ -28,14 +29,5 @@ namespace RadZen.DCMQ.App
             }
             await host.RunAsync();
         }
-    }
-
-    public class EngineService : BackgroundService
-    {
-        private readonly IDCMQEngine engine;
-
-        public EngineService(IDCMQEngine engine) => this.engine = engine;
-
-        protected override Task ExecuteAsync(CancellationToken stoppingToken) => engine.ExecuteAsync(stoppingToken);
     }
 }
