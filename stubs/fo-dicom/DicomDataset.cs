@@ -1,6 +1,5 @@
 // Stand-in for fo-dicom 4 (not served): an ordered set of data elements (PS3.5 section 7) with typed access.
 using System.Collections;
-using System.Globalization;
 
 namespace Dicom
 {
@@ -10,11 +9,6 @@ namespace Dicom
 
         public DicomDataset()
         {
-        }
-
-        public DicomDataset(IEnumerable<DicomItem> items)
-        {
-            foreach (DicomItem item in items) AddOrUpdate(item);
         }
 
         /// <summary>The transfer syntax the data set was read in (and in which encapsulated pixel data stays).</summary>
@@ -43,18 +37,6 @@ namespace Dicom
 
         public bool Contains(DicomTag tag) => items.ContainsKey(tag);
 
-        public DicomDataset Remove(params DicomTag[] tags)
-        {
-            foreach (DicomTag tag in tags) items.Remove(tag);
-            return this;
-        }
-
-        public DicomDataset Clear()
-        {
-            items.Clear();
-            return this;
-        }
-
         public T GetDicomItem<T>(DicomTag tag) where T : DicomItem => items.TryGetValue(tag, out DicomItem item) ? item as T : null;
 
         public DicomSequence GetSequence(DicomTag tag) => GetDicomItem<DicomSequence>(tag) ?? throw Missing(tag);
@@ -81,8 +63,6 @@ namespace Dicom
 
         public T GetSingleValueOrDefault<T>(DicomTag tag, T defaultValue) => GetValueOrDefault(tag, 0, defaultValue);
 
-        public T GetValue<T>(DicomTag tag, int index) => Element(tag).Get<T>(index);
-
         public T GetValueOrDefault<T>(DicomTag tag, int index, T defaultValue)
         {
             DicomElement e = GetDicomItem<DicomElement>(tag);
@@ -101,16 +81,6 @@ namespace Dicom
             DateTime date = DicomDateTime.ParseDate(GetSingleValue<string>(dateTag));
             string time = GetSingleValueOrDefault<string>(timeTag, null);
             return string.IsNullOrEmpty(time) ? date : date.Add(DicomDateTime.ParseTime(time));
-        }
-
-        public DicomDataset Clone()
-        {
-            var clone = new DicomDataset { InternalTransferSyntax = InternalTransferSyntax };
-            foreach (DicomItem item in items.Values)
-            {
-                clone.items[item.Tag] = item is DicomSequence sq ? new DicomSequence(sq.Tag, sq.Items.Select(i => i.Clone()).ToArray()) : item;
-            }
-            return clone;
         }
 
         public IEnumerator<DicomItem> GetEnumerator() => items.Values.GetEnumerator();
@@ -158,8 +128,5 @@ namespace Dicom
             if (vrs[0] == DicomVR.UN && valueType == typeof(string)) return DicomVR.LO;
             return vrs[0];
         }
-
-        public override string ToString() => string.Join(Environment.NewLine, items.Values.Select(i =>
-            i is DicomElement e ? $"{i} [{(e.Text ?? string.Join("\\", e.GetValues<string>().Take(16)))}]" : i.ToString()));
     }
 }

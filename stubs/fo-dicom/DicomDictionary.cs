@@ -6,28 +6,19 @@ namespace Dicom
 {
     public sealed class DicomVM
     {
-        public DicomVM(int minimum, int maximum)
+        private DicomVM(int multiplicity)
         {
-            Minimum = minimum;
-            Maximum = maximum;
+            Multiplicity = multiplicity;
         }
 
-        public int Minimum { get; }
-
-        /// <summary>Greatest number of values; int.MaxValue for "n".</summary>
-        public int Maximum { get; }
-
-        /// <summary>How many values the attribute may hold at most (more than 1 means multi-valued).</summary>
-        public int Multiplicity => Maximum;
+        /// <summary>How many values the attribute may hold at most (int.MaxValue for "n"; more than 1 means multi-valued).</summary>
+        public int Multiplicity { get; }
 
         public static DicomVM Parse(string s)
         {
-            string[] p = s.Split('-');
-            int max(string v) => v.EndsWith("n") ? int.MaxValue : int.Parse(v);
-            return new DicomVM(int.Parse(p[0]), max(p[^1]));
+            string max = s.Split('-')[^1];
+            return new DicomVM(max.EndsWith("n") ? int.MaxValue : int.Parse(max));
         }
-
-        public override string ToString() => Minimum == Maximum ? Minimum.ToString() : $"{Minimum}-{(Maximum == int.MaxValue ? "n" : Maximum.ToString())}";
     }
 
     public sealed class DicomDictionaryEntry
@@ -56,8 +47,6 @@ namespace Dicom
     {
         private readonly SortedDictionary<DicomTag, DicomDictionaryEntry> entries = new SortedDictionary<DicomTag, DicomDictionaryEntry>();
 
-        public static readonly DicomDictionaryEntry UnknownTag = new DicomDictionaryEntry(new DicomTag(0xFFFF, 0xFFFF), "Unknown", "Unknown", DicomVM.Parse("1-n"), DicomVR.UN);
-
         public static DicomDictionary Default { get; } = Load();
 
         public void Add(DicomDictionaryEntry entry) => entries[entry.Tag] = entry;
@@ -70,7 +59,7 @@ namespace Dicom
                 if (entries.TryGetValue(tag, out DicomDictionaryEntry e)) return e;
                 if (tag.Element == 0) return new DicomDictionaryEntry(tag, "Group Length", "GroupLength", DicomVM.Parse("1"), DicomVR.UL);
                 if (tag.IsPrivate && tag.Element >= 0x10 && tag.Element <= 0xFF) return new DicomDictionaryEntry(tag, "Private Creator", "PrivateCreator", DicomVM.Parse("1"), DicomVR.LO);
-                return new DicomDictionaryEntry(tag, UnknownTag.Name, UnknownTag.Keyword, UnknownTag.ValueMultiplicity, DicomVR.UN);
+                return new DicomDictionaryEntry(tag, "Unknown", "Unknown", DicomVM.Parse("1-n"), DicomVR.UN);
             }
         }
 

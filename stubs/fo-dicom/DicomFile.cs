@@ -8,8 +8,6 @@ namespace Dicom
     {
         Default,
         ReadAll,
-        ReadLargeOnDemand,
-        SkipLargeTags,
     }
 
     public class DicomFileException : DicomDataException
@@ -21,6 +19,8 @@ namespace Dicom
     {
         /// <summary>Implementation Class UID of this stand-in (a fixed UUID-derived UID, PS3.5 B.2).</summary>
         public const string StandInImplementationClassUID = "2.25.316505425221263525580881260113079387656";
+
+        internal const string StandInImplementationVersionName = "DICOM_CORE_SHIM";
 
         public DicomFileMetaInformation()
         {
@@ -34,23 +34,13 @@ namespace Dicom
             Add(DicomTag.MediaStorageSOPInstanceUID, dataset.GetSingleValueOrDefault(DicomTag.SOPInstanceUID, string.Empty));
             TransferSyntax = dataset.InternalTransferSyntax;
             Add(DicomTag.ImplementationClassUID, StandInImplementationClassUID);
-            Add(DicomTag.ImplementationVersionName, "DICOM_CORE_SHIM");
+            Add(DicomTag.ImplementationVersionName, StandInImplementationVersionName);
         }
 
         public DicomTransferSyntax TransferSyntax
         {
             get => DicomTransferSyntax.Parse(GetSingleValueOrDefault(DicomTag.TransferSyntaxUID, DicomUID.ImplicitVRLittleEndian.UID));
             set => AddOrUpdate(DicomTag.TransferSyntaxUID, value.UID.UID);
-        }
-
-        public DicomUID MediaStorageSOPClassUID => GetSingleValueOrDefault<DicomUID>(DicomTag.MediaStorageSOPClassUID, null);
-
-        public DicomUID MediaStorageSOPInstanceUID => GetSingleValueOrDefault<DicomUID>(DicomTag.MediaStorageSOPInstanceUID, null);
-
-        public string SourceApplicationEntityTitle
-        {
-            get => GetSingleValueOrDefault<string>(DicomTag.SourceApplicationEntityTitle, null);
-            set => AddOrUpdate(DicomTag.SourceApplicationEntityTitle, value);
         }
     }
 
@@ -91,12 +81,6 @@ namespace Dicom
             var ms = new MemoryStream();
             await stream.CopyToAsync(ms);
             return Parse(ms.GetBuffer(), (int)ms.Length);
-        }
-
-        public static async Task<DicomFile> OpenAsync(string fileName, FileReadOption readOption = FileReadOption.Default)
-        {
-            await using FileStream fs = File.OpenRead(fileName);
-            return await OpenAsync(fs, readOption);
         }
 
         private static DicomFile Parse(byte[] data, int length)

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Dicom
 {
-    public abstract class DicomItem : IComparable<DicomItem>
+    public abstract class DicomItem
     {
         protected DicomItem(DicomTag tag)
         {
@@ -13,10 +13,6 @@ namespace Dicom
         public DicomTag Tag { get; }
 
         public abstract DicomVR ValueRepresentation { get; }
-
-        public int CompareTo(DicomItem other) => Tag.CompareTo(other.Tag);
-
-        public override string ToString() => $"{Tag} {ValueRepresentation} {Tag.DictionaryEntry.Name}";
     }
 
     /// <summary>An element; character values are held as text, binary values as little endian bytes.</summary>

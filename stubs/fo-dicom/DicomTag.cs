@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Dicom
 {
-    public sealed partial class DicomTag : IComparable<DicomTag>, IEquatable<DicomTag>
+    public sealed class DicomTag : IComparable<DicomTag>, IEquatable<DicomTag>
     {
         public DicomTag(ushort group, ushort element)
         {
@@ -47,21 +47,14 @@ namespace Dicom
         // Command set (PS3.7 E.1)
         public static readonly DicomTag CommandGroupLength = new DicomTag(0x0000, 0x0000);
         public static readonly DicomTag AffectedSOPClassUID = new DicomTag(0x0000, 0x0002);
-        public static readonly DicomTag RequestedSOPClassUID = new DicomTag(0x0000, 0x0003);
         public static readonly DicomTag CommandField = new DicomTag(0x0000, 0x0100);
         public static readonly DicomTag MessageID = new DicomTag(0x0000, 0x0110);
         public static readonly DicomTag MessageIDBeingRespondedTo = new DicomTag(0x0000, 0x0120);
-        public static readonly DicomTag MoveDestination = new DicomTag(0x0000, 0x0600);
         public static readonly DicomTag Priority = new DicomTag(0x0000, 0x0700);
         public static readonly DicomTag CommandDataSetType = new DicomTag(0x0000, 0x0800);
         public static readonly DicomTag Status = new DicomTag(0x0000, 0x0900);
-        public static readonly DicomTag OffendingElement = new DicomTag(0x0000, 0x0901);
         public static readonly DicomTag ErrorComment = new DicomTag(0x0000, 0x0902);
-        public static readonly DicomTag ErrorID = new DicomTag(0x0000, 0x0903);
         public static readonly DicomTag AffectedSOPInstanceUID = new DicomTag(0x0000, 0x1000);
-        public static readonly DicomTag RequestedSOPInstanceUID = new DicomTag(0x0000, 0x1001);
-        public static readonly DicomTag MoveOriginatorApplicationEntityTitle = new DicomTag(0x0000, 0x1030);
-        public static readonly DicomTag MoveOriginatorMessageID = new DicomTag(0x0000, 0x1031);
 
         // File meta information (PS3.10 7.1)
         public static readonly DicomTag FileMetaInformationGroupLength = new DicomTag(0x0002, 0x0000);
@@ -81,8 +74,6 @@ namespace Dicom
         public static readonly DicomTag StudyTime = new DicomTag(0x0008, 0x0030);
         public static readonly DicomTag AccessionNumber = new DicomTag(0x0008, 0x0050);
         public static readonly DicomTag Modality = new DicomTag(0x0008, 0x0060);
-        public static readonly DicomTag StudyDescription = new DicomTag(0x0008, 0x1030);
-        public static readonly DicomTag SeriesDescription = new DicomTag(0x0008, 0x103E);
         public static readonly DicomTag PatientName = new DicomTag(0x0010, 0x0010);
         public static readonly DicomTag PatientID = new DicomTag(0x0010, 0x0020);
         public static readonly DicomTag PatientBirthDate = new DicomTag(0x0010, 0x0030);

@@ -50,8 +50,6 @@ namespace Dicom
             return Known.FirstOrDefault(ts => ts.UID == u) ?? new DicomTransferSyntax(u);
         }
 
-        public static DicomTransferSyntax Lookup(DicomUID uid) => Parse(uid.UID);
-
         public bool Equals(DicomTransferSyntax other) => other is not null && UID == other.UID;
 
         public override bool Equals(object obj) => Equals(obj as DicomTransferSyntax);

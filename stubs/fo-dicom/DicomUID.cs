@@ -118,12 +118,12 @@ namespace Dicom
         public static readonly DicomUID MPEG2MainProfileHighLevel = Reg("1.2.840.10008.1.2.4.101", "MPEG2 Main Profile @ High Level", DicomUidType.TransferSyntax);
         public static readonly DicomUID MPEG4AVCH264HighProfileLevel41 = Reg("1.2.840.10008.1.2.4.102", "MPEG-4 AVC/H.264 High Profile / Level 4.1", DicomUidType.TransferSyntax);
         public static readonly DicomUID RLELossless = Reg("1.2.840.10008.1.2.5", "RLE Lossless", DicomUidType.TransferSyntax);
-        public static readonly DicomUID CTImageStorage = Reg(StorageRoot + "2", "CT Image Storage", DicomUidType.SOPClass);
-        public static readonly DicomUID MRImageStorage = Reg(StorageRoot + "4", "MR Image Storage", DicomUidType.SOPClass);
-        public static readonly DicomUID SecondaryCaptureImageStorage = Reg(StorageRoot + "7", "Secondary Capture Image Storage", DicomUidType.SOPClass);
 
         // Further SOP classes of PS3.6 Annex A (storage: PS3.4 B.5), registered by name only.
         private static readonly int Others = @"
+2|CT Image Storage
+4|MR Image Storage
+7|Secondary Capture Image Storage
 1.2.840.10008.1.20.1|Storage Commitment Push Model SOP Class
 1.2.840.10008.5.1.4.1.2.1.1|Patient Root Query/Retrieve Information Model - FIND
 1.2.840.10008.5.1.4.1.2.1.2|Patient Root Query/Retrieve Information Model - MOVE

@@ -45,14 +45,6 @@ namespace Dicom.IO
             return ds;
         }
 
-        /// <summary>Reads the rest of the stream as one data set.</summary>
-        public static DicomDataset Read(Stream stream, DicomTransferSyntax syntax)
-        {
-            var ms = new MemoryStream();
-            stream.CopyTo(ms);
-            return Decode(ms.GetBuffer(), 0, (int)ms.Length, syntax);
-        }
-
         /// <summary>Encoding named by Specific Character Set (PS3.3 C.12.1.1.2); ISO 2022 and unlisted sets fall back.</summary>
         internal static Encoding CharacterSet(DicomDataset ds, Encoding fallback)
         {

@@ -27,12 +27,8 @@ namespace Dicom.Network
     /// <summary>Reason values as on the wire; their meaning depends on the source (PS3.8 table 9-21).</summary>
     public enum DicomRejectReason : byte
     {
-        NoReasonGiven = 1,
-        ApplicationContextNotSupported = 2,
         CallingAENotRecognized = 3,
         CalledAENotRecognized = 7,
-        ProtocolVersionNotSupported = 2,
-        TemporaryCongestion = 1,
         LocalLimitExceeded = 2
     }
 
@@ -88,8 +84,6 @@ namespace Dicom.Network
             Result = AcceptedTransferSyntax != null ? DicomPresentationContextResult.Accept : DicomPresentationContextResult.RejectTransferSyntaxesNotSupported;
             return AcceptedTransferSyntax != null;
         }
-
-        public override string ToString() => $"[{ID}] {AbstractSyntax?.UID} {Result} {AcceptedTransferSyntax?.UID?.UID}";
     }
 
     public class DicomAssociation
@@ -115,16 +109,10 @@ namespace Dicom.Network
         /// <summary>Largest P-DATA-TF PDU the peer accepts (0: no limit).</summary>
         public uint MaximumPDULength { get; set; }
 
-        public string RemoteImplementationClassUID { get; set; }
-
-        public string RemoteImplementationVersion { get; set; }
-
         public int MaxAsyncOpsInvoked { get; set; } = 1;
 
         public int MaxAsyncOpsPerformed { get; set; } = 1;
 
         public List<DicomPresentationContext> PresentationContexts { get; } = new List<DicomPresentationContext>();
-
-        public override string ToString() => $"{CallingAE} -> {CalledAE}@{RemoteHost}:{RemotePort}";
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for fo-dicom 4 (not served): DIMSE messages and their command set, group 0000 in implicit VR little endian (PS3.7 sections 9.1, 9.3, E).
-using System.Buffers.Binary;
 using System.Text;
+using Dicom.IO;
 
 namespace Dicom.Network
 {
@@ -36,8 +36,6 @@ namespace Dicom.Network
 
         /// <summary>Set on decoded messages whose command says a data set follows.</summary>
         internal bool DatasetFollows { get; set; }
-
-        public override string ToString() => $"{Type} {SOPClassUID?.Name}";
     }
 
     public abstract class DicomRequest : DicomMessage
@@ -58,18 +56,12 @@ namespace Dicom.Network
 
         public event EventHandler<OnTimeoutEventArgs> OnTimeout;
 
-        internal void RaiseTimeout(TimeSpan timeout) => OnTimeout?.Invoke(this, new OnTimeoutEventArgs(timeout));
+        internal void RaiseTimeout() => OnTimeout?.Invoke(this, new OnTimeoutEventArgs());
 
         internal abstract void PostResponse(DicomResponse response);
 
         public class OnTimeoutEventArgs : EventArgs
         {
-            public OnTimeoutEventArgs(TimeSpan timeout)
-            {
-                Timeout = timeout;
-            }
-
-            public TimeSpan Timeout { get; }
         }
     }
 
@@ -92,8 +84,6 @@ namespace Dicom.Network
         public ushort RequestMessageID { get; set; }
 
         public DicomStatus Status { get; set; }
-
-        public override string ToString() => base.ToString() + " " + Status;
     }
 
     public class DicomCEchoRequest : DicomRequest
@@ -162,8 +152,6 @@ namespace Dicom.Network
             : base(request, status)
         {
         }
-
-        public DicomUID SOPInstanceUID => AffectedSOPInstanceUID == null ? null : DicomUID.Parse(AffectedSOPInstanceUID);
     }
 
     /// <summary>A received request of a service this stand-in does not provide; it is answered with a failure status.</summary>
@@ -179,72 +167,53 @@ namespace Dicom.Network
         }
     }
 
+    /// <summary>The command set, written and read by the data set codec in implicit VR little endian with the default (ASCII) repertoire.</summary>
     internal static class CommandSet
     {
-        private const ushort AffectedSOPClassUID = 0x0002, CommandField = 0x0100, MessageID = 0x0110, MessageIDBeingRespondedTo = 0x0120,
-            Priority = 0x0700, CommandDataSetType = 0x0800, Status = 0x0900, ErrorComment = 0x0902, AffectedSOPInstanceUID = 0x1000;
         private const ushort NoDataSet = 0x0101;
 
         internal static byte[] Encode(DicomMessage m)
         {
-            var elements = new SortedDictionary<ushort, byte[]>();
-            void Text(ushort element, string s, char pad)
+            var command = new DicomDataset()
+                .Add(DicomTag.CommandGroupLength, 0u)
+                .Add(DicomTag.CommandField, (ushort)m.Type)
+                .Add(DicomTag.CommandDataSetType, m.HasDataset ? (ushort)0 : NoDataSet);
+            void Text(DicomTag tag, string s)
             {
                 if (!string.IsNullOrEmpty(s))
                 {
-                    elements[element] = Encoding.ASCII.GetBytes(s.Length % 2 == 0 ? s : s + pad);
+                    command.Add(tag, s);
                 }
             }
-            void US(ushort element, int value) => elements[element] = BitConverter.GetBytes((ushort)value);
 
-            Text(AffectedSOPClassUID, m.SOPClassUID?.UID, '\0');
-            US(CommandField, (int)m.Type);
-            US(CommandDataSetType, m.HasDataset ? 0 : NoDataSet);
-            Text(AffectedSOPInstanceUID, m.AffectedSOPInstanceUID, '\0');
+            Text(DicomTag.AffectedSOPClassUID, m.SOPClassUID?.UID);
+            Text(DicomTag.AffectedSOPInstanceUID, m.AffectedSOPInstanceUID);
             if (m is DicomRequest request)
             {
-                US(MessageID, request.MessageID);
+                command.Add(DicomTag.MessageID, request.MessageID);
                 if (request.Type != DicomCommandField.CEchoRequest)
                 {
-                    US(Priority, (int)request.Priority);
+                    command.Add(DicomTag.Priority, (ushort)request.Priority);
                 }
             }
             if (m is DicomResponse response)
             {
-                US(MessageIDBeingRespondedTo, response.RequestMessageID);
-                US(Status, response.Status.Code);
+                command.Add(DicomTag.MessageIDBeingRespondedTo, response.RequestMessageID).Add(DicomTag.Status, response.Status.Code);
                 string comment = response.Status.ErrorComment;
-                Text(ErrorComment, comment?.Length > 64 ? comment.Substring(0, 64) : comment, ' ');
+                Text(DicomTag.ErrorComment, comment?.Length > 64 ? comment.Substring(0, 64) : comment);
             }
-            var body = new MemoryStream();
-            foreach (KeyValuePair<ushort, byte[]> e in elements)
-            {
-                WriteElement(body, e.Key, e.Value);
-            }
-            var all = new MemoryStream();
-            WriteElement(all, 0x0000, BitConverter.GetBytes((uint)body.Length));
-            body.WriteTo(all);
-            return all.ToArray();
+            var ms = new MemoryStream();
+            new DicomDatasetCodec.Writer(ms, false, false).WriteDataset(command, Encoding.ASCII);
+            return ms.ToArray();
         }
 
         internal static DicomMessage Decode(byte[] b)
         {
-            var values = new Dictionary<ushort, byte[]>();
-            for (int i = 0; i + 8 <= b.Length;)
-            {
-                ushort group = BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(i));
-                ushort element = BinaryPrimitives.ReadUInt16LittleEndian(b.AsSpan(i + 2));
-                int length = (int)BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(i + 4));
-                if (group == 0)
-                {
-                    values[element] = b.AsSpan(i + 8, length).ToArray();
-                }
-                i += 8 + length;
-            }
-            ushort US(ushort element) => values.TryGetValue(element, out byte[] v) && v.Length >= 2 ? BinaryPrimitives.ReadUInt16LittleEndian(v) : (ushort)0;
-            string Text(ushort element) => values.TryGetValue(element, out byte[] v) ? Encoding.ASCII.GetString(v).Trim(' ', '\0') : null;
+            DicomDataset command = new DicomDatasetCodec.Reader(b, 0, false, false).ReadDataset(b.Length, Encoding.ASCII);
+            ushort US(DicomTag tag) => command.GetSingleValueOrDefault<ushort>(tag, 0);
+            string Text(DicomTag tag) => command.TryGetString(tag, out string s) ? s.Trim(' ', '\0') : null;
 
-            var field = (DicomCommandField)US(CommandField);
+            var field = (DicomCommandField)US(DicomTag.CommandField);
             DicomMessage m = field switch
             {
                 DicomCommandField.CEchoRequest => new DicomCEchoRequest(),
@@ -254,29 +223,21 @@ namespace Dicom.Network
                 _ => ((ushort)field & 0x8000) != 0 ? new DicomResponse() : new DicomOtherRequest()
             };
             m.Type = field;
-            m.SOPClassUID = Text(AffectedSOPClassUID) is string sopClass ? DicomUID.Parse(sopClass) : null;
-            m.AffectedSOPInstanceUID = Text(AffectedSOPInstanceUID);
-            m.DatasetFollows = US(CommandDataSetType) != NoDataSet;
+            m.SOPClassUID = Text(DicomTag.AffectedSOPClassUID) is string sopClass ? DicomUID.Parse(sopClass) : null;
+            m.AffectedSOPInstanceUID = Text(DicomTag.AffectedSOPInstanceUID);
+            m.DatasetFollows = US(DicomTag.CommandDataSetType) != NoDataSet;
             if (m is DicomRequest request)
             {
-                request.MessageID = US(MessageID);
-                request.Priority = (DicomPriority)US(Priority);
+                request.MessageID = US(DicomTag.MessageID);
+                request.Priority = (DicomPriority)US(DicomTag.Priority);
             }
             else if (m is DicomResponse response)
             {
-                response.RequestMessageID = US(MessageIDBeingRespondedTo);
-                DicomStatus status = DicomStatus.Lookup(US(Status));
-                response.Status = Text(ErrorComment) is string comment ? new DicomStatus(status, comment) : status;
+                response.RequestMessageID = US(DicomTag.MessageIDBeingRespondedTo);
+                DicomStatus status = DicomStatus.Lookup(US(DicomTag.Status));
+                response.Status = Text(DicomTag.ErrorComment) is string comment ? new DicomStatus(status, comment) : status;
             }
             return m;
-        }
-
-        private static void WriteElement(Stream s, ushort element, byte[] value)
-        {
-            s.Write(BitConverter.GetBytes((ushort)0));
-            s.Write(BitConverter.GetBytes(element));
-            s.Write(BitConverter.GetBytes((uint)value.Length));
-            s.Write(value);
         }
     }
 }

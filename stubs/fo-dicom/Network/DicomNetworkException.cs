@@ -14,14 +14,8 @@ namespace Dicom.Network
         public DicomAssociationRejectedException(DicomRejectResult result, DicomRejectSource source, DicomRejectReason reason)
             : base($"Association rejected: {result}, source {source}, reason {(byte)reason}.")
         {
-            RejectResult = result;
-            RejectSource = source;
             RejectReason = reason;
         }
-
-        public DicomRejectResult RejectResult { get; }
-
-        public DicomRejectSource RejectSource { get; }
 
         public DicomRejectReason RejectReason { get; }
     }
@@ -31,12 +25,6 @@ namespace Dicom.Network
         public DicomAssociationAbortedException(DicomAbortSource source, DicomAbortReason reason)
             : base($"Association aborted: source {source}, reason {reason}.")
         {
-            AbortSource = source;
-            AbortReason = reason;
         }
-
-        public DicomAbortSource AbortSource { get; }
-
-        public DicomAbortReason AbortReason { get; }
     }
 }

@@ -8,14 +8,9 @@ namespace Dicom.Network
 {
     public interface IDicomServer : IDisposable
     {
-        string IPAddress { get; }
-
         int Port { get; }
 
         bool IsListening { get; }
-
-        /// <summary>Why listening stopped, if it failed.</summary>
-        Exception Exception { get; }
 
         DicomServiceOptions Options { get; }
 
@@ -34,7 +29,7 @@ namespace Dicom.Network
         where T : DicomService, IDicomServiceProvider
     {
         private readonly CancellationTokenSource stop = new CancellationTokenSource();
-        private readonly INetworkListener listener;
+        private readonly DesktopNetworkListener listener;
         private readonly object userState;
         private readonly X509Certificate2 certificate;
         private readonly Encoding fallbackEncoding;
@@ -43,25 +38,20 @@ namespace Dicom.Network
 
         public DicomServer(string ipAddress, int port, object userState = null, X509Certificate2 certificate = null, Encoding fallbackEncoding = null, Logger logger = null)
         {
-            IPAddress = ipAddress;
             this.userState = userState;
             this.certificate = certificate;
             this.fallbackEncoding = fallbackEncoding;
             this.logger = logger;
-            listener = NetworkManager.CreateNetworkListener(ipAddress, port);
-            listener.StartAsync().GetAwaiter().GetResult();
-            Port = listener is DesktopNetworkListener desktop ? desktop.Port : port;
+            listener = new DesktopNetworkListener(ipAddress, port);
+            listener.Start();
+            Port = listener.Port;
             IsListening = true;
             _ = ListenAsync();
         }
 
-        public string IPAddress { get; }
-
         public int Port { get; }
 
         public bool IsListening { get; private set; }
-
-        public Exception Exception { get; private set; }
 
         public DicomServiceOptions Options { get; } = new DicomServiceOptions();
 
@@ -99,13 +89,9 @@ namespace Dicom.Network
                     _ = ServeAsync(stream);
                 }
             }
-            catch (Exception e) when (!stop.IsCancellationRequested)
-            {
-                Exception = e;
-            }
             catch (Exception)
             {
-                // stopped
+                // stopped, or the listener failed: IsListening turns false
             }
             finally
             {
@@ -120,7 +106,6 @@ namespace Dicom.Network
             {
                 var service = (T)Activator.CreateInstance(typeof(T), stream, fallbackEncoding, logger);
                 service.UserState = userState;
-                service.Options = Options;
                 await service.RunAsync();
             }
             catch (Exception)

@@ -67,19 +67,11 @@ namespace Dicom.Network
         {
             network = stream;
             Stream = stream.AsStream();
-            FallbackEncoding = fallbackEncoding ?? Encoding.ASCII;
-            Logger = log;
         }
 
         public DicomAssociation Association { get; internal set; }
 
-        public Logger Logger { get; set; }
-
-        public DicomServiceOptions Options { get; set; } = new DicomServiceOptions();
-
         public object UserState { get; set; }
-
-        public Encoding FallbackEncoding { get; }
 
         internal Stream Stream { get; }
 
@@ -221,7 +213,7 @@ namespace Dicom.Network
                     {
                         store.TransferSyntax = syntax;
                         store.File = new DicomFile(store.Dataset);
-                        store.File.FileMetaInfo.SourceApplicationEntityTitle = Association.CallingAE;
+                        store.File.FileMetaInfo.AddOrUpdate(DicomTag.SourceApplicationEntityTitle, Association.CallingAE);
                     }
                 }
                 DicomMessage message = incoming;

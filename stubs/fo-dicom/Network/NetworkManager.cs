@@ -19,36 +19,20 @@ namespace Dicom.Network
         Stream AsStream();
     }
 
-    public interface INetworkListener
-    {
-        Task StartAsync();
-
-        void Stop();
-
-        /// <summary>Waits for a connection; with a certificate, runs the TLS server handshake on it.</summary>
-        Task<INetworkStream> AcceptNetworkStreamAsync(X509Certificate certificate, bool noDelay, CancellationToken token);
-    }
-
     public abstract class NetworkManager
     {
         private static NetworkManager implementation = new DesktopNetworkManager();
 
         public static void SetImplementation(NetworkManager manager) => implementation = manager;
 
-        public static INetworkListener CreateNetworkListener(string ipAddress, int port) => implementation.CreateNetworkListenerImpl(ipAddress, port);
-
         public static INetworkStream CreateNetworkStream(string host, int port, bool useTls, bool noDelay, bool ignoreSslPolicyErrors, int millisecondsTimeout = 5000)
             => implementation.CreateNetworkStreamImpl(host, port, useTls, noDelay, ignoreSslPolicyErrors, millisecondsTimeout);
-
-        protected abstract INetworkListener CreateNetworkListenerImpl(string ipAddress, int port);
 
         protected abstract INetworkStream CreateNetworkStreamImpl(string host, int port, bool useTls, bool noDelay, bool ignoreSslPolicyErrors, int millisecondsTimeout);
     }
 
     public class DesktopNetworkManager : NetworkManager
     {
-        protected override INetworkListener CreateNetworkListenerImpl(string ipAddress, int port) => new DesktopNetworkListener(ipAddress, port);
-
         protected override INetworkStream CreateNetworkStreamImpl(string host, int port, bool useTls, bool noDelay, bool ignoreSslPolicyErrors, int millisecondsTimeout)
         {
             var tcp = new TcpClient { NoDelay = noDelay };
@@ -109,7 +93,7 @@ namespace Dicom.Network
         }
     }
 
-    public sealed class DesktopNetworkListener : INetworkListener
+    public sealed class DesktopNetworkListener
     {
         private readonly TcpListener listener;
 
@@ -120,17 +104,14 @@ namespace Dicom.Network
             listener = new TcpListener(address, port);
         }
 
-        public Task StartAsync()
-        {
-            listener.Start();
-            return Task.CompletedTask;
-        }
+        public void Start() => listener.Start();
 
         public void Stop() => listener.Stop();
 
         /// <summary>The port bound (useful when created with port 0).</summary>
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
+        /// <summary>Waits for a connection; with a certificate, runs the TLS server handshake on it.</summary>
         public async Task<INetworkStream> AcceptNetworkStreamAsync(X509Certificate certificate, bool noDelay, CancellationToken token)
         {
             TcpClient tcp = await listener.AcceptTcpClientAsync(token);

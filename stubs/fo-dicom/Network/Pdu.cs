@@ -8,9 +8,6 @@ namespace Dicom.Network
     {
         internal const byte AssociateRQ = 1, AssociateAC = 2, AssociateRJ = 3, PData = 4, ReleaseRQ = 5, ReleaseRP = 6, Abort = 7;
         internal const uint OwnMaxPduLength = 65536;
-        private const string ImplementationVersion = "DICOM_CORE_SHIM";
-        private const string ApplicationContext = "1.2.840.10008.3.1.1.1";
-        private const string ImplicitVRLittleEndian = "1.2.840.10008.1.2";
 
         /// <summary>Reads one PDU; null when the peer closed the connection between PDUs.</summary>
         internal static async Task<(byte Type, byte[] Body)?> ReadAsync(Stream s)
@@ -70,7 +67,7 @@ namespace Dicom.Network
             m.Write(Ae(a.CalledAE));
             m.Write(Ae(a.CallingAE));
             m.Write(new byte[32]);
-            Item(m, 0x10, Encoding.ASCII.GetBytes(ApplicationContext));
+            Item(m, 0x10, Encoding.ASCII.GetBytes(DicomUID.DICOMApplicationContext.UID));
             foreach (DicomPresentationContext pc in a.PresentationContexts)
             {
                 var p = new MemoryStream();
@@ -86,7 +83,7 @@ namespace Dicom.Network
                 }
                 else
                 {
-                    Item(p, 0x40, Encoding.ASCII.GetBytes(pc.AcceptedTransferSyntax?.UID.UID ?? ImplicitVRLittleEndian));
+                    Item(p, 0x40, Encoding.ASCII.GetBytes(pc.AcceptedTransferSyntax?.UID.UID ?? DicomUID.ImplicitVRLittleEndian.UID));
                 }
                 Item(m, request ? (byte)0x20 : (byte)0x21, p.ToArray());
             }
@@ -102,7 +99,7 @@ namespace Dicom.Network
                 U16(w, a.MaxAsyncOpsPerformed);
                 Item(u, 0x53, w.ToArray());
             }
-            Item(u, 0x55, Encoding.ASCII.GetBytes(ImplementationVersion));
+            Item(u, 0x55, Encoding.ASCII.GetBytes(DicomFileMetaInformation.StandInImplementationVersionName));
             Item(m, 0x50, u.ToArray());
             return m.ToArray();
         }
@@ -130,44 +127,23 @@ namespace Dicom.Network
                     if (request)
                     {
                         var pc = new DicomPresentationContext(b[v], DicomUID.Parse(abstractSyntax));
-                        syntaxes.ForEach(s => pc.AddTransferSyntax(ParseSyntax(s)));
+                        syntaxes.ForEach(s => pc.AddTransferSyntax(DicomTransferSyntax.Parse(s)));
                         a.PresentationContexts.Add(pc);
                     }
                     else if (a.PresentationContexts.FirstOrDefault(p => p.ID == b[v]) is DicomPresentationContext pc)
                     {
                         pc.Result = (DicomPresentationContextResult)b[v + 2];
-                        pc.AcceptedTransferSyntax = pc.Result == DicomPresentationContextResult.Accept && syntaxes.Count > 0 ? ParseSyntax(syntaxes[0]) : null;
+                        pc.AcceptedTransferSyntax = pc.Result == DicomPresentationContextResult.Accept && syntaxes.Count > 0 ? DicomTransferSyntax.Parse(syntaxes[0]) : null;
                     }
                 }
                 else if (type == 0x50)
                 {
                     ForEachSubItem(b, v, end, (st, o, n) =>
                     {
-                        switch (st)
-                        {
-                            case 0x51: a.MaximumPDULength = BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(o)); break;
-                            case 0x52: a.RemoteImplementationClassUID = Text(b, o, n); break;
-                            case 0x53:
-                                a.MaxAsyncOpsInvoked = BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(o));
-                                a.MaxAsyncOpsPerformed = BinaryPrimitives.ReadUInt16BigEndian(b.AsSpan(o + 2));
-                                break;
-                            case 0x55: a.RemoteImplementationVersion = Text(b, o, n); break;
-                        }
+                        if (st == 0x51) a.MaximumPDULength = BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(o));
                     });
                 }
             });
-        }
-
-        internal static DicomTransferSyntax ParseSyntax(string uid)
-        {
-            try
-            {
-                return DicomTransferSyntax.Parse(uid);
-            }
-            catch (Exception)
-            {
-                return null;
-            }
         }
 
         /// <summary>Calls action(type, value offset, value length) for each item (1-byte type, reserved, 2-byte length) in b[start..end).</summary>

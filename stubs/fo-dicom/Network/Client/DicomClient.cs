@@ -3,15 +3,7 @@ namespace Dicom.Network.Client
 {
     public enum DicomClientCancellationMode
     {
-        ImmediatelyReleaseAssociation,
-        ImmediatelyAbortAssociation
-    }
-
-    public class AssociationAcceptedEventArgs : EventArgs
-    {
-        public AssociationAcceptedEventArgs(DicomAssociation association) => Association = association;
-
-        public DicomAssociation Association { get; }
+        ImmediatelyReleaseAssociation
     }
 
     public class AssociationRejectedEventArgs : EventArgs
@@ -32,15 +24,9 @@ namespace Dicom.Network.Client
 
     public class RequestTimedOutEventArgs : EventArgs
     {
-        public RequestTimedOutEventArgs(DicomRequest request, TimeSpan timeout)
-        {
-            Request = request;
-            Timeout = timeout;
-        }
+        public RequestTimedOutEventArgs(DicomRequest request) => Request = request;
 
         public DicomRequest Request { get; }
-
-        public TimeSpan Timeout { get; }
     }
 
     public class DicomClient
@@ -84,7 +70,7 @@ namespace Dicom.Network.Client
             }
         }
 
-        public event EventHandler<AssociationAcceptedEventArgs> AssociationAccepted;
+        public event EventHandler AssociationAccepted;
 
         public event EventHandler<AssociationRejectedEventArgs> AssociationRejected;
 
@@ -126,7 +112,7 @@ namespace Dicom.Network.Client
             }
             DicomAssociation association = Propose(sending);
             INetworkStream stream = await Task.Run(() => NetworkManager.CreateNetworkStream(Host, Port, UseTls, Options.TcpNoDelay, Options.IgnoreSslPolicyErrors, ConnectTimeoutMilliseconds), cancellationToken);
-            var connection = new Connection(stream) { Association = association, Options = Options };
+            var connection = new Connection(stream) { Association = association };
             try
             {
                 await Pdu.WriteAsync(connection.Stream, Pdu.AssociateRQ, Pdu.EncodeAssociate(association, true));
@@ -135,7 +121,7 @@ namespace Dicom.Network.Client
                 {
                     case Pdu.AssociateAC:
                         Pdu.DecodeAssociate(answer.Body, association, false);
-                        AssociationAccepted?.Invoke(this, new AssociationAcceptedEventArgs(association));
+                        AssociationAccepted?.Invoke(this, EventArgs.Empty);
                         break;
                     case Pdu.AssociateRJ:
                         var rejected = new AssociationRejectedEventArgs((DicomRejectResult)answer.Body[1], (DicomRejectSource)answer.Body[2], (DicomRejectReason)answer.Body[3]);
@@ -153,7 +139,7 @@ namespace Dicom.Network.Client
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
-                if (cancellationMode == DicomClientCancellationMode.ImmediatelyReleaseAssociation && association.PresentationContexts.Any(p => p.Result == DicomPresentationContextResult.Accept))
+                if (association.PresentationContexts.Any(p => p.Result == DicomPresentationContextResult.Accept))
                 {
                     await Pdu.WriteAsync(connection.Stream, Pdu.ReleaseRQ, Pdu.Short(0, 0, 0));
                     await WaitForReleaseAsync(connection);
@@ -199,8 +185,8 @@ namespace Dicom.Network.Client
                 }
                 catch (TimeoutException)
                 {
-                    request.RaiseTimeout(timeout);
-                    RequestTimedOut?.Invoke(this, new RequestTimedOutEventArgs(request, timeout));
+                    request.RaiseTimeout();
+                    RequestTimedOut?.Invoke(this, new RequestTimedOutEventArgs(request));
                     throw;
                 }
                 if (pdu == null)
