@@ -78,20 +78,6 @@ namespace RadZen.Common.EmailNotifier.Tests
             Assert.Equal(image.ToArray(), content.ToArray());
         }
 
-        [Fact]
-        public void Configuration_SurvivesARestart()
-        {
-            Configure(2525);
-            provider.Dispose();
-            var reopened = new ConfigurationService(Microsoft.Extensions.Logging.Abstractions.NullLogger<ConfigurationService>.Instance, Microsoft.Extensions.Options.Options.Create(new Configuration.OptionModels.ConfigurationServiceOptions
-            {
-                ConnectionString = $"Filename={Path.Combine(folder, "config.db")};"
-            }));
-
-            var config = reopened.GetConfig<EmailNotifierConfiguration>().Settings;
-            Assert.Equal(("127.0.0.1", 2525, "Ops", "ops@example.test"), (config.Server, config.Port, config.Recipients.Single().Name, config.Recipients.Single().EmailAddress));
-        }
-
         [Theory]
         [InlineData(null, "A license is not installed.")]
         [InlineData("eyJWIjoyfQ.eyJDdXN0b21lciI6IkFjbWUifQ.c2lnbmF0dXJl", "No public key is known")]

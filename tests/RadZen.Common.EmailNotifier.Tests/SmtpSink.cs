@@ -5,45 +5,54 @@ using MimeKit;
 
 namespace RadZen.Common.EmailNotifier.Tests
 {
-    /// <summary>Accepts one SMTP session on 127.0.0.1 and keeps the envelope recipients and the message.</summary>
+    /// <summary>An SMTP sink on 127.0.0.1: takes any number of sessions and keeps the envelope recipients and each message.</summary>
     public sealed class SmtpSink : IDisposable
     {
         private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TaskCompletionSource<MimeMessage> first = new TaskCompletionSource<MimeMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        private readonly List<MimeMessage> messages = new List<MimeMessage>();
         public List<string> Recipients { get; } = new List<string>();
-        public Task<MimeMessage> Received { get; }
+        /// <summary>The first message received.</summary>
+        public Task<MimeMessage> Received => first.Task;
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
         public SmtpSink()
         {
             listener.Start();
-            Received = Task.Run(Serve);
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                    _ = Serve(await listener.AcceptTcpClientAsync());
+            });
         }
 
-        private async Task<MimeMessage> Serve()
+        private async Task Serve(TcpClient client)
         {
-            using var client = await listener.AcceptTcpClientAsync();
+            using var session = client;
             using var stream = client.GetStream();
             var reader = new StreamReader(stream, Encoding.ASCII);
             var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
-            MimeMessage message = null;
             await writer.WriteLineAsync("220 localhost");
             for (var line = await reader.ReadLineAsync(); line != null && !line.StartsWith("QUIT"); line = await reader.ReadLineAsync())
             {
                 if (line.StartsWith("RCPT TO:"))
-                    Recipients.Add(line.Substring(8).Trim('<', '>', ' '));
+                    lock (Recipients) Recipients.Add(line.Substring(8).Trim('<', '>', ' '));
                 if (line == "DATA")
                 {
                     await writer.WriteLineAsync("354 go ahead");
                     var data = new StringBuilder();
                     for (var l = await reader.ReadLineAsync(); l != "."; l = await reader.ReadLineAsync())
                         data.Append(l.StartsWith("..") ? l.Substring(1) : l).Append("\r\n");
-                    message = MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(data.ToString())));
+                    var message = MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(data.ToString())));
+                    lock (messages) messages.Add(message);
+                    first.TrySetResult(message);
                 }
                 await writer.WriteLineAsync("250 ok");
             }
             await writer.WriteLineAsync("221 bye");
-            return message;
         }
+
+        public string[] Subjects { get { lock (messages) return messages.Select(m => m.Subject).ToArray(); } }
 
         public void Dispose() => listener.Stop();
     }

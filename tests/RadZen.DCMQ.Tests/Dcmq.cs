@@ -7,7 +7,6 @@ using Dicom.Network;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using MimeKit;
 using RadZen.Common.DicomServer;
 using RadZen.Common.DicomServer.Models;
 using RadZen.Common.EmailNotifier;
@@ -148,48 +147,5 @@ namespace RadZen.DCMQ.Tests
         public void OnCStoreRequestException(string tempFileName, Exception e) { }
 
         public DicomCEchoResponse OnCEchoRequest(DicomCEchoRequest request) => new DicomCEchoResponse(request, DicomStatus.Success);
-    }
-
-    /// <summary>An SMTP sink on 127.0.0.1: takes any number of sessions and keeps each message.</summary>
-    public sealed class SmtpSink : IDisposable
-    {
-        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        public readonly List<MimeMessage> Messages = new List<MimeMessage>();
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
-
-        public SmtpSink()
-        {
-            listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                    Serve(await listener.AcceptTcpClientAsync());
-            });
-        }
-
-        private async void Serve(TcpClient client)
-        {
-            using var stream = client.GetStream();
-            var reader = new StreamReader(stream, Encoding.ASCII);
-            var writer = new StreamWriter(stream, Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
-            await writer.WriteLineAsync("220 localhost");
-            for (var line = await reader.ReadLineAsync(); line != null && !line.StartsWith("QUIT"); line = await reader.ReadLineAsync())
-            {
-                if (line == "DATA")
-                {
-                    await writer.WriteLineAsync("354 go ahead");
-                    var data = new StringBuilder();
-                    for (var l = await reader.ReadLineAsync(); l != "."; l = await reader.ReadLineAsync())
-                        data.Append(l.StartsWith("..") ? l.Substring(1) : l).Append("\r\n");
-                    lock (Messages) Messages.Add(MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(data.ToString()))));
-                }
-                await writer.WriteLineAsync("250 ok");
-            }
-            await writer.WriteLineAsync("221 bye");
-        }
-
-        public string[] Subjects { get { lock (Messages) return Messages.Select(m => m.Subject).ToArray(); } }
-
-        public void Dispose() => listener.Stop();
     }
 }

@@ -3,6 +3,7 @@ using Dicom.Network;
 using Dicom.Network.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using RadZen.Common.EmailNotifier.Tests;
 using RadZen.Common.Housekeeper;
 using RadZen.Common.Housekeeper.Data;
 using RadZen.Common.Storage;
@@ -176,6 +177,7 @@ namespace RadZen.DCMQ.Tests
             Assert.Equal(QueuePriority.High, raised.PriorityValue);
             await Assert.ThrowsAsync<NotSupportedException>(() => entries.ManageQueueEntry("orphan", moved.QueueEntryID, "requeue", null));
 
+            await Dcmq.Until(() => Entries(d, pacs.QueueID).Single().StatusValue == QueueStatus.Succeeded); // RemoveQueue deletes entries before it stops the processor
             await engine.RemoveQueue(pacs.QueueID);
             Assert.Null(await engine.GetQueueDefinition(pacs.QueueID));
             Assert.Empty(await rules.ListRoutingRules());

@@ -1,5 +1,4 @@
 using System.Net;
-using Dicom;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using RadZen.Common.LogViewer.Services;
@@ -8,6 +7,7 @@ using RadZen.Common.Storage.Helpers;
 using RadZen.ImageInterchange.Common.Data;
 using RadZen.ImageInterchange.Engine;
 using RadZen.ImageInterchange.Services;
+using RadZen.ImageInterchange.Tests;
 
 namespace RadZen.ImageInterchange.App.Tests
 {
@@ -52,7 +52,7 @@ namespace RadZen.ImageInterchange.App.Tests
             {
                 scope.ServiceProvider.GetRequiredService<IDatabaseService>().CreateQueueEntry(entry);
             }
-            var stored = await CompressionHelper.CompressStreamAsync(s => Image().SaveAsync(s));
+            var stored = await CompressionHelper.CompressStreamAsync(s => TestEngine.Image().SaveAsync(s));
             await factory.Services.GetRequiredService<IStorageServiceManager>().GetStorageService().PutObject(StoragePathHelper.ResolveQueueEntryFilePath(entry), stored);
             var token = factory.Services.GetRequiredService<IQueueEntryManager>().GetImageToken(entry.QueueEntryID).Token;
             var client = factory.CreateClient();
@@ -78,23 +78,6 @@ namespace RadZen.ImageInterchange.App.Tests
 
             Assert.Equal("interchange-test.log", response.Content.Headers.ContentDisposition.FileName);
             Assert.Equal("test log line", await response.Content.ReadAsStringAsync());
-        }
-
-        private static DicomFile Image()
-        {
-            var ds = new DicomDataset();
-            ds.Add(DicomTag.SOPClassUID, "1.2.840.10008.5.1.4.1.1.7");
-            ds.Add(DicomTag.SOPInstanceUID, "1.2.3.4");
-            ds.Add(DicomTag.Rows, (ushort)2);
-            ds.Add(DicomTag.Columns, (ushort)2);
-            ds.Add(DicomTag.SamplesPerPixel, (ushort)1);
-            ds.Add(DicomTag.PhotometricInterpretation, "MONOCHROME2");
-            ds.Add(DicomTag.BitsAllocated, (ushort)8);
-            ds.Add(DicomTag.BitsStored, (ushort)8);
-            ds.Add(DicomTag.HighBit, (ushort)7);
-            ds.Add(DicomTag.PixelRepresentation, (ushort)0);
-            ds.Add(DicomTag.PixelData, DicomVR.OB, new byte[] { 0, 80, 160, 255 });
-            return new DicomFile(ds);
         }
     }
 }
