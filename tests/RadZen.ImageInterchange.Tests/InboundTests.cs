@@ -36,15 +36,17 @@ namespace RadZen.ImageInterchange.Tests
         }
 
         [Fact]
-        public void CStore_StoresGzippedAndQueues_ARepeatMarksTheOlderEntry()
+        public async Task CStore_StoresGzippedAndQueues_ARepeatIsQueuedAndSentToo()
         {
             using var engine = new TestEngine();
+            QueueProcessorTests.ConfigureExport(engine);
+            var manager = engine.Get<IQueueEntryManager>();
             var service = TestEngine.Store();
             var file = TestEngine.Image();
 
             Assert.Equal(DicomState.Success, service.OnCStoreRequest(new DicomCStoreRequest(file)).Status.State);
 
-            var entry = engine.Get<IQueueEntryManager>().ListQueuedEntries().Single();
+            var entry = manager.ListQueuedEntries().Single();
             Assert.Equal(("MODALITY", "10.0.0.5", "1001", "Smith^John", "19700131", "M", "1.2.826.0.1.3680043.2.1125.1"),
                 (entry.SourceAETitle, entry.SourceHost, entry.PatientID, entry.PatientName, entry.PatientBirthDate, entry.PatientSex, entry.StudyUID));
             using (var gz = new GZipStream(File.OpenRead(engine.StoredPath(entry)), CompressionMode.Decompress))
@@ -53,9 +55,14 @@ namespace RadZen.ImageInterchange.Tests
             }
 
             service.OnCStoreRequest(new DicomCStoreRequest(file));
+            service.OnCStoreRequest(new DicomCStoreRequest(TestEngine.Image()));
 
-            Assert.Equal(QueueStatus.InProgress, engine.Entry(entry.QueueEntryID).StatusValue);
-            Assert.Equal(2, engine.Get<IQueueEntryManager>().ListDuplicateEntries(entry.StudyUID, entry.InstanceUID).Count());
+            Assert.Equal(3, manager.ListQueuedEntries().Count());
+            using var cts = new CancellationTokenSource();
+            var run = engine.Get<IQueueProcessor>().ExecuteAsync(cts.Token);
+            await TestEngine.Until(() => manager.ListAllEntries().All(e => e.StatusValue == QueueStatus.Sent));
+            cts.Cancel();
+            await run;
         }
     }
 }

@@ -154,7 +154,7 @@ public class CStoreService : DicomService, IDicomServiceProvider, IDicomService,
         string cleanedSopInstanceUID = StoragePathHelper.ResolveImageFilename(entryID, instUid);
         string path = StoragePathHelper.ResolveImageFilePath(studyUid, entryID, instUid);
         
-        bool exists = queueEntryManager.ListDuplicateEntries(studyUid, instUid).Any();
+        bool exists = await storageServiceManager.GetStorageService().ObjectExists(path);
         if (exists)
         {
             foreach (QueueEntryModel? duplicate in queueEntryManager.ListDuplicateEntries(studyUid, instUid).Where(e => e.StatusValue == Common.Data.QueueStatus.Queued || e.StatusValue == Common.Data.QueueStatus.Error))
