@@ -82,7 +82,7 @@ namespace Soltelin.Common.Services.ImgProxyService
         {
             byte[] keyBytes = StringToByteArray(key);
             byte[] saltBytes = StringToByteArray(salt);
-            string base64Url = Convert.ToBase64String(Encoding.UTF8.GetBytes(url)).TrimEnd('=');
+            string base64Url = Convert.ToBase64String(Encoding.UTF8.GetBytes(url)).TrimEnd('=').Replace('/', '_').Replace('+', '-');
 
             var urlToSign = string.Format(
                 "/{0}/{1}/{2}/{3}/{4}/{5}.{6}",

@@ -91,7 +91,7 @@ public class Session {
             if (string.IsNullOrWhiteSpace(parameterString))
                 message.RequestUri = new Uri(String.Join("/", endpoint, route.Trim('/')));
             else
-                message.RequestUri = new Uri(String.Join("/", endpoint, route.Trim('/')) + "&" + parameterString);
+                message.RequestUri = new Uri(String.Join("/", endpoint, route.Trim('/')) + "?" + parameterString);
             message.Method = HttpMethod.Get;
             message.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
         },
@@ -112,7 +112,7 @@ public class Session {
                 if (string.IsNullOrWhiteSpace(parameterString))
                     message.RequestUri = new Uri(String.Join("/", endpoint, route.Trim('/')));
                 else
-                    message.RequestUri = new Uri(String.Join("/", endpoint, route.Trim('/')) + "&" + parameterString);
+                    message.RequestUri = new Uri(String.Join("/", endpoint, route.Trim('/')) + "?" + parameterString);
                 message.Method = HttpMethod.Get;
                 message.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
             },
@@ -135,7 +135,7 @@ public class Session {
             if (string.IsNullOrWhiteSpace(parameterString))
                 message.RequestUri = new Uri(String.Join("/", endpoint, route.Trim('/')));
             else
-                message.RequestUri = new Uri(String.Join("/", endpoint, route.Trim('/')) + "&" + parameterString);
+                message.RequestUri = new Uri(String.Join("/", endpoint, route.Trim('/')) + "?" + parameterString);
             message.Method = HttpMethod.Delete;
             message.Headers.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
         },
