@@ -66,12 +66,15 @@ namespace RadZen.ImageInterchange.App.Tests
         }
 
         [Fact]
-        public async Task Login_RefusesAWrongPassword()
+        public async Task Login_RefusesAWrongPasswordAndEmptyFields()
         {
             var wrong = await Login("admin", "Wrong-Passw0rd");
+            var empty = await (await Login("", "")).Content.ReadAsStringAsync();
 
             Assert.Equal(HttpStatusCode.OK, wrong.StatusCode);
             Assert.Contains("Invalid login attempt.", await wrong.Content.ReadAsStringAsync());
+            Assert.Contains("<li>The Username field is required.</li>", empty);
+            Assert.Contains("<li>The Password field is required.</li>", empty);
         }
 
         [Fact]
