@@ -138,7 +138,10 @@ namespace RadZen.Common.StartUp
 
         private class CurrentLogger : Serilog.ILogger
         {
-            public void Write(LogEvent logEvent) => Log.Logger.Write(logEvent);
+            // Through a logger of the event's source context, so that the MinimumLevel overrides apply.
+            public void Write(LogEvent logEvent) =>
+                (logEvent.Properties.TryGetValue(Serilog.Core.Constants.SourceContextPropertyName, out var context) && context is ScalarValue { Value: string name }
+                    ? Log.Logger.ForContext(Serilog.Core.Constants.SourceContextPropertyName, name) : Log.Logger).Write(logEvent);
 
             public bool IsEnabled(LogEventLevel level) => Log.Logger.IsEnabled(level);
         }
