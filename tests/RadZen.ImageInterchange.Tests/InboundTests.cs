@@ -58,11 +58,7 @@ namespace RadZen.ImageInterchange.Tests
             service.OnCStoreRequest(new DicomCStoreRequest(TestEngine.Image()));
 
             Assert.Equal(3, manager.ListQueuedEntries().Count());
-            using var cts = new CancellationTokenSource();
-            var run = engine.Get<IQueueProcessor>().ExecuteAsync(cts.Token);
-            await TestEngine.Until(() => manager.ListAllEntries().All(e => e.StatusValue == QueueStatus.Sent));
-            cts.Cancel();
-            await run;
+            await QueueProcessorTests.ProcessUntil(engine, entry.QueueEntryID, _ => manager.ListAllEntries().All(e => e.StatusValue == QueueStatus.Sent));
         }
     }
 }

@@ -50,7 +50,7 @@ namespace RadZen.ImageInterchange.Tests
 
         internal static ClinikoClient ClinikoClient(WebApplication cliniko) => new ClinikoClient(NullLogger<ClinikoClient>.Instance, null) { APIEndpoint = cliniko.Urls.First(), APIKey = ClinikoApiServer.DefaultApiKey };
 
-        private static async Task<QueueEntryModel> ProcessUntil(TestEngine engine, string entryId, Func<QueueEntryModel, bool> done)
+        internal static async Task<QueueEntryModel> ProcessUntil(TestEngine engine, string entryId, Func<QueueEntryModel, bool> done)
         {
             using var cts = new CancellationTokenSource();
             var run = engine.Get<IQueueProcessor>().ExecuteAsync(cts.Token);
