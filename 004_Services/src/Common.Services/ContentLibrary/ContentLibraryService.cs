@@ -51,14 +51,17 @@ namespace Soltelin.Common.Services.ContentLibrary
                 {
                     throw new ContentLibraryException("Tenancy ID is required.");
                 }
-                this._session = new Session(this.endpointUrl, this.tenancyId.Value, this.emailAddress, this.key);
+                var session = new Session(this.endpointUrl, this.tenancyId.Value, this.emailAddress, this.key);
 
-                await this._session.Connect();
+                await session.Connect();
 
-                if (!_session.Connected)
+                if (!session.Connected)
                 {
+                    session.Dispose();
                     throw new ContentLibraryException($"Could not connect to Tenancy {this.tenancyId} at endpoint {this.endpointUrl}");
                 }
+
+                this._session = session;
             }
         }
 
@@ -70,7 +73,9 @@ namespace Soltelin.Common.Services.ContentLibrary
         {
             await Establish();
 
-            return _session;
+            var session = _session;
+            _session = null;
+            return session;
         }
 
         /// <summary>
@@ -83,6 +88,7 @@ namespace Soltelin.Common.Services.ContentLibrary
             this.key = options.Key ?? defaultOptions.Key;
             this.endpointUrl = options.EndpointUrl ?? defaultOptions.EndpointUrl;
             this.emailAddress = options.EmailAddress ?? defaultOptions.EmailAddress;
+            this._session = null;
         }
 
         /// <summary>
