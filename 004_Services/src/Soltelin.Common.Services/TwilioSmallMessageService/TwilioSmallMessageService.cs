@@ -41,6 +41,11 @@ namespace Soltelin.Common.Services.TwilioSmallMessageService
                 HttpResponseMessage response = await client.PostAsync(uri, req);
                 using (response)
                 {
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        throw new Exception("SMS Failed: " + (int)response.StatusCode + " " + response.ReasonPhrase);
+                    }
+
                     MessageResult result = JsonConvert.DeserializeObject<MessageResult>(await response.Content.ReadAsStringAsync());
 
                     if (!string.IsNullOrWhiteSpace(result.error_code) || !string.IsNullOrWhiteSpace(result.error_message))
