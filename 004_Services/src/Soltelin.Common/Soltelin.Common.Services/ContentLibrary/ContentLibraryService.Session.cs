@@ -55,6 +55,7 @@ namespace Soltelin.Common.Services.ContentLibrary
             await this.lockSemaphore.WaitAsync();
             try
             {
+                if (!this.Expired) { return; }
                 this.Token = "";
                 var message = new HttpRequestMessage()
                 {
@@ -125,7 +126,7 @@ namespace Soltelin.Common.Services.ContentLibrary
                 }
                 else
                 {
-                    message.RequestUri = new Uri(string.Join("/", this.endpoint, route.Trim('/')) + "&" + parameterString);
+                    message.RequestUri = new Uri(string.Join("/", this.endpoint, route.Trim('/')) + "?" + parameterString);
                 }
                 message.Method = HttpMethod.Get;
                 message.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -150,7 +151,7 @@ namespace Soltelin.Common.Services.ContentLibrary
                 }
                 else
                 {
-                    message.RequestUri = new Uri(string.Join("/", this.endpoint, route.Trim('/')) + "&" + parameterString);
+                    message.RequestUri = new Uri(string.Join("/", this.endpoint, route.Trim('/')) + "?" + parameterString);
                 }
                 message.Method = HttpMethod.Get;
                 message.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -158,6 +159,7 @@ namespace Soltelin.Common.Services.ContentLibrary
             {
                 var memStream = new MemoryStream();
                 await response.Content.CopyToAsync(memStream);
+                memStream.Seek(0, SeekOrigin.Begin);
                 return memStream;
             });
         }
@@ -177,7 +179,7 @@ namespace Soltelin.Common.Services.ContentLibrary
                 }
                 else
                 {
-                    message.RequestUri = new Uri(string.Join("/", this.endpoint, route.Trim('/')) + "&" + parameterString);
+                    message.RequestUri = new Uri(string.Join("/", this.endpoint, route.Trim('/')) + "?" + parameterString);
                 }
                 message.Method = HttpMethod.Delete;
                 message.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
