@@ -323,6 +323,7 @@ public class ServerConfigurationModal : RadzenComponentBase
 	{		
 		if (modal != null)
 		{
+			certificateFile = null;
 			await LoadConfigurationAsync();
 			await LoadLocalAddressListAsync();
 			StateHasChanged();
