@@ -51,6 +51,7 @@ public class QueueEntryController : ControllerBase
                     stream = await CompressionHelper.DecompressStream(file.ObjectStream);
             }
 
+            using var openedStream = stream;
             var dicomFile = await DicomFile.OpenAsync(stream, FileReadOption.Default);
             return File(ImageRenderingHelper.GetImageFromDicomDataset(dicomFile.Dataset, ImageFormat.JPEG), "image/jpeg");
         }
