@@ -58,6 +58,7 @@ namespace RadZen.ImageInterchange.App.Components.QueueStatus
 					if (!editConfigurationModal?.IsEditing ?? true)
 					{
 						await LoadStatusAsync();
+						await InvokeAsync(() => StateHasChanged());
 					}
 				}
 				catch (Exception)
