@@ -218,7 +218,7 @@ namespace RadZen.ImageInterchange.Engine.Services
                             {
                                 var patientNameParts = !string.IsNullOrEmpty(patientNameRaw) ? ParsePatientName(patientNameRaw) : null;
 
-                                DateTime? pdob = string.IsNullOrEmpty(patientBirthDate) ? null : (DateTime?)DateTime.ParseExact(patientBirthDate, "yyyyMMdd", null);
+                                DateTime? pdob = string.IsNullOrEmpty(patientBirthDate) ? null : (DateTime?)(DateTime.TryParseExact(patientBirthDate, "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out var parsedDob) ? parsedDob : throw new InvalidDataException($"DICOM image Patient Birth Date [{patientBirthDate}] is invalid."));
                                 if(pdob != null)
                                 {
                                     pdob = DateTime.SpecifyKind(pdob.Value, DateTimeKind.Utc);
