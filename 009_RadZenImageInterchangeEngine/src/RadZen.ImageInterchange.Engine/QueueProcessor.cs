@@ -211,8 +211,11 @@ namespace RadZen.ImageInterchange.Engine
                                                         fileStream = await CompressionHelper.DecompressStream(file.ObjectStream);
                                                 }
 
-                                                var entryDicomFile = await DicomFile.OpenAsync(fileStream, FileReadOption.Default);
-                                                await processorService.ProcessEntry(entry, entryDicomFile);
+                                                using (fileStream)
+                                                {
+                                                    var entryDicomFile = await DicomFile.OpenAsync(fileStream, FileReadOption.Default);
+                                                    await processorService.ProcessEntry(entry, entryDicomFile);
+                                                }
 
                                                 entry.StatusValue = QueueStatus.Sent;
                                                 entry.SentDateTime = DateTime.UtcNow;
