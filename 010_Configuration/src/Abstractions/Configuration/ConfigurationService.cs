@@ -62,7 +62,7 @@ namespace RadZen.Common.Configuration
 
             if (!string.IsNullOrEmpty(connectionString))
             {
-                var rx = new Regex("Filename\\s*=\\s*([^;]+)\\s*;");
+                var rx = new Regex("Filename\\s*=\\s*([^;]+)\\s*(?:;|$)");
                 var m = rx.Match(connectionString);
                 if (m.Success && m.Groups.Count > 1)
                 {
@@ -144,18 +144,23 @@ namespace RadZen.Common.Configuration
             logger.LogDebug($"Migrating configuration.");
 
             backupSemaphore.Wait();
-
-            using (var db = LoadDatabase())
+            try
             {
-                var configCollection = GetConfigCollection(db);
-                var configs = configCollection.Find(Query.And(Query.Contains("_type", oldTypeName), Query.Contains("_type", oldAssemblyName)));
-                foreach (var c in configs)
+                using (var db = LoadDatabase())
                 {
-                    c["_type"] = c["_type"].AsString.Replace(oldTypeName, typeof(T).FullName).Replace(oldAssemblyName, typeof(T).Assembly.FullName);
-                    configCollection.Update(c);
+                    var configCollection = GetConfigCollection(db);
+                    var configs = configCollection.Find(Query.And(Query.Contains("_type", oldTypeName), Query.Contains("_type", oldAssemblyName)));
+                    foreach (var c in configs)
+                    {
+                        c["_type"] = c["_type"].AsString.Replace(oldTypeName, typeof(T).FullName).Replace(oldAssemblyName, typeof(T).Assembly.FullName);
+                        configCollection.Update(c);
+                    }
                 }
             }
-            backupSemaphore.Release();
+            finally
+            {
+                backupSemaphore.Release();
+            }
         }
 
         /// <summary>
@@ -229,12 +234,18 @@ namespace RadZen.Common.Configuration
                 logger.LogDebug($"Resetting configuration [{typeName}].");
 
                 semaphore.Wait();
-                using (var db = LoadDatabase())
+                try
                 {
-                    var configCollection = GetConfigCollection(db);
-                    configCollection.DeleteMany(c => c["Name"].AsString == typeName);
+                    using (var db = LoadDatabase())
+                    {
+                        var configCollection = GetConfigCollection(db);
+                        configCollection.DeleteMany(c => c["Name"].AsString == typeName);
+                    }
                 }
-                semaphore.Release();
+                finally
+                {
+                    semaphore.Release();
+                }
 
                 configCache.Remove(typeName);
             }
