@@ -24,7 +24,7 @@ namespace Soltelin.DependencyInjection
                 throw new Exception($"Unable to resolve service. Neither Application Container nor Service Provider have been configured.");
             }
 
-            if (ApplicationContainer != null)
+            if (ApplicationContainer != null && (ServiceProvider == null || ApplicationContainer.IsRegistered<T>()))
             {
                 result = ApplicationContainer.Resolve<T>();
             }
