@@ -37,9 +37,9 @@ namespace Soltelin.DocumentServices.Models
             if (!string.IsNullOrWhiteSpace(MarginLeft)) { result.Add($"marginLeft={MarginLeft}"); }
             if (!string.IsNullOrWhiteSpace(MarginBottom)) { result.Add($"marginBottom={MarginBottom}"); }
             if (!string.IsNullOrWhiteSpace(MarginRight)) { result.Add($"marginRight={MarginRight}"); }
-            if (!string.IsNullOrWhiteSpace(HeaderHtml)) { result.Add($"headerHtml={HeaderHtml}"); }
+            if (!string.IsNullOrWhiteSpace(HeaderHtml)) { result.Add($"headerHtml={System.Uri.EscapeDataString(HeaderHtml)}"); }
             if (!string.IsNullOrWhiteSpace(HeaderSpacing)) { result.Add($"headerSpacing={HeaderSpacing}"); }
-            if (!string.IsNullOrWhiteSpace(FooterHtml)) { result.Add($"footerHtml={FooterHtml}"); }
+            if (!string.IsNullOrWhiteSpace(FooterHtml)) { result.Add($"footerHtml={System.Uri.EscapeDataString(FooterHtml)}"); }
             if (!string.IsNullOrWhiteSpace(FooterSpacing)) { result.Add($"footerSpacing={FooterSpacing}"); }
             if (!string.IsNullOrWhiteSpace(SmartShrinking)) { result.Add($"smartShrinking={SmartShrinking}"); }
 
