@@ -43,6 +43,7 @@ public class Session {
         if (!Expired) return;
         await lockSemaphore.WaitAsync();
         try {
+            if (!Expired) return;
             bearer = "";
             var model = new KeyModel(key, secretKey);
             model.Options = this.options;
@@ -119,6 +120,7 @@ public class Session {
             async (response) => {
                 var memStream = new System.IO.MemoryStream();
                 await response.Content.CopyToAsync(memStream);
+                memStream.Seek(0, System.IO.SeekOrigin.Begin);
                 return (System.IO.Stream)memStream;
             });
     }
