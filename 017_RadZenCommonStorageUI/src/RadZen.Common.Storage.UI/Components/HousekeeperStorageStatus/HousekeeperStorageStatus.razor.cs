@@ -67,7 +67,10 @@ namespace RadZen.Common.Storage.UI.Components.HousekeeperStorageStatus
 				try
 				{
 					if (!(editConfigurationModal?.IsEditing ?? false))
+					{
 						await LoadStatus();
+						await InvokeAsync(StateHasChanged);
+					}
 				}
 				catch (System.Exception)
 				{
