@@ -187,7 +187,7 @@ namespace Soltelin.Common.Generate.Publisher
                 dynamic json = JsonConvert.DeserializeObject<object>(mapContent);
                 if (json?.sources != null)
                 {
-                    string sourceRoot = json.sourceRoot.ToString();
+                    string sourceRoot = json.sourceRoot?.ToString() ?? "";
                     TraversablePath players = new TraversablePath(sourceRoot);
                     foreach (var assetPath in json.sources)
                     {
