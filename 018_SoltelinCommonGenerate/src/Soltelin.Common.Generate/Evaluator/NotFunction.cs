@@ -13,7 +13,8 @@ namespace Soltelin.Common.Generate.Evaluator
 
         public override object Result(IDictionary<string, object> variables)
         {
-            return !(dynamic)right.Result(variables);
+            var value = right.Result(variables);
+            return value is bool boolValue ? !boolValue : value == null;
         }
     }
 }
