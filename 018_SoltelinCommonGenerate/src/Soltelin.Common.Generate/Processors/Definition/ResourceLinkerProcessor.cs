@@ -41,7 +41,7 @@ namespace Soltelin.Common.Generate.Processors.Definition
             }
             if (attr != null)
             {
-                if(attr.Value.Contains("://") || attr.Value.StartsWith("//"))
+                if(attr.Value.Contains("://") || attr.Value.StartsWith("//") || Regex.IsMatch(attr.Value, @"^[a-zA-Z][a-zA-Z0-9+.\-]+:"))
                 {
                     return;
                 }
