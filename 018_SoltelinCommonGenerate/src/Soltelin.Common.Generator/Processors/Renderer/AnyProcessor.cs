@@ -33,12 +33,15 @@ namespace Soltelin.Common.Generate.Processors.Renderer
                     processOk = true;
                 }
 
-                element.SetAttribute("if", null);
             }
 
             if (processOk)
             {
                 var newElement = new HTMLElement(element);
+                if (attribute != null)
+                {
+                    newElement.SetAttribute("if", null);
+                }
                 newElement.ClearChildren();
                 pageContext.Append(newElement, targetParentElement, true);
 
