@@ -170,6 +170,17 @@ namespace Soltelin.Common.Generate.Processors
 
             context.AddPage(TraversablePath.From("index.html"), pageContext);
 
+            context.Factory = new ConsolidateProcessorFactory();
+            if (pageContext.Content != null)
+            {
+                for (var ix = 0; ix < pageContext.Content.Count; ix++)
+                {
+                    var element = pageContext.Content[ix];
+                    processor = await context.Factory.Find(element);
+                    await processor.Process(context, pageContext, element);
+                }
+            }
+
             return context;
         }
     }
