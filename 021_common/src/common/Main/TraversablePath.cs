@@ -78,7 +78,7 @@ namespace Soltelin.Common
                 var glob_rem = glob_list.Length - jdx;
                 var path_rem = items.Length - idx;
 
-                if (glob != "**" && Glob(glob, items[idx]))
+                if (glob != "**" && idx < items.Length && Glob(glob, items[idx]))
                 {
                     var path = items[idx];
 
