@@ -25,14 +25,19 @@ namespace RadZen.ImageInterchange.Services
 
             //Note - this code is required to make automated migrations work
             semaphore.Wait();
-
-            if (!isDatabaseCreated)
+            try
             {
-                logger.LogInformation("Applying any required EF migrations.");
-                dbContext.Database.Migrate();
-                isDatabaseCreated = true;
+                if (!isDatabaseCreated)
+                {
+                    logger.LogInformation("Applying any required EF migrations.");
+                    dbContext.Database.Migrate();
+                    isDatabaseCreated = true;
+                }
             }
-            semaphore.Release();
+            finally
+            {
+                semaphore.Release();
+            }
         }
 
         public void DeleteAllQueueEntries()
