@@ -28,10 +28,10 @@ namespace RadZen.ImageInterchange.Services
             this.logger = logger;
             this.storageOptions = storageOptions.Value;
 
-            connectionString = this.storageOptions?.ConnectionString ?? $@"Filename={Path.Combine(DefaultStoragePath, "app.db")}; Mode=Shared;";
+            connectionString = string.IsNullOrEmpty(this.storageOptions?.ConnectionString) ? $@"Filename={Path.Combine(DefaultStoragePath, "app.db")}; Mode=Shared;" : this.storageOptions.ConnectionString;
             if (!string.IsNullOrEmpty(connectionString))
             {
-                var re = new Regex(@"Filename\s*=\s*([^;]+)\s*;");
+                var re = new Regex(@"Filename\s*=\s*([^;]+)\s*;?");
                 var m = re.Match(connectionString);
                 if (m.Success && m.Groups.Count > 1)
                 {
