@@ -90,6 +90,7 @@ namespace RadZen.ImageInterchange.Services
                         catch (Exception e)
                         {
                             LogError(e, "Unable to migrate Queue Entry.");
+                            targetDbContext.Entry(entry).State = EntityState.Detached;
                             using (var strWri = new StringWriter())
                             {
                                 jsonSerializer.Serialize(strWri, entry);
