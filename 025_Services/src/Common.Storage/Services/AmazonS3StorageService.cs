@@ -94,7 +94,7 @@ public class AmazonS3StorageService : IStorageService
             }
             else
             {
-                var contents = await s3Service.ListObjects(path, $"{Path.DirectorySeparatorChar}");
+                var contents = await s3Service.ListObjects(path, "/");
                 return contents.Select(o =>
                 new StorageObjectMetadata
                 {
