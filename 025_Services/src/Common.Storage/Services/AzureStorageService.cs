@@ -84,6 +84,7 @@ public class AzureStorageService : IStorageService
         var container = new BlobContainerClient(options.ConnectionString, options.ContainerName);
         await container.CreateIfNotExistsAsync();
 
+        path = SanitizeKey(path);
         List<BlobItem> objectList;
 
         if (recursive)
@@ -139,7 +140,7 @@ public class AzureStorageService : IStorageService
         var container = new BlobContainerClient(options.ConnectionString, options.ContainerName);
         await container.CreateIfNotExistsAsync();
         var blob = container.GetBlobClient(normalPath);
-        var result = await blob.UploadAsync(stream);
+        var result = await blob.UploadAsync(stream, overwrite: true);
         var size = stream.Length;
         return new StorageObjectMetadata
         {
