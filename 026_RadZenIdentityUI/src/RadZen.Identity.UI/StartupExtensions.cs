@@ -124,7 +124,7 @@ namespace RadZen.Identity.UI
 
 			services.AddSingleton<IManageItem>(new ManageItemModel() { Order = int.MaxValue, Url = "/", Label = "Home" });
 
-			services.AddIdentity<Microsoft.AspNetCore.Identity.IdentityUser, IdentityRole>(
+			services.AddIdentity<TIdentityUser, TIdentityRole>(
 				options => {
 					options.SignIn.RequireConfirmedAccount = true;
 
