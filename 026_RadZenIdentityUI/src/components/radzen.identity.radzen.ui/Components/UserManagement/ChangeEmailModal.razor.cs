@@ -121,6 +121,9 @@ public class ChangeEmailModal : RadzenComponentBase
             Email = user.Email
         };
 
+        StateHasChanged ();
+        await Task.Yield ();
+
         await modal.Show ();
     }
 
