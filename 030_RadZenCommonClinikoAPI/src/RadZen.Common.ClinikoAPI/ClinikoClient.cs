@@ -442,12 +442,20 @@ namespace RadZen.Common.ClinikoAPI
             filtersHashset.Add($"business_id:={businessId}");
 
             var groupAppointments = await ListGroupAppointments(filtersHashset);
-            appointments.AddRange(groupAppointments.group_appointments);
             bal.total_entries += groupAppointments.total_entries;
+            while (groupAppointments is not null)
+            {
+                appointments.AddRange(groupAppointments.group_appointments);
+                groupAppointments = await ListNext(groupAppointments);
+            }
 
             var individualAppointments = await ListIndividualAppointments(filtersHashset);
-            appointments.AddRange(individualAppointments.individual_appointments);
             bal.total_entries += individualAppointments.total_entries;
+            while (individualAppointments is not null)
+            {
+                appointments.AddRange(individualAppointments.individual_appointments);
+                individualAppointments = await ListNext(individualAppointments);
+            }
 
             var allAppointments = appointments.OrderBy(a => a.starts_at).AsEnumerable();
             if (pageSize > 0)
