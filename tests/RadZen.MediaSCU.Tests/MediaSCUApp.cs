@@ -19,8 +19,8 @@ public sealed class MediaSCUApp : IDisposable
 
     public MediaSCUApp()
     {
-        // DatabaseService keeps its database under %LocalAppData% on Windows, else under the variable "Home"
-        Environment.SetEnvironmentVariable(OperatingSystem.IsWindows() ? "LocalAppData" : "Home", Folder);
+        // DatabaseService keeps its database under %LocalAppData% on Windows, else under $HOME
+        Environment.SetEnvironmentVariable(OperatingSystem.IsWindows() ? "LocalAppData" : "HOME", Folder);
         Container = MediaSCUContainer.Build();
         Engine = Container.Resolve<IMediaSCUEngine>();
     }

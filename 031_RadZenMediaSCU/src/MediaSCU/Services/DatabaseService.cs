@@ -24,7 +24,7 @@ namespace RadZen.MediaSCU.Services
         #region Properties
         private static string DefaultStoragePath =>
            Path.Combine(
-               Environment.GetEnvironmentVariable(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "LocalAppData" : "Home"),
+               Environment.GetEnvironmentVariable(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? "LocalAppData" : "HOME"),
                "RadZen MediaSCU",
                "data",
                "db"
