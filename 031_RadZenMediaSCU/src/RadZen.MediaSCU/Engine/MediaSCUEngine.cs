@@ -103,7 +103,14 @@ namespace RadZen.MediaSCU.Engine
 
         public async void AddFilesAsync(string[] files)
         {
-            await Task.Run(() => AddFiles(files));
+            try
+            {
+                await Task.Run(() => AddFiles(files));
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, ex.GetBaseException().Message);
+            }
         }
 
         public void AddFiles(string[] files)
@@ -121,7 +128,14 @@ namespace RadZen.MediaSCU.Engine
 
         public async void ScanFolderAsync(string path)
         {
-            await Task.Run(() => ScanFolder(path));
+            try
+            {
+                await Task.Run(() => ScanFolder(path));
+            }
+            catch (Exception ex)
+            {
+                logger.LogError(ex, ex.GetBaseException().Message);
+            }
         }
 
         /// <summary>
