@@ -168,7 +168,7 @@ namespace RadZen.MediaSCU.Engine
 
             this.logger.LogInformation($"Adding file [{filename}].");
 
-            using (var stream = new FileStream(filename, FileMode.Open))
+            using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 var fileSize = stream.Length;
 
