@@ -184,16 +184,19 @@ namespace RadZen.MediaSCU.Engine
                                         catch (AggregateException ex)
                                         {
                                             this.logger.LogWarning(ex.InnerException.Message ?? "", ex.InnerException);
+                                            isWaiting = true;
                                         }
                                         catch (Exception ex)
                                         {
                                             this.logger.LogWarning(ex, $"Failed to send entry.");
+                                            isWaiting = true;
                                         }
                                     }
                                 }
                                 catch (Exception ex)
                                 {
                                     this.logger.LogError(ex, $"Failed to process entry.");
+                                    isWaiting = true;
                                 } 
                             }
                         }
