@@ -16,7 +16,7 @@ namespace RadZen.MediaSCU.UI;
             resourceStream.Close();
             seekableStream.Seek(0, SeekOrigin.Begin);
             var package = System.IO.Packaging.Package.Open(seekableStream);
-            var packageUri = "memorystream://UserManual.xps";
+            var packageUri = $"memorystream://UserManual{System.Guid.NewGuid():N}.xps";
             System.IO.Packaging.PackageStore.AddPackage(new(packageUri), package);
             var doc = new System.Windows.Xps.Packaging.XpsDocument(package, 
                 System.IO.Packaging.CompressionOption.Maximum, packageUri);
