@@ -39,7 +39,7 @@ namespace Soltelin.Common.StartUp
                 var limit = config.GetValue<long?>("FileSizeLimit") ?? (5L << 20);
                 var retainedCount = config.GetValue<int?>("RetainedFileCount") ?? 10;
 
-                serilogConfig.WriteTo.File(fullPath, fileSizeLimitBytes: limit, rollOnFileSizeLimit: false, retainedFileCountLimit: retainedCount, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}");
+                serilogConfig.WriteTo.File(fullPath.Replace("{Date}", ""), fileSizeLimitBytes: limit, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: retainedCount, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}");
 
                 loggerFactory.AddSerilog(serilogConfig.CreateLogger());
             }
@@ -62,7 +62,7 @@ namespace Soltelin.Common.StartUp
             if (minimumLevel == "Information")
                 serilogConfig.MinimumLevel.Information();
 
-            serilogConfig.WriteTo.File(pathPattern, fileSizeLimitBytes: fileSizeLimit, rollOnFileSizeLimit: false, retainedFileCountLimit: retainedFileCount, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}");
+            serilogConfig.WriteTo.File(pathPattern.Replace("{Date}", ""), fileSizeLimitBytes: fileSizeLimit, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: retainedFileCount, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}");
 
             return new SerilogLogger<T>(serilogConfig.CreateLogger());
         }
