@@ -141,6 +141,7 @@ namespace RadZen.Common.Housekeeper
                         logger.LogInformation($"{allFiles.Count()} file(s) in storage.");
 
                         await housekeeperService.Cleanup(storageServiceManager.GetStorageService(), configuration, allFiles);
+                        allFiles = await storageServiceManager.GetStorageService().ListObjects(null, true);
 
                         TotalStorageUsed = allFiles.Sum(f => f.SizeBytes);
                         if (housekeeperService.IsStorageSizeThresholdEnforced && TotalStorageUsed > StorageSizeThresholdMB * MB)
