@@ -77,6 +77,7 @@ public class ServerStatus : RadzenComponentBase
 				if (!(configureModal?.IsEditing ?? false))
 				{
 					await LoadStatusAsync();
+					await InvokeAsync(StateHasChanged);
 				}
 			}
 			catch (Exception)
