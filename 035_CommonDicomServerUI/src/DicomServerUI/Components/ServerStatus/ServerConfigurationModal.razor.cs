@@ -310,6 +310,7 @@ public class ServerConfigurationModal : RadzenComponentBase
 		{
 			await LoadConfigurationAsync();
 			await LoadLocalAddressListAsync();
+			certificateFile = null;
 			
 			StateHasChanged();
 			await modal.Show();
