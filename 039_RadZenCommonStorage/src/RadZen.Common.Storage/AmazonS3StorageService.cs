@@ -363,6 +363,13 @@ namespace RadZen.Common.Storage
 			{
 				stream.Seek(0, SeekOrigin.Begin);
 			}
+			else
+			{
+				var buffer = new MemoryStream();
+				await stream.CopyToAsync(buffer);
+				buffer.Seek(0, SeekOrigin.Begin);
+				stream = buffer;
+			}
 			var length = stream.Length;
 
 			var path = SanitizeKey(key);
