@@ -208,7 +208,7 @@ namespace RadZen.Common.Storage
 			var path = SanitizeKey(key);
 			var container = new BlobContainerClient(options.ConnectionString, options.ContainerName);
 			await container.CreateIfNotExistsAsync();			
-			var response = await container.GetBlobClient(path).UploadAsync(stream);
+			var response = await container.GetBlobClient(path).UploadAsync(stream, overwrite: true);
 
 			var length = stream.Length;
 			return new StorageObjectMetadata
