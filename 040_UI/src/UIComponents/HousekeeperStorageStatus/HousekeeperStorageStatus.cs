@@ -65,9 +65,9 @@ namespace RadZen.Common.Storage.UI.Components.HousekeeperStorageStatus
         }
         private async void PollForUpdates()
         {
-            pollingCancellationToken = new CancellationTokenSource();
+            var cancellationTokenSource = pollingCancellationToken = new CancellationTokenSource();
 
-            while (!pollingCancellationToken.IsCancellationRequested)
+            while (!cancellationTokenSource.IsCancellationRequested)
             {
                 try
                 {
@@ -79,7 +79,7 @@ namespace RadZen.Common.Storage.UI.Components.HousekeeperStorageStatus
 }
                 catch (Exception)
                 {
-                    pollingCancellationToken.Cancel();
+                    cancellationTokenSource.Cancel();
                 }
 
                 await Task.Delay(RefreshIntervalMinutes * 60 * 1000);
@@ -279,7 +279,7 @@ namespace RadZen.Common.Storage.UI.Components.HousekeeperStorageStatus
                 builder.OpenElement(100, "span");
                 builder.AddContent(101, storageStatus.AvailableFreeSpaceMB.Megabytes().Humanize());
                 builder.CloseElement();
-                if (storageStatus.AvailableFreeSpace * 0.9 > storageSizeThresholdMB - totalStorageUsedMB)
+                if (storageStatus.AvailableFreeSpaceMB * 0.9 > storageSizeThresholdMB - totalStorageUsedMB)
                 {
                     RenderStatusIcon(builder, 102, sufficientClass, "Available storage space is sufficient", "check-circle");
                 }
@@ -325,6 +325,7 @@ namespace RadZen.Common.Storage.UI.Components.HousekeeperStorageStatus
 
         protected override void OnDispose()
         {
+            pollingCancellationToken?.Cancel();
             base.Dispose();
         }
 
