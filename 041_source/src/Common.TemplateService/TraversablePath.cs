@@ -84,7 +84,7 @@ namespace RadZen.Common.TemplateService
         int remainingTo = parts.Length - toIndex;
         int remainingFrom = items.Length - fromIndex;
 
-        if (glob != "**" && Glob(glob, items[fromIndex]))
+        if (glob != "**" && fromIndex < items.Length && Glob(glob, items[fromIndex]))
         {
           var val = items[fromIndex];
           if (output != null)
@@ -125,7 +125,7 @@ namespace RadZen.Common.TemplateService
     {
       if (compiledRegex.ContainsKey(glob)) return compiledRegex[glob].IsMatch(input);
 
-      StringBuilder regularExpression = new StringBuilder();
+      StringBuilder regularExpression = new StringBuilder("^");
       var simplifiedExpression = glob.ToString();
 
       while (simplifiedExpression.Length > 0)
