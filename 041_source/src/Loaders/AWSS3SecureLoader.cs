@@ -66,7 +66,7 @@ namespace Soltelin.Common.Generate.Loaders
         {
             using (var client = new HttpClient())
             {
-                var url = S3Url(file.Path);
+                var url = S3Url(file.Path, ssl: true);
                 var response = await client.GetAsync(url);
 
                 if (response.IsSuccessStatusCode == true)
