@@ -41,6 +41,7 @@ namespace RadZen.Common.TemplateService.Processors.Definition
             if (attribute != null)
             {
                 if (attribute.Value.Contains("://") || attribute.Value.StartsWith("//")) return;
+                if (Regex.IsMatch(attribute.Value, "^[a-zA-Z][a-zA-Z0-9+.\\-]+:")) return;
 
                 var match = pathExpression.Match(attribute.Value);
 
