@@ -38,6 +38,10 @@ namespace RadZen.Common.TemplateService.Evaluator
 			if (leftVariable)
 			{
 				dynamic rightValue = right.Result(variables);
+				if (rightValue == null)
+				{
+					return eval(left.Result(variables), rightValue);
+				}
 				var rightType = rightValue.GetType();
 
 				if (rightValue is Array && (rightValue as Array).Length > 0)
@@ -54,6 +58,10 @@ namespace RadZen.Common.TemplateService.Evaluator
 			if (rightVariable)
 			{
 				dynamic leftValue = left.Result(variables);
+				if (leftValue == null)
+				{
+					return eval(leftValue, right.Result(variables));
+				}
 				var leftType = leftValue.GetType();
 
 				if (leftValue is Array && (leftValue as Array).Length > 0)
@@ -83,6 +91,10 @@ namespace RadZen.Common.TemplateService.Evaluator
 				return Convert.ChangeType(value, targetType);
 			}
 			catch (FormatException)
+			{
+				return value;
+			}
+			catch (InvalidCastException)
 			{
 				return value;
 			}
