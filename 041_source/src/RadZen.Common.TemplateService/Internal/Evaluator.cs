@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
@@ -126,7 +127,7 @@ namespace Soltelin.Common.Generate.Evaluator
 
         public DecimalFunction(string value)
         {
-            this.value = decimal.Parse(value);
+            this.value = decimal.Parse(value, CultureInfo.InvariantCulture);
         }
 
         public override object Result(IDictionary<string, object> variables)
@@ -202,7 +203,7 @@ namespace Soltelin.Common.Generate.Evaluator
             {
                 var current = expression[x];
 
-                if (current == ' ' || current == '\t')
+                if ((current == ' ' || current == '\t') && !InsideString(tokens))
                 {
                     if (!string.IsNullOrWhiteSpace(currentToken))
                     {
@@ -293,6 +294,25 @@ namespace Soltelin.Common.Generate.Evaluator
             }
 
             return tokens;
+        }
+
+        private static bool InsideString(List<string> tokens)
+        {
+            string bound = null;
+
+            for (var i = 0; i < tokens.Count; i++)
+            {
+                if (bound == null)
+                {
+                    if (tokens[i] == "\"" || tokens[i] == "'") bound = tokens[i];
+                }
+                else if (tokens[i] == bound && tokens[i - 1] != "\\")
+                {
+                    bound = null;
+                }
+            }
+
+            return bound != null;
         }
 
         public class ParserException : Exception
@@ -424,11 +444,11 @@ namespace Soltelin.Common.Generate.Evaluator
             // Handle divide and multiply, left to right
             ReduceTupple("/", functions, (left, right) => new DivideFunction(left, right), "*", (left, right) => new MultiplyFunction(left, right));
 
-            // Handle add and subtract, left to right
-            ReduceTupple("+", functions, (left, right) => new AddFunction(left, right), "-", (left, right) => new SubtractFunction(left, right));
-
             // Handle modulus
             ReduceTupple("%", functions, (left, right) => new ModulusFunction(left, right));
+
+            // Handle add and subtract, left to right
+            ReduceTupple("+", functions, (left, right) => new AddFunction(left, right), "-", (left, right) => new SubtractFunction(left, right));
 
 
             // Handle less than - yields bool
