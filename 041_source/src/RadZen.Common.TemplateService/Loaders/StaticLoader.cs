@@ -73,7 +73,16 @@ namespace Soltelin.Common.Generate.Loaders
 
                 Array.Copy(buffer.Array, content.Content, buffer.Count);
 
-                this.content.Add(content);
+                var existing = this.content.FirstOrDefault(c => c.Path == file);
+
+                if (existing != null)
+                {
+                    existing.Content = content.Content;
+                }
+                else
+                {
+                    this.content.Add(content);
+                }
 
                 return true;
             }
