@@ -226,6 +226,10 @@ namespace Soltelin.Common.Generate.HTML
             HTMLAttribute attribute = Attribute(name);
             if (attribute == null)
             {
+                if (value == null)
+                {
+                    return;
+                }
                 attribute = new HTMLAttribute(name, value, QuoteStyleEnum.doubleQuote);
                 attributes.Add(attribute);
             }
