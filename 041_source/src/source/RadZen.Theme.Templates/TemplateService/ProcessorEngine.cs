@@ -117,6 +117,17 @@ namespace RadZen.Common.TemplateService.Processors
 
             context.AddPage(TraversablePath.From("index.html"), pageContext);
 
+            context.Factory = new ConsolidateProcessorFactory();
+
+            if (pageContext.Content != null)
+            {
+                for (int ix = 0; ix < pageContext.Content.Count; ix++)
+                {
+                    HTMLElement element = pageContext.Content[ix];
+                    await (await context.Factory.Find(element)).Process(context, pageContext, element);
+                }
+            }
+
             return context;
         }
 
