@@ -140,6 +140,13 @@ namespace Soltelin.Common.Generate.HTML
                     match.Append(c);
                     return match;
                 }
+                else if (workingStack.Peek() == WorkingPlaceEnum.suspectedEndTag)
+                {
+                    // not the end of the tag after all, handle this char as part of the tag
+                    workingStack.Pop();
+                    index--;
+                    continue;
+                }
                 else if (workingStack.Peek() == WorkingPlaceEnum.inTag && match.Length == 1 && c == '/')
                 {
                     match.Kind = MatchKindEnum.closingTag;
