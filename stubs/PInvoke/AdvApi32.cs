@@ -70,6 +70,10 @@ namespace PInvoke
 
         [DllImport(Dll, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool QueryServiceStatus(SafeServiceHandle hService, ref SERVICE_STATUS lpServiceStatus);
+
+        [DllImport(Dll, SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool DeleteService(SafeServiceHandle hService);
 
         [DllImport(Dll, SetLastError = true)]

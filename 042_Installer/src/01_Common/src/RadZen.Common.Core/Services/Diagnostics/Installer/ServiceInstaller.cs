@@ -10,6 +10,7 @@ namespace RadZen.Common.WindowsServiceInstaller
         private const uint ServiceChangeConfig = 0x0002;
         private const uint ServiceStart = 0x0010;
         private const uint ServiceStop = 0x0020;
+        private const uint ServiceQueryStatus = 0x0004;
         private const uint ScManagerAllAccess = 0xF003F;
 
         public static void InstallService(
@@ -147,7 +148,7 @@ namespace RadZen.Common.WindowsServiceInstaller
                         $"Unable to open SCM to stop service {serviceName}. {GetError()}");
                 }
 
-                using (var serviceHandle = OpenService(scmHandle, serviceName, ServiceStop))
+                using (var serviceHandle = OpenService(scmHandle, serviceName, ServiceStop | ServiceQueryStatus))
                 {
                     if (serviceHandle.IsInvalid)
                     {
@@ -171,6 +172,11 @@ namespace RadZen.Common.WindowsServiceInstaller
                                 $"Timed out waiting for service [{serviceName}] to stop.");
                         }
                         System.Threading.Thread.Sleep(500);
+                        if (!QueryServiceStatus(serviceHandle, ref serviceStatus))
+                        {
+                            throw new Exception(
+                                $"Failed to query status of service [{serviceName}]. {GetError()}");
+                        }
                     }
 
                     if (serviceStatus.dwCurrentState != ServiceState.SERVICE_STOPPED)
