@@ -158,6 +158,10 @@ namespace RadZen.DCMQ.Engine.Services
                 }
                 queueEntries = queueEntries.Where(r => status.Contains(r.Status));
 
+                queueEntries = (order == ListOrder.Descending)
+                    ? queueEntries.OrderByDescending(r => r.ReceivedDateTime).ThenBy(r => r.QueueEntryID)
+                    : queueEntries.OrderBy(r => r.ReceivedDateTime).ThenBy(r => r.QueueEntryID);
+
                 var items = queueEntries.Skip(startRecord).Take(pageSize).ToList();
 
                 return Task.FromResult<PaginatedListModel<QueueEntryModel>?>(new PaginatedListModel<QueueEntryModel>()
