@@ -257,7 +257,8 @@ namespace RadZen.DCMQ.Engine
                                     //This will cause the processor to pause, and self heal when the destination comes up.
                                     int delay = Math.Min(30 * destinationDownCount, (int)TimeSpan.FromMinutes(30).TotalSeconds);
                                     logger.LogInformation("[{QueueName}] Destination [{RemoteHost}:{RemotePort}] appears to be unavailable. Waiting for {Delay} seconds before resuming.", queueDef.Name, queueDef.RemoteHost, queueDef.RemotePort, delay);
-                                    await Task.Delay((int)TimeSpan.FromSeconds(delay).TotalMilliseconds);
+                                    for (int waited = 0; waited < delay && continueWork; waited++)
+                                        await Task.Delay(1000);
                                 }
 
                                 System.GC.Collect();
