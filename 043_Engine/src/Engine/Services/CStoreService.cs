@@ -190,7 +190,7 @@ namespace RadZen.DCMQ.Engine.Services
                 {
                     string tmpFilename = Guid.NewGuid().ToString() + ".dcm";
                     string tmpPath = Path.Combine(StoragePathHelper.GetTempFolderPath(), tmpFilename);
-                    objectStream = new FileStream(tmpPath, FileMode.CreateNew);
+                    objectStream = new FileStream(tmpPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
                     using (GZipStream gzStream = new GZipStream(objectStream, CompressionMode.Compress, true))
                     {
@@ -347,7 +347,7 @@ namespace RadZen.DCMQ.Engine.Services
                 {
                     if (dictItem.ValueMultiplicity.Multiplicity > 1)
                     {
-                        filterMatch = dataset.GetValues<string>(dictItem.Tag).Any(r => MatchFilter(filter, r));
+                        filterMatch = dataset.Contains(dictItem.Tag) && dataset.GetValues<string>(dictItem.Tag).Any(r => MatchFilter(filter, r));
                     }
                     else
                     {
@@ -372,11 +372,14 @@ namespace RadZen.DCMQ.Engine.Services
 
         private Regex GetRegex(string pattern)
         {
-            if (!regexCache.ContainsKey(pattern))
+            lock (regexCache)
             {
-                regexCache[pattern] = new Regex(pattern, RegexOptions.Compiled);
+                if (!regexCache.ContainsKey(pattern))
+                {
+                    regexCache[pattern] = new Regex(pattern, RegexOptions.Compiled);
+                }
+                return regexCache[pattern];
             }
-            return regexCache[pattern];
         }
 
         private bool MatchFilter(RoutingRuleFilterModel filter, string value)
