@@ -179,7 +179,14 @@ namespace RadZen.DCMQ.Engine
 
                         entry.SentDateTimeTicks = DateTime.UtcNow.Ticks;
                         entry.SendDuration = (long)(DateTime.UtcNow - startTime).TotalMilliseconds;
-                        await _QueueEntryManager.SaveQueueEntry(entry);
+                        try
+                        {
+                            await _QueueEntryManager.SaveQueueEntry(entry);
+                        }
+                        catch (Exception ex)
+                        {
+                            _Logger.LogError(ex, "[{QueueName}] Failed to save queue entry.", _QueueDef.Name);
+                        }
 
                         // Signal that message request is complete
                         pendingMessageIDs.Remove(req.MessageID);
@@ -231,7 +238,7 @@ namespace RadZen.DCMQ.Engine
 
                     var tempFilePath = Path.Combine(StoragePathHelper.GetTempFolderPath(), tempFile);
 
-                    objectStream = new FileStream(tempFilePath, FileMode.CreateNew);
+                    objectStream = new FileStream(tempFilePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
                     // Decompressing the Gzipped stream to a temporary file
                     using (var gzStream = new GZipStream(so.ObjectStream, CompressionMode.Decompress, true))
@@ -287,8 +294,8 @@ namespace RadZen.DCMQ.Engine
                 if (!string.IsNullOrEmpty(_QueueDef.TransmissionRate))
                 {
                     string limit = _QueueDef.TransmissionRate;
-                    string limitSize = limit.Substring(0, limit.Length - 4);
-                    string limitUnit = limit.Substring(limit.Length - 4);
+                    string limitSize = limit.Substring(0, Math.Max(0, limit.Length - 4));
+                    string limitUnit = limit.Substring(Math.Max(0, limit.Length - 4));
                     if (long.TryParse(limitSize, out long limitBits))
                     {
                         switch (limitUnit)
