@@ -99,7 +99,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
             {
                 auditLogger.LogAudit(model.Username, clientIp, "Logged in.");
 
-                return Redirect(model.ReturnUrl);
+                return LocalRedirect(model.ReturnUrl);
             }
             else if (result.RequiresTwoFactor)
             {
@@ -382,7 +382,7 @@ public class AccountControllerBase<TIdentityUser, TKey> : Controller where TIden
                         Request.Scheme);
 
                     await eventBus.PublishAsync(new ConfirmEmailMessage(model.Email, callbackUrl));
-                    await eventBus.PublishAsync(new UserRegisteredMessage<string>(model.Email, userId));
+                    await eventBus.PublishAsync(new UserRegisteredMessage<TKey>(model.Email, user.Id));
 
                     if (userManager.Options.SignIn.RequireConfirmedAccount)
                     {
