@@ -75,6 +75,7 @@ namespace RadZen.Common.DicomServer
         private void Start()
         {
             server?.Stop();
+            server?.Dispose();
             server = null;
             try
             {
