@@ -146,6 +146,7 @@ namespace RadZen.Common.Storage
 			var container = new BlobContainerClient(options.ConnectionString, options.ContainerName);
 			await container.CreateIfNotExistsAsync();
 
+			path = SanitizeKey(path);
 			List<Azure.Storage.Blobs.Models.BlobItem> objectList;
 			if (recursive)
 			{
