@@ -40,6 +40,8 @@ namespace Soltelin.Common.Generate.Evaluator
             if (varLeft)
             {
                 dynamic constant = right.Result(variables);
+                if (constant == null)
+                    return eval(left.Result(variables), constant);
                 dynamic paramType = constant.GetType();
 
                 if ((constant is Array) && (constant as Array).Length > 0)
@@ -52,6 +54,8 @@ namespace Soltelin.Common.Generate.Evaluator
             if (varRight)
             {
                 dynamic constant = left.Result(variables);
+                if (constant == null)
+                    return eval(constant, right.Result(variables));
                 dynamic paramType = constant.GetType();
 
                 if ((constant is Array) && (constant as Array).Length > 0)
@@ -74,6 +78,10 @@ namespace Soltelin.Common.Generate.Evaluator
                 return Convert.ChangeType(value, targetType);
             }
             catch (FormatException)
+            {
+                return value;
+            }
+            catch (InvalidCastException)
             {
                 return value;
             }
