@@ -223,10 +223,17 @@ namespace RadZen.MediaSCU.Engine
 
         public async void QueueAllForSendAsync(DestinationProfile destinationProfile)
         {
-            await Task.Run(() =>
+            try
             {
-                this.QueueAllForSend(destinationProfile);
-            });
+                await Task.Run(() =>
+                {
+                    this.QueueAllForSend(destinationProfile);
+                });
+            }
+            catch (Exception ex)
+            {
+                this.logger.LogError(ex, ex.GetBaseException().Message);
+            }
         }
 
         public void QueueAllForSend(DestinationProfile destinationProfile)
