@@ -9,7 +9,7 @@ namespace Soltelin.Common.Generate.Tests
     {
         private static readonly IDictionary<string, object> Variables = new Dictionary<string, object>
         {
-            ["n"] = 3, ["s"] = "3", ["name"] = "abc", ["flag"] = true, ["item"] = JObject.Parse("{\"n\":5}")
+            ["n"] = 3, ["s"] = "3", ["name"] = "abc", ["flag"] = true, ["item"] = JObject.Parse("{\"n\":5}"), ["fullName"] = "Jane Doe"
         };
 
         [Theory]
@@ -20,6 +20,7 @@ namespace Soltelin.Common.Generate.Tests
         [InlineData("10 - 2 + 3", "11")]
         [InlineData("2 * 3 / 4", "1")]
         [InlineData("7 % 4", "3")]
+        [InlineData("1 + 7 % 4", "4")]
         [InlineData("1.5 + 1", "2.5")]
         [InlineData("1 < 2", "True")]
         [InlineData("2 >= 3", "False")]
@@ -30,10 +31,13 @@ namespace Soltelin.Common.Generate.Tests
         [InlineData("false || true", "True")]
         [InlineData("1 < 2 && 3 > 2", "True")]
         [InlineData("!flag", "False")]
+        [InlineData("!missing", "True")]
+        [InlineData("missing == 1", "False")]
         [InlineData("n", "3")]
         [InlineData("s == 3", "True")]
         [InlineData("item.n > 4", "True")]
         [InlineData("name == 'abc'", "True")]
+        [InlineData("fullName == 'Jane Doe'", "True")]
         [InlineData("n in [1, 3]", "True")]
         [InlineData("n IN [1, 2]", "False")]
         public void Parse_EvaluatesExpression(string expression, string expected)
