@@ -20,7 +20,8 @@ namespace Soltelin.Common.Generate.Tests
             Assert.StartsWith("<!DOCTYPE html>", index);
             Assert.Contains("<title>Home</title>", index);
             Assert.Contains("<link rel=\"stylesheet\" href=\"/css/site.css\">", index);
-            Assert.Contains("<div class=\"card\"><h2>Fruit</h2><ul><li class=\"odd\">Apples</li><li>Pears</li></ul></div><p>Row 2</p><p>Row 3</p><footer>Footer text</footer><a href=\"/about.html\">About</a>", index);
+            Assert.Contains("<div class=\"card\"><h2>Fruit</h2><ul><li class=\"odd\">Apples<b>*</b></li><li>Pears</li></ul></div><p>Row 2</p><p>Row 3</p><footer>Footer text</footer><a href=\"/about.html\">About</a>"
+                + "<img src=\"data:image/gif;base64,R0lGODlhAQABAAAAACw=\"><span title=\"a/b\">Note</span>", index);
             Assert.Contains("<p>About us</p>", File.ReadAllText(Path.Combine(output, "about.html")));
             Assert.Contains("url(/img/logo.png)", File.ReadAllText(Path.Combine(output, "css", "site.css")));
             Assert.True(File.Exists(Path.Combine(output, "img", "logo.png")));
