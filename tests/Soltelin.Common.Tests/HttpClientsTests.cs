@@ -6,6 +6,7 @@ using Microsoft.Extensions.Options;
 using Soltelin.Common.Integration;
 using Soltelin.Common.Integration.Models;
 using Soltelin.Common.Services;
+using Soltelin.Common.Services.ContentLibrary;
 using Soltelin.Common.Services.ImgProxyService;
 using Soltelin.Common.Services.OptionModels;
 using Xunit;
@@ -14,8 +15,8 @@ namespace Soltelin.Common.Tests
 {
     public class HttpClientsTests
     {
-        // Answers every request with a bearer document and records the raw request URLs.
-        private static (string Endpoint, List<string> Urls, HttpListener Listener) Listen()
+        // Answers every request with the body (a bearer document by default) and records the raw request URLs.
+        private static (string Endpoint, List<string> Urls, HttpListener Listener) Listen(string answer = "{\"success\":true,\"access_token\":\"t\",\"expires_in\":3600}")
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -31,7 +32,7 @@ namespace Soltelin.Common.Tests
                 {
                     var context = await listener.GetContextAsync();
                     lock (urls) urls.Add(context.Request.RawUrl!);
-                    var body = Encoding.UTF8.GetBytes("{\"success\":true,\"access_token\":\"t\",\"expires_in\":3600}");
+                    var body = Encoding.UTF8.GetBytes(answer);
                     await context.Response.OutputStream.WriteAsync(body);
                     context.Response.Close();
                 }
@@ -48,6 +49,21 @@ namespace Soltelin.Common.Tests
                 var session = new Session(endpoint, "key", "secret");
                 await session.GetJsonAsync<BearerModel>("api/items", new Dictionary<string, object> { ["page"] = 2, ["size"] = 10 });
                 Assert.Equal(new[] { "/auth/token", "/api/items?page=2&size=10" }, urls);
+            }
+        }
+
+        [Fact]
+        public async Task ContentLibraryServiceAnswersASecondCall()
+        {
+            var (endpoint, urls, listener) = Listen("{\"success\":true,\"value\":{\"token\":\"t\",\"expires\":\"2999-01-01T00:00:00Z\"}}");
+            using (listener)
+            {
+                var tenancy = Guid.NewGuid();
+                var options = new ContentLibraryOptions { EndpointUrl = endpoint, TenancyID = tenancy, EmailAddress = "a@example.test", Key = "k" };
+                var service = new ContentLibraryService(Options.Create(options), NullLogger<ContentLibraryService>.Instance);
+                await service.AddTenancyUser(tenancy, "owner", "b@example.test", "B", "tag");
+                await service.AddTenancyUser(tenancy, "owner", "c@example.test", "C", "tag");
+                Assert.Equal(2, urls.Count(u => u == "/api/tenancy/user"));
             }
         }
 
