@@ -123,8 +123,8 @@ namespace Soltelin.Common.Generate.Publisher
         {
             while (queue.Any())
             {
-                PublishableItem sourcePath = queue.Dequeue();
-                var targetPath = sourcePath.Path;
+                PublishableItem item = queue.Dequeue();
+                var targetPath = item.Path;
                 if (options.ResourceRules != null)
                 {
                     foreach (var rule in options.ResourceRules)
@@ -134,11 +134,11 @@ namespace Soltelin.Common.Generate.Publisher
                 }
                 try
                 {
-                    using (Stream sourceStream = await resourceLoader.LoadStream(sourcePath.Path))
+                    using (Stream sourceStream = await resourceLoader.LoadStream(item.Path))
                     {
                         await storageLoader.SaveStream(targetPath, async stream =>
                         {
-                            Stream probedStream = await ProbeResources(sourceStream, sourcePath.Path, queue);
+                            Stream probedStream = await ProbeResources(sourceStream, item.Path, queue);
                             await probedStream.CopyToAsync(stream);
                             return true;
                         });
@@ -146,7 +146,7 @@ namespace Soltelin.Common.Generate.Publisher
                 }
                 catch (FileNotFoundException ex)
                 {
-                    if (sourcePath.Requirement == ItemRequirementEnum.required)
+                    if (item.Requirement == ItemRequirementEnum.required)
                     {
                         throw ex;
                     }
@@ -158,8 +158,8 @@ namespace Soltelin.Common.Generate.Publisher
         {
             if (sourcePath.HasFilename && sourcePath.Glob("*.js"))
             {
-                var samplePath = sourcePath.Append(".map");
-                queue.Enqueue(new PublishableItem(samplePath, ItemRequirementEnum.optional));
+                var sourceMapPath = sourcePath.Append(".map");
+                queue.Enqueue(new PublishableItem(sourceMapPath, ItemRequirementEnum.optional));
             }
 
             if (sourcePath.HasFilename && sourcePath.Glob("*.css"))
@@ -173,8 +173,8 @@ namespace Soltelin.Common.Generate.Publisher
 
                 sourceStream = new MemoryStream(Encoding.UTF8.GetBytes(content.ToString()));
 
-                var samplePath = sourcePath.Append(".map");
-                queue.Enqueue(new PublishableItem(samplePath, ItemRequirementEnum.optional));
+                var sourceMapPath = sourcePath.Append(".map");
+                queue.Enqueue(new PublishableItem(sourceMapPath, ItemRequirementEnum.optional));
             }
 
             if(options.MapFiles && sourcePath.HasFilename && sourcePath.Glob("*.map"))
@@ -188,15 +188,15 @@ namespace Soltelin.Common.Generate.Publisher
                 if (json?.sources != null)
                 {
                     string sourceRoot = json.sourceRoot?.ToString() ?? "";
-                    TraversablePath players = new TraversablePath(sourceRoot);
+                    TraversablePath sourceRootPath = new TraversablePath(sourceRoot);
                     foreach (var assetPath in json.sources)
                     {
                         string assetPathStr = (string)assetPath;
-                        TraversablePath enqueuePath = sourcePath.Folder.Relative(players).Relative(assetPathStr);
+                        TraversablePath enqueuePath = sourcePath.Folder.Relative(sourceRootPath).Relative(assetPathStr);
                         queue.Enqueue(new PublishableItem(enqueuePath, ItemRequirementEnum.optional));
                     }
                 }
-                sourceStream = new MemoryStream(Encoding.UTF8.GetBytes(mapContent.ToString()));
+                sourceStream = new MemoryStream(Encoding.UTF8.GetBytes(mapContent));
             }
 
             return sourceStream;
@@ -293,13 +293,13 @@ namespace Soltelin.Common.Generate.Publisher
                 var checkElement = container as HTML.HTMLElement;
                 if (checkElement != null && checkElement.Name.Equals("script", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    var scriptAttribute = checkElement.Attribute("src");
-                    if (scriptAttribute != null)
+                    var srcAttribute = checkElement.Attribute("src");
+                    if (srcAttribute != null)
                     {
-                        if (!scriptInclusions.Contains(scriptAttribute.Value))
+                        if (!scriptInclusions.Contains(srcAttribute.Value))
                         {
-                            TranformResourceAttribute(resources, scriptAttribute);
-                            scriptInclusions.Add(scriptAttribute.Value);
+                            TranformResourceAttribute(resources, srcAttribute);
+                            scriptInclusions.Add(srcAttribute.Value);
                         }
                         else
                         {
@@ -309,13 +309,13 @@ namespace Soltelin.Common.Generate.Publisher
                 }
                 if (checkElement != null && checkElement.Name.Equals("link", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    var scriptAttribute = checkElement.Attribute("href");
-                    if (scriptAttribute != null)
+                    var hrefAttribute = checkElement.Attribute("href");
+                    if (hrefAttribute != null)
                     {
-                        if (!scriptInclusions.Contains(scriptAttribute.Value))
+                        if (!scriptInclusions.Contains(hrefAttribute.Value))
                         {
-                            TranformResourceAttribute(resources, scriptAttribute);
-                            scriptInclusions.Add(scriptAttribute.Value);
+                            TranformResourceAttribute(resources, hrefAttribute);
+                            scriptInclusions.Add(hrefAttribute.Value);
                         }
                         else
                         {
@@ -325,10 +325,10 @@ namespace Soltelin.Common.Generate.Publisher
                 }
                 if (checkElement != null && checkElement.Name.Equals("img", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    var scriptAttribute = checkElement.Attribute("src");
-                    if (scriptAttribute != null)
+                    var srcAttribute = checkElement.Attribute("src");
+                    if (srcAttribute != null)
                     {
-                        TranformResourceAttribute(resources, scriptAttribute);
+                        TranformResourceAttribute(resources, srcAttribute);
                     }
                 }
                 if (checkElement != null && checkElement.Name.Equals("style", StringComparison.CurrentCultureIgnoreCase))

@@ -80,9 +80,9 @@ namespace Soltelin.Generate.Optimizer
 								
 								// Load the CSS and save it under the same name.
 								try {
-									var result = Uglify.Css(await this.storageLoader.Load((TraversablePath)href));
+									var result = Uglify.Css(await this.storageLoader.Load(href));
 									if (!result.HasErrors) {
-										await this.storageLoader.Save((TraversablePath)href, result.Code);
+										await this.storageLoader.Save(href, result.Code);
 									} else {
 										Console.WriteLine("Errors compressing " + href.ToString());
 										foreach (var error in result.Errors) {
@@ -101,18 +101,18 @@ namespace Soltelin.Generate.Optimizer
 					if (sources.Optimizer.MinifyJS) {
 
                         // Find all the script references with local resources.
-                        var styleNodes = ScriptNodes(htmlDocument);
+                        var scriptNodes = ScriptNodes(htmlDocument);
                         
-						foreach (var styleNode in styleNodes) {
-							var href = styleNode.Attribute("src").Value;
-							var cssPath = new TraversablePath(href);
-							if (sources.Optimizer.Exclusions == null || !sources.Optimizer.Exclusions.Where(glob => cssPath.Glob(glob)).Any()) {
+						foreach (var scriptNode in scriptNodes) {
+							var href = scriptNode.Attribute("src").Value;
+							var jsPath = new TraversablePath(href);
+							if (sources.Optimizer.Exclusions == null || !sources.Optimizer.Exclusions.Where(glob => jsPath.Glob(glob)).Any()) {
 
 								// Load the script and save it under the same name.
 								try {
-									var result = Uglify.Js(await this.storageLoader.Load((TraversablePath)href));
+									var result = Uglify.Js(await this.storageLoader.Load(href));
 									if (!result.HasErrors) {
-										await this.storageLoader.Save((TraversablePath)href, result.Code);
+										await this.storageLoader.Save(href, result.Code);
 									} else {
 										Console.WriteLine("Errors compressing " + href.ToString());
 										foreach (var error in result.Errors) {
@@ -140,7 +140,7 @@ namespace Soltelin.Generate.Optimizer
 							if (sources.Optimizer.Exclusions == null || !sources.Optimizer.Exclusions.Where(glob => cssPath.Glob(glob)).Any()) {
 								try {
 									// Only inline CSS if it's smaller in character count than the configured limit.
-									var contents = await this.storageLoader.Load((TraversablePath)href);
+									var contents = await this.storageLoader.Load(href);
 									if (contents.Length < sources.Optimizer.MaxEmbedCharacters)
 									{
 										styleNode.Remove();
@@ -180,7 +180,7 @@ namespace Soltelin.Generate.Optimizer
 
 								if (sources.Optimizer.Exclusions == null || !sources.Optimizer.Exclusions.Where(glob => cssPath.Glob(glob)).Any()) {
 									try {
-										var contents = await this.storageLoader.Load((TraversablePath)href);
+										var contents = await this.storageLoader.Load(href);
 										builder.AppendLine(contents);
 										styleNode.Remove();
 									}
@@ -194,7 +194,7 @@ namespace Soltelin.Generate.Optimizer
 							// Create the hash name.
 							var combinedContent = builder.ToString();
 							if (!string.IsNullOrWhiteSpace(combinedContent)) {
-								var fileName = Base62.Encode(System.Security.Cryptography.SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(builder.ToString())));
+								var fileName = Base62.Encode(System.Security.Cryptography.SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(combinedContent)));
 
 								// combinedOutputPath is the output file path (hashed still).
 								var combinedOutputPath = new TraversablePath(sources.Optimizer.ConsolidatePath).Combine($"{fileName}.css");
@@ -221,20 +221,20 @@ namespace Soltelin.Generate.Optimizer
 					if (sources.Optimizer.ConsolidateJS) {
 						
                         // Find all the script references with local resources.
-                        var styleNodes = ScriptNodes(htmlDocument);
+                        var scriptNodes = ScriptNodes(htmlDocument);
 
 						// Collect scripts to consolidate. Load them and concatenate them together on the fly.
-						if (styleNodes.Any()) {
+						if (scriptNodes.Any()) {
 							var builder = new StringBuilder();
-							foreach (var styleNode in styleNodes) {
-								var href = styleNode.Attribute("src").Value;
+							foreach (var scriptNode in scriptNodes) {
+								var href = scriptNode.Attribute("src").Value;
 								var jsPath = new TraversablePath(href);
 
 								if (sources.Optimizer.Exclusions == null || !sources.Optimizer.Exclusions.Where(glob => jsPath.Glob(glob)).Any()) {
 									try {
-										var contents = await this.storageLoader.Load((TraversablePath)href);
+										var contents = await this.storageLoader.Load(href);
 										builder.AppendLine(contents);
-										styleNode.Remove();
+										scriptNode.Remove();
 									}
 									catch (FileNotFoundException) {
 										// Don't attempt to process any file not found but in this case there are no global files referencing
@@ -246,7 +246,7 @@ namespace Soltelin.Generate.Optimizer
 							// Create the hash name.
 							var combinedContent = builder.ToString();
 							if (!string.IsNullOrWhiteSpace(combinedContent)) {
-								var fileName = Base62.Encode(System.Security.Cryptography.SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(builder.ToString())));
+								var fileName = Base62.Encode(System.Security.Cryptography.SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(combinedContent)));
 
 								// combinedOutputPath is the output file path (hashed still).
 								var combinedOutputPath = new TraversablePath(sources.Optimizer.ConsolidatePath).Combine($"{fileName}.js");
