@@ -55,16 +55,16 @@ namespace Soltelin.Generate.Publisher
             #region Title and Summary
 
             // Get the HTML content of the title tag and set that as the index's title.
-            var tTag = document.Find("head","title")?.Value;
-            if (tTag != null) {
+            var titleText = document.Find("head","title")?.Value;
+            if (titleText != null) {
                 // If the title tag exists, cut off the description at the delimiter.
-                if (titleFilter.Match(tTag) is var matchesDelimiter && matchesDelimiter.Success) {
-                    tTag = matchesDelimiter.Groups[1].Value;
+                if (titleFilter.Match(titleText) is var matchesDelimiter && matchesDelimiter.Success) {
+                    titleText = matchesDelimiter.Groups[1].Value;
                 }
             }
 
             // The description is no more than the search result.
-            var title = (tTag ?? uri.ToString()).Trim();
+            var title = (titleText ?? uri.ToString()).Trim();
 
             var summary = document.Find(new HTMLDocument.NodeCondition("head"), new HTMLDocument.NodeCondition("meta", element => element.Attribute("name")?.Value.Equals("description", StringComparison.CurrentCultureIgnoreCase) ?? false))?
                    .Attribute("content").Value ?? options.NoDescriptionProvided ?? "No description was provided.";
@@ -103,28 +103,28 @@ namespace Soltelin.Generate.Publisher
 
             // Build a set of term definitions that link to specific URIs (the index of URIs are determined at publishing time).
             foreach (var index in options.Indexes) {
-                var govemeringTermDefinition = new Dictionary<string, HashSet<long>>();
+                var termDocumentIndexes = new Dictionary<string, HashSet<long>>();
                 
                 // Select only the documents that glob the the expression.
                 var targetIndexes = indexes.Where(r => index.Paths.Where(path => r.Value.Uri.Glob(path)).Any());
                 foreach (var documentIndex in targetIndexes) {
                     foreach (var word in documentIndex.Value.Words) {
                         if (word.Length >= index.MinimumWordLength && !index.ExcludedWords.Contains(word)) {
-                            if (!govemeringTermDefinition.ContainsKey(word)) {
-                                govemeringTermDefinition[word] = new HashSet<long>();
+                            if (!termDocumentIndexes.ContainsKey(word)) {
+                                termDocumentIndexes[word] = new HashSet<long>();
                             }
-                            if (!govemeringTermDefinition[word].Contains(documentIndex.Value.Index)) {
-                                govemeringTermDefinition[word].Add(documentIndex.Value.Index);
+                            if (!termDocumentIndexes[word].Contains(documentIndex.Value.Index)) {
+                                termDocumentIndexes[word].Add(documentIndex.Value.Index);
                             }
                         }
                     }
                 }
 
                 // Save individual term files that reference document indexes.
-                foreach (var termDefinition in govemeringTermDefinition) {
+                foreach (var termDefinition in termDocumentIndexes) {
                     var termFilePath = new TraversablePath(index.Output).Combine($"{termDefinition.Key}.json");
-                    var listFormatted = JsonConvert.SerializeObject(new TermDefinition(termDefinition.Key, termDefinition.Value), Newtonsoft.Json.Formatting.None);
-                    await storageLoader.Save(termFilePath, listFormatted);
+                    var termJson = JsonConvert.SerializeObject(new TermDefinition(termDefinition.Key, termDefinition.Value), Newtonsoft.Json.Formatting.None);
+                    await storageLoader.Save(termFilePath, termJson);
                 }
 
                 // Document references are important to útilize.

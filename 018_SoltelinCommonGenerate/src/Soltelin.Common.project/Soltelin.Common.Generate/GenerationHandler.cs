@@ -201,9 +201,9 @@ namespace Soltelin.Common.Generate
         private static Regex uriExpression = new Regex("^(.*?)://(.*)$", RegexOptions.Compiled);
         private static void ConfigurePaths(HybridLoader loader, IDictionary<String, String> paths, String rootPath)
         {
-            foreach (String sub in paths.Keys)
+            foreach (String loaderName in paths.Keys)
             {
-                String value = paths[sub];
+                String value = paths[loaderName];
                 Match match = uriExpression.Match(value);
                 if (match.Success)
                 {
@@ -217,13 +217,13 @@ namespace Soltelin.Common.Generate
                             {
                                 path = Path.Combine(rootPath, path);
                             }
-                            loader.Define(sub, new FileSystemLoader(path));
+                            loader.Define(loaderName, new FileSystemLoader(path));
                             break;
                         case "github":
-                            loader.Define(sub, new GitHubLoader(path));
+                            loader.Define(loaderName, new GitHubLoader(path));
                             break;
                         case "s3":
-                            loader.Define(sub, new AWSS3Loader(path, "s3.amazonaws.com"));
+                            loader.Define(loaderName, new AWSS3Loader(path, "s3.amazonaws.com"));
                             break;
                         default:
                             Console.WriteLine("warn\t" + value + "\tNo loader is capable of processing " + handler + ", ignoring.");

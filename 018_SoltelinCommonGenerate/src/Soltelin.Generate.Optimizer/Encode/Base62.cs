@@ -64,57 +64,57 @@ namespace Soltelin.Generate.Optimizer.Encode
 		}
 	
 		public static byte[] Decode(char[] inChars) {
-			var output_fromImplementorMethod = new List<byte>();
+			var bytes = new List<byte>();
 			int[] codes = new int[4];
 			int length = inChars.Length;
 			int ii = 0;
 			int jj = 0;
-			char cc = '\0';
-			char dd = '\0';
+			char current = '\0';
+			char escaped = '\0';
 			byte b = 0;
 	 
 			while (ii < length) {
-				cc = inChars[ii];
-				if (cc != encodingFlag) {
-					codes[jj++] = CODES.IndexOf(cc);
+				current = inChars[ii];
+				if (current != encodingFlag) {
+					codes[jj++] = CODES.IndexOf(current);
 					ii++;
 				} else {
 					ii++;
 					if (ii < length) {
-						dd = inChars[ii];
-						if (dd != encodingFlag) {
-							codes[jj++] = encodingMap[dd];
+						escaped = inChars[ii];
+						if (escaped != encodingFlag) {
+							codes[jj++] = encodingMap[escaped];
 							ii++;
 						}
 					}
 				}
 				if (jj == 4) {
 					b = (byte) ((codes[0] << 2) | (codes[1] >> 4));
-					output_fromImplementorMethod.Add(b);
+					bytes.Add(b);
 					b = (byte) ((codes[1] << 4) | (codes[2] >> 2));
-					output_fromImplementorMethod.Add(b);
+					bytes.Add(b);
 					b = (byte) ((codes[2] << 6) | codes[3]);
-					output_fromImplementorMethod.Add(b);
+					bytes.Add(b);
 					jj = 0;
 				}
 			}
 			if (jj != 0) {
 				if (jj == 1) {
 					b = (byte) (codes[0] << 2);
-					output_fromImplementorMethod.Add(b);
+					bytes.Add(b);
 				}
 				else if (jj == 2) {
 					b = (byte) ((codes[0] << 2) | (codes[1] >> 4));
-					output_fromImplementorMethod.Add(b);
+					bytes.Add(b);
 				}
 				else if (jj == 3) {
 					b = (byte) ((codes[0] << 2) | (codes[1] >> 4));
-					output_fromImplementorMethod.Add(b);
+					bytes.Add(b);
 					b = (byte) ((codes[1] << 4) | (codes[2] >> 2));
-					output_fromImplementorMethod.Add(b);
+					bytes.Add(b);
 				}
 			}
-			return output_fromImplementorMethod.ToArray();
+			return bytes.ToArray();
 		}
 	}
 }

@@ -293,7 +293,7 @@ namespace Soltelin.Common.Generate.HTML
         {
             if (match != null)
             {
-                var lines = match.Content.ToString().ToArray().Where(r => r == '\n').Count();
+                var lines = match.Content.ToString().Where(r => r == '\n').Count();
                 this.line += lines;
 
                 var length = match.Length;
@@ -330,7 +330,7 @@ namespace Soltelin.Common.Generate.HTML
         public IEnumerable<HTMLContainer> Descendants()
         {
             var result = new List<HTMLContainer>() {
-                (HTMLContainer)this.root,
+                this.root,
             };
 
             result.AddRange(this.root.Descendents());

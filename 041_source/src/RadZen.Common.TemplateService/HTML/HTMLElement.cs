@@ -61,21 +61,19 @@ namespace Soltelin.Common.Generate.HTML
 
         public void ReplaceWith(IEnumerable<HTMLContainer> elements)
         {
-            var parent = Parent;
-
             if( Parent != null)
             {
-                var container = ((Parent as HTMLNode).Children);
+                var siblings = ((Parent as HTMLNode).Children);
 
-                var index = container.IndexOf(this);
+                var index = siblings.IndexOf(this);
 
-                container.RemoveAt(index);
+                siblings.RemoveAt(index);
 
                 if (elements != null)
                 {
 
 
-                    container.InsertRange(index, elements);
+                    siblings.InsertRange(index, elements);
 
                     foreach( var element in elements)
                     {
@@ -114,8 +112,6 @@ namespace Soltelin.Common.Generate.HTML
 
             if (!singleton)
             {
-                var open = preferInline.Contains(this.Name);
-
                 var containers = Containers();
 
                 foreach (var container in containers)

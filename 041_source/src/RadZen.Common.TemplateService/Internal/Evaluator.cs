@@ -352,13 +352,13 @@ namespace Soltelin.Common.Generate.Evaluator
 
                 if (token == "(") // subgroup within the expression. Use recursion to process.
                 {
-                    int pos = 0;
+                    int depth = 0;
 
                     var sub = expression.TakeWhile(element =>
                     {
-                        if (element == "(") pos++;
-                        if (element == ")") pos--;
-                        return pos != 0;
+                        if (element == "(") depth++;
+                        if (element == ")") depth--;
+                        return depth != 0;
                     });
 
                     functions.Add(new InsideFunction(sub.Skip(1).ToList()));
@@ -395,20 +395,20 @@ namespace Soltelin.Common.Generate.Evaluator
                 }
                 else if (token == "\"" || token == "'") // string literal
                 {
-                    var bouncToken = token;
+                    var quoteToken = token;
                     var isCurrentCharacterEscape = true; // As if
 
-                    var builder = new List<String>();
+                    var stringTokens = new List<String>();
 
-                    while (isCurrentCharacterEscape || expression.First() != bouncToken)
+                    while (isCurrentCharacterEscape || expression.First() != quoteToken)
                     {
                         isCurrentCharacterEscape = expression.First() == "\\";
-                        builder.Add(expression.First());
+                        stringTokens.Add(expression.First());
 
                         expression = expression.Skip(1);
                     }
 
-                    functions.Add(new StringFunction(string.Join("", builder.Skip(1))));
+                    functions.Add(new StringFunction(string.Join("", stringTokens.Skip(1))));
 
                     expression = expression.Skip(1);
                 }
@@ -492,7 +492,7 @@ namespace Soltelin.Common.Generate.Evaluator
             return functions.First();
         }
 
-        static void ReduceTupple(string v, IList<EvaluationFunction> functions, Func<EvaluationFunction, EvaluationFunction, EvaluationFunction> p, string v2 = null, Func<EvaluationFunction, EvaluationFunction, EvaluationFunction> p2 = null)
+        static void ReduceTupple(string token, IList<EvaluationFunction> functions, Func<EvaluationFunction, EvaluationFunction, EvaluationFunction> create, string alternateToken = null, Func<EvaluationFunction, EvaluationFunction, EvaluationFunction> createAlternate = null)
         {
             for (var x = 0; x < functions.Count; x++)
             {
@@ -500,7 +500,7 @@ namespace Soltelin.Common.Generate.Evaluator
                 {
                     var op = placeholder.Result(null).ToString();
 
-                    if (op == v || op == v2)
+                    if (op == token || op == alternateToken)
                     {
                         if (x < 1)
                         {
@@ -515,7 +515,7 @@ namespace Soltelin.Common.Generate.Evaluator
                         EvaluationFunction left = functions[x - 1];
                         EvaluationFunction right = functions[x + 1];
 
-                        functions[x] = (op == v ? p : p2)(left, right);
+                        functions[x] = (op == token ? create : createAlternate)(left, right);
 
                         functions.RemoveAt(x + 1);
                         functions.RemoveAt(x - 1);
@@ -526,22 +526,22 @@ namespace Soltelin.Common.Generate.Evaluator
             }
         }
 
-        static void ReduceRight(string v, IList<EvaluationFunction> functions, Func<EvaluationFunction, EvaluationFunction> p)
+        static void ReduceRight(string token, IList<EvaluationFunction> functions, Func<EvaluationFunction, EvaluationFunction> create)
         {
             for (var x = 0; x < functions.Count; x++)
             {
                 if (functions[x] is PlaceholderFunction placeholder)
                 {
-                    if (placeholder.Result(null).ToString() == v)
+                    if (placeholder.Result(null).ToString() == token)
                     {
                         if (x >= functions.Count - 1)
                         {
-                            throw new ParserException("Tupple " + v + " has no right expression");
+                            throw new ParserException("Tupple " + token + " has no right expression");
                         }
 
                         EvaluationFunction right = functions[x + 1];
 
-                        functions[x] = p(right);
+                        functions[x] = create(right);
 
                         functions.RemoveAt(x + 1);
                     }

@@ -127,9 +127,7 @@ namespace Soltelin.Common.Generate.Loaders
 
             if (key != null && key.Loader != null)
             {
-                var content = await key.Loader.LoadStream(key.Path);
-
-                return content;
+                return await key.Loader.LoadStream(key.Path);
             }
 
             throw new Exception($"Loader for {file} not defined.");
@@ -141,9 +139,7 @@ namespace Soltelin.Common.Generate.Loaders
 
             if (key != null && key.Loader != null)
             {
-                var result = await key.Loader.SaveStream(key.Path, write);
-
-                return result;
+                return await key.Loader.SaveStream(key.Path, write);
             }
 
             throw new Exception($"Loader for {file} not defined.");

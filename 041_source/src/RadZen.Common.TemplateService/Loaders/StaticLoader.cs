@@ -22,25 +22,25 @@ namespace Soltelin.Common.Generate.Loaders
 
         public override bool CanSave => true;
 
-        private IList<StaticContent> content = new List<StaticContent>();
+        private IList<StaticContent> contents = new List<StaticContent>();
 
         public override async Task<IEnumerable<TraversablePath>> Files(TraversablePath path, string pattern = "^.*$")
         {
-            return this.content
+            return this.contents
                 .Where(s => Regex.IsMatch(s.Path.Name, pattern) && s.Path.ContainedIn(path))
                 .Select(s => s.Path);
         }
 
         public override async Task<IEnumerable<TraversablePath>> Folders(TraversablePath path, string pattern = "^.*$")
         {
-            return this.content
+            return this.contents
                 .Where(c => c.Path.ContainedIn(path) && c.Path.HasFilename)
                 .Select(r => r.Path);
         }
 
         public override async Task<IEnumerable<TraversablePath>> Find(TraversablePath path, string pattern = "^.*$")
         {
-            return this.content
+            return this.contents
                 .Where(s => s.Path.SubfolderOf(path) && s.Path.HasFilename)
                 .Where(s => Regex.IsMatch(s.Path.Name, pattern))
                 .Select(s => s.Path);
@@ -48,7 +48,7 @@ namespace Soltelin.Common.Generate.Loaders
 
         public override async Task<Stream> LoadStream(TraversablePath file)
         {
-            foreach (var r in this.content)
+            foreach (var r in this.contents)
             {
                 if (r.Path == file)
                 {
@@ -73,7 +73,7 @@ namespace Soltelin.Common.Generate.Loaders
 
                 Array.Copy(buffer.Array, content.Content, buffer.Count);
 
-                var existing = this.content.FirstOrDefault(c => c.Path == file);
+                var existing = this.contents.FirstOrDefault(c => c.Path == file);
 
                 if (existing != null)
                 {
@@ -81,7 +81,7 @@ namespace Soltelin.Common.Generate.Loaders
                 }
                 else
                 {
-                    this.content.Add(content);
+                    this.contents.Add(content);
                 }
 
                 return true;
@@ -103,7 +103,7 @@ namespace Soltelin.Common.Generate.Loaders
 
             c.Content = Encoding.UTF8.GetBytes(content);
 
-            this.content.Add(c);
+            this.contents.Add(c);
         }
     }
 }

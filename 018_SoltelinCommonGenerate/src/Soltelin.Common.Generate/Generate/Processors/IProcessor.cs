@@ -6,6 +6,6 @@ namespace Soltelin.Common.Generate.Processors
     public interface IProcessor
     {
         Task<bool> Handles(HTMLElement element);
-        Task Process(ProcessorContext context, PageContext pageContent, HTMLElement element, HTMLElement targetParentElement = null);
+        Task Process(ProcessorContext context, PageContext pageContext, HTMLElement element, HTMLElement targetParentElement = null);
     }
 }

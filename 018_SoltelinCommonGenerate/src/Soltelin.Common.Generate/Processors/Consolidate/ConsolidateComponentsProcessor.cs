@@ -60,9 +60,9 @@ namespace Soltelin.Common.Generate.Processors.Consolidate
                 PageContext componentContext = pageContext.Component(name);
                 if (componentContext != null)
                 {
-                    foreach (var cElement in componentContext.Content)
+                    foreach (var componentElement in componentContext.Content)
                     {
-                        var clone = new HTMLElement(cElement);
+                        var clone = new HTMLElement(componentElement);
                         foreach (var descendent in clone.Descendents())
                         {
                             if (descendent is HTMLElement && (descendent as HTMLElement).Name.Equals("componentView", StringComparison.CurrentCultureIgnoreCase))

@@ -104,7 +104,7 @@ namespace Soltelin.Common.Generate.Services.Templates
 
             if (!cache.TryGetValue(cacheKey, out ILoader loader))
             {
-                logger.LogDebug("Loader cache miss. Caching new loader: " + cacheKey.ToString());
+                logger.LogDebug("Loader cache miss. Caching new loader: " + cacheKey);
 
                 if (type == "s3")
                 {
@@ -237,9 +237,7 @@ namespace Soltelin.Common.Generate.Services.Templates
                     formatModel = GetFormat(defName, format);
                 }
 
-                var pdfStream = await documentService.ConvertToPdf(contentAsString, outputFilename, formatModel?.PdfSettings);
-
-                return pdfStream;
+                return await documentService.ConvertToPdf(contentAsString, outputFilename, formatModel?.PdfSettings);
             }
             catch (Exception ex)
             {

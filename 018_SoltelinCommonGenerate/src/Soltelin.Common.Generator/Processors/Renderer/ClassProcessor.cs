@@ -14,8 +14,8 @@ namespace Soltelin.Common.Generate.Processors.Renderer
 
         public override async Task Process(ProcessorContext context, PageContext pageContext, HTMLElement element, HTMLElement targetParentElement)
         {
-            string value = element.Attribute("name")?.Value?.ToString();
-            string condition = element.Attribute("condition")?.Value?.ToString();
+            string value = element.Attribute("name")?.Value;
+            string condition = element.Attribute("condition")?.Value;
 
             try
             {

@@ -11,15 +11,15 @@ namespace Soltelin.Common.Generate.Processors.Renderer
             return element.Name.Equals("defineComponent", StringComparison.CurrentCultureIgnoreCase) || element.Name.Equals("define-component", StringComparison.CurrentCultureIgnoreCase);
         }
 
-        public override async Task Process(ProcessorContext context, PageContext pageContent, HTMLElement element, HTMLElement targetParentElement)
+        public override async Task Process(ProcessorContext context, PageContext pageContext, HTMLElement element, HTMLElement targetParentElement)
         {
             string tag = element.Attribute("tag").Value;
-            PageContext pageContext = new PageContext(pageContent.Path, context);
-            pageContent.AddToComponents(tag, pageContext);
+            PageContext componentContext = new PageContext(pageContext.Path, context);
+            pageContext.AddToComponents(tag, componentContext);
 
             foreach (HTMLElement childElement in element.Elements())
             {
-                pageContext.Append(childElement, (HTMLElement)null, false);
+                componentContext.Append(childElement, null, false);
             }
         }
     }

@@ -11,16 +11,16 @@ namespace Soltelin.Common.Generate.Processors.Renderer
             return element.Name.Equals("defineSection", StringComparison.CurrentCultureIgnoreCase);
         }
 
-        public override async Task Process(ProcessorContext context, PageContext pageContent, HTMLElement element, HTMLElement targetParentElement)
+        public override async Task Process(ProcessorContext context, PageContext pageContext, HTMLElement element, HTMLElement targetParentElement)
         {
             string name = element.Attribute("name").Value;
 
-            name = ConsolidateVariablesHelper.ConsolidateString(name, pageContent.Defines);
+            name = ConsolidateVariablesHelper.ConsolidateString(name, pageContext.Defines);
 
-            PageContext pageContext = new PageContext(pageContent, context);
+            PageContext sectionContext = new PageContext(pageContext, context);
 
-            pageContent.AddToSection(name, pageContext);
-            await base.Process(context, pageContext, element, null);
+            pageContext.AddToSection(name, sectionContext);
+            await base.Process(context, sectionContext, element, null);
         }
     }
 }

@@ -15,15 +15,15 @@ namespace Soltelin.Common.Generate.Processors.Renderer
         public override async Task Process(ProcessorContext context, PageContext pageContext, HTMLElement element, HTMLElement targetParentElement)
         {
             string variable = element.Attribute("var").Value.ToString();
-            string myCollection = element.Attribute("in").Value.ToString();
+            string collectionExpression = element.Attribute("in").Value.ToString();
 
-            myCollection = ConsolidateVariablesHelper.ConsolidateString(myCollection, pageContext.Defines);
+            collectionExpression = ConsolidateVariablesHelper.ConsolidateString(collectionExpression, pageContext.Defines);
 
             string contextName = element.Attribute("context")?.Value ?? "forEach";
 
-            object items = DottedFieldMapper.Get(myCollection, (object)pageContext.Defines);
+            object items = DottedFieldMapper.Get(collectionExpression, pageContext.Defines);
 
-            if (!(items is IEnumerable)) throw new Exception("Field " + myCollection +" is not enumerable at " + element.ToString());
+            if (!(items is IEnumerable)) throw new Exception("Field " + collectionExpression +" is not enumerable at " + element.ToString());
 
             foreach (object item in items as IEnumerable)
             {

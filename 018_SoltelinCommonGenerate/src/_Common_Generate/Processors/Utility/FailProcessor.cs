@@ -11,7 +11,7 @@ namespace Soltelin.Common.Generate.Processors.Utility
             throw new Exception("The failure processor was called as the element "+element.Name+" could not be handled.");
         }
 
-        public override async Task Process(ProcessorContext content, PageContext pageContext, HTMLElement element,HTMLElement targetParentElement)
+        public override async Task Process(ProcessorContext context, PageContext pageContext, HTMLElement element,HTMLElement targetParentElement)
         {
             throw new NotSupportedException();
         }

@@ -20,7 +20,7 @@ namespace Soltelin.Common.Generate.Processors.Renderer
             dynamic contextValue = subContext.Value;
             HTMLElement contextElement = subContext.Element;
             string variable = contextElement.Attribute("var").Value.ToString();
-            string sourceExpression = element.Attribute("in")?.Value?.ToString() ?? contextElement.Attribute("in").Value.ToString();
+            string sourceExpression = element.Attribute("in")?.Value ?? contextElement.Attribute("in").Value.ToString();
             sourceExpression = ConsolidateVariablesHelper.ConsolidateString(sourceExpression, pageContext.Defines);
             try
             {
