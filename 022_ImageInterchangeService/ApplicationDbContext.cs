@@ -40,7 +40,7 @@ namespace RadZen.ImageInterchange.Services.Database
             else if (optionsBuilder.Options.FindExtension<NpgsqlOptionsExtension>() != null)
                 optionsBuilder.UseNpgsql(o => o.MigrationsAssembly(NpgsqlMigrationsAssembly));
 
-            // 008 ships its migration without a model snapshot.
+            // The migrations assemblies ship their migrations without a model snapshot.
             optionsBuilder.ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
         }
 

@@ -171,9 +171,9 @@ namespace RadZen.Common.Configuration
             return GetConfig(typeof(T)) as T;
         }
 
-        public object GetConfig(Type T)
+        public object GetConfig(Type configType)
         {
-            string typeName = T.Name;
+            string typeName = configType.Name;
 
             logger.LogDebug($"Retrieving configuration [{typeName}].");
 
@@ -184,7 +184,7 @@ namespace RadZen.Common.Configuration
                 {
                     using (var db = LoadDatabase())
                     {
-                        config = LoadConfig(db, T);
+                        config = LoadConfig(db, configType);
                     }
 
                     configCache.Set(typeName, config, DefaultCacheEntryOptions);
@@ -198,9 +198,9 @@ namespace RadZen.Common.Configuration
             return config;
         }
 
-        protected object LoadConfig(LiteDatabase db, Type T)
+        protected object LoadConfig(LiteDatabase db, Type configType)
         {
-            string typeName = T.Name;
+            string typeName = configType.Name;
 
             logger.LogDebug($"Loading configuration [{typeName}] from database.");
             var configCollection = GetConfigCollection(db);
@@ -216,12 +216,12 @@ namespace RadZen.Common.Configuration
             if (config != null)
             {
                 logger.LogDebug($"Un-serializing configuration [{typeName}].");
-                return db.Mapper.ToObject(T, config);
+                return db.Mapper.ToObject(configType, config);
             }
             else
             {
                 logger.LogDebug($"Configuration [{typeName}] not found. Creating a default one.");
-                return T.GetConstructor(new Type[] { }).Invoke(new object[] { });
+                return configType.GetConstructor(new Type[] { }).Invoke(new object[] { });
             }
         }
 

@@ -12,10 +12,8 @@ namespace Soltelin.Common
         {
             using (var rng = RandomNumberGenerator.Create())
             {
-                var b = new byte[8];
-                rng.GetBytes(b);
-
-                bytes = b;
+                bytes = new byte[8];
+                rng.GetBytes(bytes);
             }
         }
 

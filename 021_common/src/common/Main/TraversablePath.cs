@@ -60,12 +60,12 @@ namespace Soltelin.Common
             }
         }
 
-        public TraversablePath Transform(string v)
+        public TraversablePath Transform(string rule)
         {
             int idx = 0;
             int jdx = 0;
 
-            var glob_list = v.Split('/');
+            var glob_list = rule.Split('/');
             var path_list = new List<string>();
 
             while (jdx < glob_list.Length)
@@ -126,7 +126,7 @@ namespace Soltelin.Common
             {
                 var sb = new System.Text.StringBuilder();
 
-                var rest = glob.ToString();
+                var rest = glob;
                 while (rest.Length > 0)
                 {
                     if (rest.StartsWith("*/"))

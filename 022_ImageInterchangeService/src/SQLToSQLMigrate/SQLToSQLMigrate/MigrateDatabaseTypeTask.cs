@@ -91,10 +91,10 @@ namespace RadZen.ImageInterchange.Services
                         {
                             LogError(e, "Unable to migrate Queue Entry.");
                             targetDbContext.Entry(entry).State = EntityState.Detached;
-                            using (var strWri = new StringWriter())
+                            using (var writer = new StringWriter())
                             {
-                                jsonSerializer.Serialize(strWri, entry);
-                                LogError(strWri.ToString());
+                                jsonSerializer.Serialize(writer, entry);
+                                LogError(writer.ToString());
                                 errors++;
                             }
                         }

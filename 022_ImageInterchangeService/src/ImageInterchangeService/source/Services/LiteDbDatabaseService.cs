@@ -14,7 +14,7 @@ namespace RadZen.ImageInterchange.Services
     public class LiteDbDatabaseService : IDatabaseService
     {
         private readonly ILogger<LiteDbDatabaseService> logger;
-        private readonly DatabaseServiceOptions storageOptions;
+        private readonly DatabaseServiceOptions databaseOptions;
 
         private readonly string connectionString;
         private readonly string dbFilename;
@@ -23,12 +23,12 @@ namespace RadZen.ImageInterchange.Services
         private static string DefaultStoragePath => Path.Combine(Directory.GetCurrentDirectory(), "data", "db");
         private static SemaphoreSlim dbMaintenanceSemaphore = new SemaphoreSlim(1, 1);
 
-        public LiteDbDatabaseService(ILogger<LiteDbDatabaseService> logger, IOptions<DatabaseServiceOptions> storageOptions)
+        public LiteDbDatabaseService(ILogger<LiteDbDatabaseService> logger, IOptions<DatabaseServiceOptions> databaseOptions)
         {
             this.logger = logger;
-            this.storageOptions = storageOptions.Value;
+            this.databaseOptions = databaseOptions.Value;
 
-            connectionString = string.IsNullOrEmpty(this.storageOptions?.ConnectionString) ? $@"Filename={Path.Combine(DefaultStoragePath, "app.db")}; Mode=Shared;" : this.storageOptions.ConnectionString;
+            connectionString = string.IsNullOrEmpty(this.databaseOptions?.ConnectionString) ? $@"Filename={Path.Combine(DefaultStoragePath, "app.db")}; Mode=Shared;" : this.databaseOptions.ConnectionString;
             if (!string.IsNullOrEmpty(connectionString))
             {
                 var re = new Regex(@"Filename\s*=\s*([^;]+)\s*;?");
@@ -121,8 +121,8 @@ namespace RadZen.ImageInterchange.Services
             ILiteCollection<QueueEntry> col = GetQueueEntriesCollection(db);
             if (col.Count() > 0)
             {
-                IEnumerable<BsonValue> sArray = status.Select(s => new BsonValue(s.ToString()));
-                return col.Find(Query.In(nameof(QueueEntry.Status), sArray)).ToList();
+                IEnumerable<BsonValue> statusValues = status.Select(s => new BsonValue(s.ToString()));
+                return col.Find(Query.In(nameof(QueueEntry.Status), statusValues)).ToList();
             }
             return new List<QueueEntry>();
         }

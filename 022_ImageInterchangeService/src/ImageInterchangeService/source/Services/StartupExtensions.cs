@@ -20,7 +20,7 @@ namespace RadZen.ImageInterchange.Services
         {
             services.Configure<DatabaseServiceOptions>(configuration.GetSection("Database"));
             var connectionString = configuration.GetValue<string>("Database:ConnectionString");
-            var dbType = configuration.GetValue<string>("Database:Type", (string)null)?.ToLowerInvariant();
+            var dbType = configuration.GetValue<string>("Database:Type")?.ToLowerInvariant();
 
             if (dbType == "postgres" || dbType == "npgsql")
             {
