@@ -102,11 +102,11 @@ namespace Soltelin.Common.StartUp
 
                 app.UseCors(builder =>
                 {
-                    var varAllowedOrigins = corsOptions?.GetWithOrigins()?.ToArray();
-                    if (varAllowedOrigins?.Any() == true)
+                    var allowedOrigins = corsOptions?.GetWithOrigins()?.ToArray();
+                    if (allowedOrigins?.Any() == true)
                     {
-                        builder.WithOrigins(varAllowedOrigins);
-                        logger.LogDebug($"CORS permitted origins: {string.Join(",", varAllowedOrigins)}");
+                        builder.WithOrigins(allowedOrigins);
+                        logger.LogDebug($"CORS permitted origins: {string.Join(",", allowedOrigins)}");
                     }
                     else
                     {
@@ -114,11 +114,11 @@ namespace Soltelin.Common.StartUp
                         logger.LogDebug($"CORS allowing any origin");
                     }
 
-                    var varAllowedMethods = corsOptions?.GetWithMethods()?.ToArray();
-                    if (varAllowedMethods?.Any() == true)
+                    var allowedMethods = corsOptions?.GetWithMethods()?.ToArray();
+                    if (allowedMethods?.Any() == true)
                     {
-                        builder.WithMethods(varAllowedMethods);
-                        logger.LogDebug($"CORS permitted methods: {string.Join(",", varAllowedMethods)}");
+                        builder.WithMethods(allowedMethods);
+                        logger.LogDebug($"CORS permitted methods: {string.Join(",", allowedMethods)}");
                     }
                     else
                     {

@@ -103,7 +103,7 @@ namespace RadZen.Common.Storage
 					throw new Exception("AWS Region Endpoint " + options.Value.S3Region + " is not valid.");
 				}
 
-				using (var s3Client = new AmazonS3Client((AWSCredentials)awsCredentials, awsRegion))
+				using (var s3Client = new AmazonS3Client(awsCredentials, awsRegion))
 				{
 					var request = new DeleteObjectRequest
 					{
@@ -177,7 +177,7 @@ namespace RadZen.Common.Storage
 				throw new Exception("AWS Region Endpoint " + options.Value.S3Region + " is not valid.");
 			}
 
-			using (var s3Client = new AmazonS3Client((AWSCredentials)awsCredentials, awsRegion))
+			using (var s3Client = new AmazonS3Client(awsCredentials, awsRegion))
 			{
 				var request = new GetObjectRequest
 				{
@@ -248,7 +248,7 @@ namespace RadZen.Common.Storage
 				throw new Exception("AWS Region Endpoint " + options.Value.S3Region + " is not valid.");
 			}
 
-			using (var s3Client = new AmazonS3Client((AWSCredentials)awsCredentials, awsRegion))
+			using (var s3Client = new AmazonS3Client(awsCredentials, awsRegion))
 			{
 				var listRequest = new ListObjectsV2Request
 				{
@@ -297,7 +297,7 @@ namespace RadZen.Common.Storage
 		{
 			try
 			{
-				var response = await GetObjectMetadata(SanitizeKey(key));
+				await GetObjectMetadata(SanitizeKey(key));
 				return true;
 			}
 			catch (FileNotFoundException)
@@ -315,7 +315,7 @@ namespace RadZen.Common.Storage
 				throw new Exception("AWS Region Endpoint " + options.Value.S3Region + " is not valid.");
 			}
 
-			using (var s3Client = new AmazonS3Client((AWSCredentials)awsCredentials, awsRegion))
+			using (var s3Client = new AmazonS3Client(awsCredentials, awsRegion))
 			{
 				try
 				{
@@ -392,7 +392,7 @@ namespace RadZen.Common.Storage
 				}
 				var contentType = MimeTypes.GetMimeType(Path.GetFileName(path));
 
-				using (var s3Client = new AmazonS3Client((AWSCredentials)awsCredentials, awsRegion))
+				using (var s3Client = new AmazonS3Client(awsCredentials, awsRegion))
 				{
 					var request = new PutObjectRequest
 					{

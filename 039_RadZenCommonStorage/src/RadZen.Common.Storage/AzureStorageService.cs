@@ -71,8 +71,7 @@ namespace RadZen.Common.Storage
 			var path = SanitizeKey(key);
 			var container = new BlobContainerClient(options.ConnectionString, options.ContainerName);
 			await container.CreateIfNotExistsAsync();
-			var result = await container.GetBlobClient(path).DeleteIfExistsAsync();
-			return result;
+			return await container.GetBlobClient(path).DeleteIfExistsAsync();
 		}
 
 		/// <summary>
@@ -107,7 +106,7 @@ namespace RadZen.Common.Storage
 				// result when the Azure SDK package attempts to read the content length which is used by the browser
 				// to understand when the download is complete and subsequently may be incomplete downloads
 				var properties = await blob.GetPropertiesAsync();
-				var r = await blob.OpenReadAsync(0, null);
+				var contentStream = await blob.OpenReadAsync(0, null);
 
 				return new StorageObject
 				{
@@ -116,7 +115,7 @@ namespace RadZen.Common.Storage
 					ContentType = properties.Value.ContentType,
 					LastModified = properties.Value.LastModified, 
 					SizeBytes = properties.Value.ContentLength,
-					ObjectStream = r,
+					ObjectStream = contentStream,
 					VersionID = properties.Value.VersionId
 				};
 			}

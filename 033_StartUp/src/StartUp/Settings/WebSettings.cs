@@ -15,8 +15,7 @@ namespace Soltelin.Common.StartUp.Settings
 
         public static WebSettings Load()
         {
-            var config = JsonConvert.DeserializeObject<WebSettings>(new StreamReader(File.OpenRead(Path.Combine(Directory.GetCurrentDirectory(), @"websettings.json"))).ReadToEnd());
-            return config;
+            return JsonConvert.DeserializeObject<WebSettings>(new StreamReader(File.OpenRead(Path.Combine(Directory.GetCurrentDirectory(), @"websettings.json"))).ReadToEnd());
         }
     }
 

@@ -142,7 +142,7 @@ public class ServerStatus : RadzenComponentBase
 			card.AddAttribute(18, "Body", (RenderFragment)(body =>
 			{
 				body.OpenComponent<PatternflyLoading>(19);
-				body.AddAttribute(20, "Target", (object?)serverStatus);
+				body.AddAttribute(20, "Target", serverStatus);
 				body.AddAttribute(21, "ChildContent", (RenderFragment)(content =>
 				{
 					content.OpenElement(22, "div");

@@ -11,19 +11,19 @@ namespace RadZen.Common.Models
 
         public override bool RequiresValidationContext => true;
 
-        public RequiredIfAttribute(string propertyName, object requiredValue)
+        public RequiredIfAttribute(string propertyName, object otherPropertyValue)
         {
             Property = propertyName;
-            RequiredValue = requiredValue;
+            RequiredValue = otherPropertyValue;
         }
 
         protected override ValidationResult IsValid(object value, ValidationContext validationContext)
         {
             // Check if value and required value are equals..
-            var requiredValue = validationContext.ObjectType.GetProperty(Property)
+            var otherPropertyValue = validationContext.ObjectType.GetProperty(Property)
                 .GetValue(validationContext.ObjectInstance);
 
-            if ((requiredValue == null && RequiredValue == null) || (requiredValue != null && requiredValue.Equals(RequiredValue)))
+            if ((otherPropertyValue == null && RequiredValue == null) || (otherPropertyValue != null && otherPropertyValue.Equals(RequiredValue)))
             {
                 if ((value is string && string.IsNullOrEmpty(value as string))
                     || value == null)

@@ -15,10 +15,10 @@ namespace RadZen.Identity.Core.Messages
         /// <summary>
         /// Creates an instance of the <see cref="ChangeEmailMessage"/>.
         /// </summary>
-        public ChangeEmailMessage(IdentityUser user, string email)
+        public ChangeEmailMessage(IdentityUser user, string newEmail)
         {
             User = user;
-            NewEmail = email;
+            NewEmail = newEmail;
         }
     }
 }

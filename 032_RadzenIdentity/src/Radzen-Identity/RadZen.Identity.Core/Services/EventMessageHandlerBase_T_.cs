@@ -13,7 +13,7 @@ public abstract class EventMessageHandlerBase<TKey> : IDisposable
     private readonly IClientEventBus eventBus;
     private readonly Dictionary<string, ISubscriber> subscribers = new();
 
-    protected bool isDisposing;
+    protected bool isDisposed;
 
     /// <summary>
     /// Creates an instance of the <see cref="EventMessageHandlerBase{TKey}"/>.
@@ -46,9 +46,9 @@ public abstract class EventMessageHandlerBase<TKey> : IDisposable
     /// <inheritdoc />
     public void Dispose()
     {
-        if (!isDisposing)
+        if (!isDisposed)
         {
-            isDisposing = true;
+            isDisposed = true;
             foreach (var key in subscribers.Keys)
             {
                 eventBus.Unsubscribe(subscribers[key]);

@@ -42,8 +42,7 @@ public class ServerConfigurationModal : RadzenComponentBase
 		get
 		{
 			return (localAddressList ?? Enumerable.Empty<LocalAddressModel>())
-				.Select(r => new KeyValuePair<string, string>(r.IPAddress, $"{r.IPAddress} ({r.InterfaceName})"))
-				.AsEnumerable<KeyValuePair<string, string>>();
+				.Select(r => new KeyValuePair<string, string>(r.IPAddress, $"{r.IPAddress} ({r.InterfaceName})"));
 		}
 	}
 	public bool IsEditing => modal?.Shown ?? false;
