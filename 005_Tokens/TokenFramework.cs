@@ -3,7 +3,7 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 
-// Token middleware types the first commit uses but does not define (members as 005 FacebookValidationHandler and 007 Startup use them).
+// Token middleware types, with the members FacebookValidationHandler and the Interchange Startup use.
 namespace Soltelin.Common.Middleware.Tokens
 {
     public interface IValidationHandlerWithBody
@@ -48,7 +48,7 @@ namespace Soltelin.Common.Middleware.Tokens
         public string id_token { get; set; }
     }
 
-    // 007 Startup only registers these; nothing in the first commit calls a member of them.
+    // The Interchange Startup only registers these; no member of them is called.
     public interface IGenerationHandler
     {
     }

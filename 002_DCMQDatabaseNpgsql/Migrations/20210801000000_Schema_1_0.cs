@@ -6,7 +6,7 @@ using RadZen.DCMQ.Database.Services;
 
 namespace RadZen.DCMQ.Database.Npgsql.Migrations
 {
-    /// <summary>Initial tables (absent from the first commit), as Schema_1_1 expects them.</summary>
+    /// <summary>Initial tables, as Schema_1_1 expects them.</summary>
     [DbContext(typeof(ApplicationDbContext))]
     [Migration("20210801000000_Schema_1_0")]
     public class Schema_1_0 : Migration

@@ -6,7 +6,7 @@ using RadZen.DCMQ.Database.Services;
 
 namespace RadZen.DCMQ.Database.Npgsql.Migrations
 {
-    /// <summary>Steps 1.2 to 1.5 (absent from the first commit): user tables leave the model, transform rules get TagPath.</summary>
+    /// <summary>Steps 1.2 to 1.5: user tables leave the model, transform rules get TagPath.</summary>
     [DbContext(typeof(ApplicationDbContext))]
     [Migration("20230620064031_Schema_1_5")]
     public class Schema_1_5 : Migration

@@ -1,4 +1,4 @@
-// Stands in for the PInvoke.AdvApi32 package (not served): the service control manager calls 042_Installer makes.
+// Stands in for the PInvoke.AdvApi32 package (not served): the service control manager calls RadZen.Common.WindowsServiceInstaller makes.
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 

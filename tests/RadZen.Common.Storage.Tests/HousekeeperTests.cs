@@ -9,7 +9,7 @@ namespace RadZen.Common.Storage.Tests
 {
     public class HousekeeperTests
     {
-        /// <summary>Deletes oldest objects first until the total is under the threshold, as 009/043 do; stops the housekeeper after one pass.</summary>
+        /// <summary>Deletes oldest objects first until the total is under the threshold, as the Interchange and DCMQ housekeeper services do; stops the housekeeper after one pass.</summary>
         private class OldestFirstService : IHousekeeperService
         {
             public readonly CancellationTokenSource Stop = new CancellationTokenSource();

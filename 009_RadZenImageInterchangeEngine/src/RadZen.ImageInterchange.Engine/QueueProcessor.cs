@@ -39,7 +39,7 @@ namespace RadZen.ImageInterchange.Engine
         {
             get 
             {
-                var timeAgo = DateTime.UtcNow.AddHours(-24);
+                var oneDayAgo = DateTime.UtcNow.AddHours(-24);
                 var sentList = queueEntryManager.ListSentEntries();
                 var processorInfo = serviceRegistry.GetProcessorServiceInfo(processorService);
 
@@ -52,7 +52,7 @@ namespace RadZen.ImageInterchange.Engine
                     ProcessorDescription = processorInfo?.Description,
                     ErrorCount = queueEntryManager.ListErrorEntries().Count(),
                     QueuedCount = queueEntryManager.ListQueuedEntries().Count(),
-                    SentCount1Day = sentList.Where(e => e.SentDateTime > timeAgo).Count(),
+                    SentCount1Day = sentList.Where(e => e.SentDateTime > oneDayAgo).Count(),
                     SentCount = sentList.Count()
                 };
             }

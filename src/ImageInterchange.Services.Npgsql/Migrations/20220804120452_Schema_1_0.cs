@@ -4,7 +4,7 @@ using RadZen.ImageInterchange.Services.Database;
 
 namespace ImageInterchange.Services.Npgsql.Migrations
 {
-    /// <summary>PostgreSQL counterpart of 008's SQLite Schema_1_0 (column types left to the provider).</summary>
+    /// <summary>PostgreSQL counterpart of the SQLite Schema_1_0 (ImageInterchange.Services.Sqlite) (column types left to the provider).</summary>
     [DbContext(typeof(ApplicationDbContext))]
     [Migration("20220804120452_Schema_1_0")]
     public class Schema_1_0 : Migration

@@ -223,8 +223,7 @@ namespace Soltelin.Common.Services.AWSS3Service
 
                 try
                 {
-                    var response = await client.GetObjectMetadataAsync(request);
-                    return response;
+                    return await client.GetObjectMetadataAsync(request);
                 }
                 catch (AmazonS3Exception e)
                 {

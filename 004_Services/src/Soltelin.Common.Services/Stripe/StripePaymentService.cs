@@ -65,7 +65,7 @@ namespace Soltelin.Common.Services.Stripe
             {
                 decimal amount = chargeModel.Amount ?? this.options.DefaultAmount;
 
-                var create = new ChargeCreateOptions
+                var chargeOptions = new ChargeCreateOptions
                 {
                     Amount = (long)((int)(amount * 100)), // Stripe uses pennies
                     ReceiptEmail = chargeModel.ReceiptEmail,
@@ -77,10 +77,10 @@ namespace Soltelin.Common.Services.Stripe
                 this.logger.Information(
                     "REQUEST: Token {token}: {@ChargeCreateOptions}",
                     chargeModel.TokenId,
-                    create);
+                    chargeOptions);
 
                 var svc = new ChargeService();
-                Charge charge = await svc.CreateAsync(create);
+                Charge charge = await svc.CreateAsync(chargeOptions);
 
                 this.logger.Information(
                     "SUCCESS: Token {token}: {@StripeCharge}",

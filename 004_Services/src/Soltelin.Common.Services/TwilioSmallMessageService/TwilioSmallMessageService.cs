@@ -33,8 +33,8 @@ namespace Soltelin.Common.Services.TwilioSmallMessageService
                 { "Body", body }
 
             };
-            NetworkCredential authentication = new NetworkCredential(options.GetAccountSID(), options.GetAuthToken());
-            HttpClientHandler handler = new HttpClientHandler {Credentials = authentication};
+            NetworkCredential credentials = new NetworkCredential(options.GetAccountSID(), options.GetAuthToken());
+            HttpClientHandler handler = new HttpClientHandler {Credentials = credentials};
             using (var client = new HttpClient(handler))
             {
                 var req = new FormUrlEncodedContent(dict);

@@ -151,7 +151,6 @@ public class CStoreService : DicomService, IDicomServiceProvider, IDicomService,
         string entryID = Guid.NewGuid().ToString();
         string studyUid = request.Dataset.GetString(DicomTag.StudyInstanceUID).Trim();
         string instUid = request.SOPInstanceUID.UID.Trim();
-        string cleanedSopInstanceUID = StoragePathHelper.ResolveImageFilename(entryID, instUid);
         string path = StoragePathHelper.ResolveImageFilePath(studyUid, entryID, instUid);
         
         bool exists = await storageServiceManager.GetStorageService().ObjectExists(path);

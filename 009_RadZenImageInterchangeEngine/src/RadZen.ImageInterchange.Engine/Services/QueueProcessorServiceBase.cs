@@ -23,10 +23,8 @@ public abstract class QueueProcessorServiceBase : IQueueProcessorService
 
     public virtual ErrorNotificationModel? HandleError(QueueEntryModel entry, Exception e)
     {
-        if (e is NotificationException && entry.RetriesLeft <= 0)
+        if (e is NotificationException notificationException && entry.RetriesLeft <= 0)
         {
-            var e2 = (NotificationException)e;
-
             return new ErrorNotificationModel()
             {
                 ErrorMessage = e.Message,
@@ -34,8 +32,8 @@ public abstract class QueueProcessorServiceBase : IQueueProcessorService
                 PatientID = !string.IsNullOrEmpty(entry.PatientID) ? entry.PatientID : "N/A",
                 PatientSex = !string.IsNullOrEmpty(entry.PatientSex) ? entry.PatientSex : "N/A",
                 PatientName = !string.IsNullOrEmpty(entry.PatientName) ? entry.PatientName : "N/A",
-                PatientBirthDate = GetDatasetDateTime(e2.Dataset, DicomTag.PatientBirthDate, DicomTag.PatientBirthTime),
-                StudyDateTime = GetDatasetDateTime(e2.Dataset, DicomTag.StudyDate, DicomTag.StudyTime)
+                PatientBirthDate = GetDatasetDateTime(notificationException.Dataset, DicomTag.PatientBirthDate, DicomTag.PatientBirthTime),
+                StudyDateTime = GetDatasetDateTime(notificationException.Dataset, DicomTag.StudyDate, DicomTag.StudyTime)
             };
         }
 

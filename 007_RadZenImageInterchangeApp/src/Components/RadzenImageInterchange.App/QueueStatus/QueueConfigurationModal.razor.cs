@@ -96,17 +96,17 @@ namespace RadZen.ImageInterchange.App.Components.QueueStatus
 		/// <returns></returns>
 		private async Task LoadConfigurationAsync()
 		{
-			var configuration = QueueManager.GetQueueConfiguration();
-			if (configuration != null)
+			var queueConfiguration = QueueManager.GetQueueConfiguration();
+			if (queueConfiguration != null)
 			{
 				this.configuration = new EditQueueConfigurationModel
 				{
-					ProcessorTypeID = configuration.ProcessorTypeID,
-					RunIntervalSeconds = configuration.RunIntervalSeconds,
-					MaxRetries = configuration.MaxRetries
+					ProcessorTypeID = queueConfiguration.ProcessorTypeID,
+					RunIntervalSeconds = queueConfiguration.RunIntervalSeconds,
+					MaxRetries = queueConfiguration.MaxRetries
 				};
 
-				if (configuration.ProcessorTypeID == "cliniko")
+				if (queueConfiguration.ProcessorTypeID == "cliniko")
 				{
 					var config = QueueManager.GetQueueProcessorConfiguration() as ClinikoProcessorConfigurationModel;
 					this.configuration.APIEndpoint = config?.APIEndpoint;
@@ -118,7 +118,7 @@ namespace RadZen.ImageInterchange.App.Components.QueueStatus
 					this.configuration.PatientMatchingRules = config?.PatientMatchingRules?.OrderBy(r => r.Sequence).ToList();
 				}
 
-				if (configuration.ProcessorTypeID == "image-export")
+				if (queueConfiguration.ProcessorTypeID == "image-export")
 				{
 					var config = QueueManager.GetQueueProcessorConfiguration() as ImageExportProcessorConfigurationModel;
 					this.configuration.ExportImageFormat = config?.ExportImageFormat;

@@ -218,10 +218,10 @@ namespace RadZen.ImageInterchange.Engine.Services
                             {
                                 var patientNameParts = !string.IsNullOrEmpty(patientNameRaw) ? ParsePatientName(patientNameRaw) : null;
 
-                                DateTime? pdob = string.IsNullOrEmpty(patientBirthDate) ? null : (DateTime?)(DateTime.TryParseExact(patientBirthDate, "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out var parsedDob) ? parsedDob : throw new InvalidDataException($"DICOM image Patient Birth Date [{patientBirthDate}] is invalid."));
-                                if(pdob != null)
+                                DateTime? birthDate = string.IsNullOrEmpty(patientBirthDate) ? null : (DateTime?)(DateTime.TryParseExact(patientBirthDate, "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out var parsedDob) ? parsedDob : throw new InvalidDataException($"DICOM image Patient Birth Date [{patientBirthDate}] is invalid."));
+                                if(birthDate != null)
                                 {
-                                    pdob = DateTime.SpecifyKind(pdob.Value, DateTimeKind.Utc);
+                                    birthDate = DateTime.SpecifyKind(birthDate.Value, DateTimeKind.Utc);
                                 }
 
                                 if (patientNameParts == null || (string.IsNullOrEmpty(patientNameParts[0]) && string.IsNullOrEmpty(patientNameParts[1])))
@@ -229,7 +229,7 @@ namespace RadZen.ImageInterchange.Engine.Services
                                     throw new InvalidDataException("DICOM image is missing Patient Name.");
                                 }
 
-                                if (pdob == null)
+                                if (birthDate == null)
                                 {
                                     throw new InvalidDataException("DICOM image is missing Patient Birth Date.");
                                 }
@@ -239,7 +239,7 @@ namespace RadZen.ImageInterchange.Engine.Services
                                     throw new InvalidDataException("DICOM image is missing Patient Sex.");
                                 }
 
-                                var matches = await client.FindPatientByNameBirthDate(patientNameParts[0], patientNameParts[1], pdob.Value);
+                                var matches = await client.FindPatientByNameBirthDate(patientNameParts[0], patientNameParts[1], birthDate.Value);
 
                                 if (matches.patients != null)
                                 {

@@ -97,10 +97,10 @@ namespace RadZen.ImageInterchange.App.Components.QueueManager
         {
             CancelAllPolling();
 
-            var cancellationToken = new CancellationTokenSource();
-            pollingCancellationTokens.Add(cancellationToken);
+            var cancellationTokenSource = new CancellationTokenSource();
+            pollingCancellationTokens.Add(cancellationTokenSource);
 
-            while (!cancellationToken.IsCancellationRequested)
+            while (!cancellationTokenSource.IsCancellationRequested)
             {
                 try
                 {
@@ -108,7 +108,7 @@ namespace RadZen.ImageInterchange.App.Components.QueueManager
                 }
                 catch (Exception)
                 {
-                    cancellationToken.Cancel();
+                    cancellationTokenSource.Cancel();
                 }
 
                 // Wait for specified interval before doing another one
@@ -118,9 +118,9 @@ namespace RadZen.ImageInterchange.App.Components.QueueManager
 
         private void CancelAllPolling()
         {
-            foreach (var cancellationToken in pollingCancellationTokens)
+            foreach (var cancellationTokenSource in pollingCancellationTokens)
             {
-                cancellationToken.Cancel();
+                cancellationTokenSource.Cancel();
             }
         }
 
@@ -189,13 +189,13 @@ namespace RadZen.ImageInterchange.App.Components.QueueManager
                         (!string.IsNullOrEmpty(e.StudyID) && e.StudyID.ToLowerInvariant().Contains(filter)));
                 }
 
-                var list2 = list.Skip(args.Page * args.PageSize).Take(args.PageSize);
+                var pageItems = list.Skip(args.Page * args.PageSize).Take(args.PageSize);
 
                 return new DataPageLoadResult<QueueEntryModel>()
                 {
                     Page = args.Page,
                     PageSize = args.PageSize,
-                    Items = list2,
+                    Items = pageItems,
                     TotalRecords = list.Count()
                 };
             }
