@@ -12,7 +12,7 @@ namespace RadZen.Common.ClinikoAPI
         Task<Patient> GetPatientByOldReferenceId(string id);
         Task<PatientList> FindPatientByNameBirthDate(string lastname, string firstname, DateTime birthDate);
         Task<PatientAttachmentList> ListPatientAttachmentsForPatient(long patientId);
-        Task DeletePatientAttachment(long attachement_id);
+        Task DeletePatientAttachment(long attachmentId);
         Task<PatientAttachment> UploadPatientAttachment(long patientId, string filename, Stream attachment, string description = null);
     }
 }

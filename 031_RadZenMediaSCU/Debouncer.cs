@@ -19,7 +19,7 @@ namespace RadZen.MediaSCU.UI
             };
         }
 
-        public void Debouce(Action action)
+        public void Debounce(Action action)
         {
             pendingAction = action;
             timer.Stop();

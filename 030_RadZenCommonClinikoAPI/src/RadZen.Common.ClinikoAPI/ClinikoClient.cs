@@ -388,7 +388,7 @@ namespace RadZen.Common.ClinikoAPI
                 description = description
             };
 
-            string uri = BuildUri($"{SchemaNames.PATIENT_ATTACHMENTS}");
+            string uri = BuildUri(SchemaNames.PATIENT_ATTACHMENTS);
             var request = CreateRequest(HttpMethod.Post, uri, model);
 
             using HttpResponseMessage response = await client.SendAsync(request);
@@ -404,9 +404,9 @@ namespace RadZen.Common.ClinikoAPI
             return await GetEntity<PatientAttachment>(SchemaNames.PATIENT_ATTACHMENTS, id);
         }
 
-        public async Task DeletePatientAttachment(long attachement_id)
+        public async Task DeletePatientAttachment(long attachmentId)
         {
-            string uri = BuildUri($"{SchemaNames.PATIENT_ATTACHMENTS}/{attachement_id}");
+            string uri = BuildUri($"{SchemaNames.PATIENT_ATTACHMENTS}/{attachmentId}");
             await DeleteEntity(uri);
         }
 
@@ -435,14 +435,14 @@ namespace RadZen.Common.ClinikoAPI
 
         public async Task<AppointmentList> ListBusinessAppointments(long businessId, IEnumerable<string> filters = null, int page = 0, int pageSize = 0)
         {
-            AppointmentList bal = new AppointmentList();
+            AppointmentList businessAppointments = new AppointmentList();
             List<IAppointment> appointments = new List<IAppointment>();
 
             var filtersHashset = filters?.ToHashSet() ?? new HashSet<string>();
             filtersHashset.Add($"business_id:={businessId}");
 
             var groupAppointments = await ListGroupAppointments(filtersHashset);
-            bal.total_entries += groupAppointments.total_entries;
+            businessAppointments.total_entries += groupAppointments.total_entries;
             while (groupAppointments is not null)
             {
                 appointments.AddRange(groupAppointments.group_appointments);
@@ -450,7 +450,7 @@ namespace RadZen.Common.ClinikoAPI
             }
 
             var individualAppointments = await ListIndividualAppointments(filtersHashset);
-            bal.total_entries += individualAppointments.total_entries;
+            businessAppointments.total_entries += individualAppointments.total_entries;
             while (individualAppointments is not null)
             {
                 appointments.AddRange(individualAppointments.individual_appointments);
@@ -460,8 +460,8 @@ namespace RadZen.Common.ClinikoAPI
             var allAppointments = appointments.OrderBy(a => a.starts_at).AsEnumerable();
             if (pageSize > 0)
                 allAppointments = allAppointments.Skip((page - 1) * pageSize).Take(pageSize);
-            bal.appointments = allAppointments.ToList();
-            return bal;
+            businessAppointments.appointments = allAppointments.ToList();
+            return businessAppointments;
         }
 
         #endregion
@@ -540,9 +540,9 @@ namespace RadZen.Common.ClinikoAPI
             return await GetEntity<Practitioner>(SchemaNames.PRACTITIONERS, id);
         }
 
-        public async Task<PractitionerReferenceNumberList> ListPractitionerReferenceNumbers(long pracitionerId)
+        public async Task<PractitionerReferenceNumberList> ListPractitionerReferenceNumbers(long practitionerId)
         {
-            string uri = BuildUri($"{SchemaNames.PRACTITIONERS}/{pracitionerId}/practitioner_reference_numbers");
+            string uri = BuildUri($"{SchemaNames.PRACTITIONERS}/{practitionerId}/practitioner_reference_numbers");
             return await ListEntities<PractitionerReferenceNumberList>(uri);
         }
         #endregion

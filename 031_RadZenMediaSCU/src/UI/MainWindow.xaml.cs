@@ -196,7 +196,7 @@ namespace RadZen.MediaSCU.UI
 
         void UpdateQueueEntries(QueueEntriesChangedEventArgs eventArgs)
         {
-            debouncer.Debouce(() =>
+            debouncer.Debounce(() =>
             {
                 try
                 {
@@ -215,7 +215,7 @@ namespace RadZen.MediaSCU.UI
 
         void RefreshQueueEntryGrid()
         {
-            debouncer.Debouce(() =>
+            debouncer.Debounce(() =>
             {
                 try
                 {

@@ -87,17 +87,17 @@ public class FileStorageService : IStorageService
     public async Task<bool> DeleteObject(string key)
     {
         var path = NormalisePath(key);
-        var rootDir = Path.GetDirectoryName(path);
+        var directory = Path.GetDirectoryName(path);
 
         File.Delete(path);
 
-        var filesRemaining = Directory.GetFiles(rootDir);
+        var filesRemaining = Directory.GetFiles(directory);
         // Attempt to prune the directory.
         if (filesRemaining.Length == 0
-            && Directory.GetDirectories(rootDir).Length == 0
-            && rootDir != NormalisePath(GetStoragePath()))
+            && Directory.GetDirectories(directory).Length == 0
+            && directory != NormalisePath(GetStoragePath()))
         {
-            Directory.Delete(rootDir);
+            Directory.Delete(directory);
         }
 
         await Task.Yield();
@@ -109,14 +109,13 @@ public class FileStorageService : IStorageService
         var path = NormalisePath(key);
         await Task.Yield();
         var fileInfo = new FileInfo(path);
-        var objectContent = new StorageObject
+        return new StorageObject
         {
             Key = path,
             LastModified = fileInfo.LastWriteTimeUtc,
             SizeBytes = fileInfo.Length,
             ObjectStream = File.OpenRead(NormalisePath(key))
         };
-        return objectContent;
     }
 
     public async Task<IEnumerable<StorageObjectMetadata>> ListObjects(string path, bool recursive = false)
@@ -152,12 +151,12 @@ public class FileStorageService : IStorageService
     public async Task<StorageObjectMetadata> PutObject(string key, Stream stream)
     {
         var path = NormalisePath(key);
-        var output = Path.GetDirectoryName(path);
+        var directory = Path.GetDirectoryName(path);
 
         // Create the object's directory if it doesn't exist.
-        if (!Directory.Exists(output))
+        if (!Directory.Exists(directory))
         {
-            Directory.CreateDirectory(output);
+            Directory.CreateDirectory(directory);
         }
 
         using (FileStream fileStream = File.Create(path))
@@ -168,14 +167,12 @@ public class FileStorageService : IStorageService
         }
 
         var fileInfo = new FileInfo(path);
-        var objectMetadata = new StorageObjectMetadata
+        return new StorageObjectMetadata
         {
             Key = key,
             LastModified = fileInfo.LastWriteTimeUtc,
             SizeBytes = fileInfo.Length
         };
-
-        return objectMetadata;
     }
 
     public async Task<bool> ObjectExists(string key)
@@ -199,16 +196,16 @@ public class FileStorageService : IStorageService
         if (subDirs.Count() > 0)
         {
             var subDirContents = await Task.WhenAll(subDirs.Select(d => WalkDirectory(d)).ToArray());
-            foreach (var subdir in subDirContents)
+            foreach (var subDirFiles in subDirContents)
             {
-                result.AddRange(subdir);
+                result.AddRange(subDirFiles);
             }
         }
 
         // If this directory wasn't the root folder and doesn't contain files or subdirs, then
         // remove it from the filesystem.
-        var files2Check = Directory.GetFiles(dir);
-        if (NormalisePath(dir) != NormalisePath(GetStoragePath()) && files2Check.Count() <= 0 && subDirs.Count() <= 0)
+        var remainingFiles = Directory.GetFiles(dir);
+        if (NormalisePath(dir) != NormalisePath(GetStoragePath()) && remainingFiles.Count() <= 0 && subDirs.Count() <= 0)
         {
             Directory.Delete(dir);
         }

@@ -176,8 +176,8 @@ namespace RadZen.MediaSCU.Engine
                 }
             }
 
-            var path2 = Directory.EnumerateDirectories(path);
-            foreach (var subPath in path2)
+            var subDirectories = Directory.EnumerateDirectories(path);
+            foreach (var subPath in subDirectories)
             {
                 ScanFolder(subPath);
             }

@@ -188,12 +188,12 @@ namespace RadZen.MediaSCU.Engine
 
                 var modality = dicomFile.Dataset.GetSingleValueOrDefault<string>(DicomTag.Modality, null)?.Trim();
 
-                var queuedEntries = this.ActiveQueueEntries
+                var existingEntries = this.ActiveQueueEntries
                     .Where(r => r.Filename == filename && r.Status == QueueStatus.None && r.ProfileID == profile.ProfileID)
                     .ToList();
-                foreach (var queuedEntry in queuedEntries)
+                foreach (var existingEntry in existingEntries)
                 {
-                    this.RemoveQueuedEntry(queuedEntry);
+                    this.RemoveQueuedEntry(existingEntry);
                 }
 
                 var entry = new QueueEntryModel()
@@ -238,14 +238,14 @@ namespace RadZen.MediaSCU.Engine
 
         public void QueueAllForSend(DestinationProfile destinationProfile)
         {
-            var queuedEntries = this.ActiveQueueEntries
+            var nextUnqueuedEntry = this.ActiveQueueEntries
                 .FirstOrDefault(q => q.Status == QueueStatus.None);
 
             // Set all eligible to queued
-            while (queuedEntries != null)
+            while (nextUnqueuedEntry != null)
             {
-                this.QueueForSend(queuedEntries, destinationProfile);
-                queuedEntries = this.ActiveQueueEntries.FirstOrDefault(q => q.Status == QueueStatus.None);
+                this.QueueForSend(nextUnqueuedEntry, destinationProfile);
+                nextUnqueuedEntry = this.ActiveQueueEntries.FirstOrDefault(q => q.Status == QueueStatus.None);
             }
         }
 

@@ -129,7 +129,7 @@ namespace RadZen.MediaSCU.Engine
 
         private async Task ProcessTask()
         {
-            var sender = new DicomSender();
+            var dicomSender = new DicomSender();
 
             while (this.continueWork)
             {
@@ -172,12 +172,12 @@ namespace RadZen.MediaSCU.Engine
                                         var profile = this.destinationProfileManager.GetDestinationProfile(entry.ProfileID);
                                         try
                                         {
-                                            await sender.SendEcho(profile);
+                                            await dicomSender.SendEcho(profile);
 
                                             this.OnSendStarted(new SendStartedEventArgs(entry));
 
                                             this.logger.LogInformation($"Processing next queue entry.");
-                                            entry = await sender.SendEntry(profile, entry);
+                                            entry = await dicomSender.SendEntry(profile, entry);
 
                                             this.OnSendComplete(new SendCompleteEventArgs(entry));
                                         }
@@ -233,9 +233,9 @@ namespace RadZen.MediaSCU.Engine
             foreach (var sendingEntry in sendingEntries)
             {
                 var profile = this.destinationProfileManager.GetDestinationProfile(sendingEntry.ProfileID);
-                var timeoutValue = DateTime.UtcNow.AddSeconds(-(profile?.SendTimeoutSecs ?? 0) * 2).Ticks;
+                var stalledBeforeTicks = DateTime.UtcNow.AddSeconds(-(profile?.SendTimeoutSecs ?? 0) * 2).Ticks;
 
-                if (profile != null && sendingEntry.SentDateTime < timeoutValue)
+                if (profile != null && sendingEntry.SentDateTime < stalledBeforeTicks)
                 {
                     sendingEntry.Status = QueueStatus.Error;
                     sendingEntry.ErrorMessage = "Transmission stalled.";

@@ -84,7 +84,7 @@ namespace RadZen.Identity.UI.Components.UserManagement
                 if (!roleLookup.ContainsKey(user.Id))             
                 {
                     var roles = await UserManager.GetRolesAsync(user);
-                    roleLookup.Add(user.Id, roles.AsEnumerable());
+                    roleLookup.Add(user.Id, roles);
                 }
             }
             return new Soltelin.Patternfly.Models.DataPageLoadResult<IdentityUser>

@@ -24,7 +24,7 @@ public class ChangeEmailModal : RadzenComponentBase
     {
         builder.OpenComponent<PatternflyEditModal> ( 0 );
         builder.AddAttribute ( 1, "CreateOnShow", true );
-        builder.AddAttribute ( 2, "Model", (object)model );
+        builder.AddAttribute ( 2, "Model", model );
         builder.AddAttribute ( 3, "OnValidSubmit", EventCallback.Factory.Create<EditContext> ( this, Submit ) );
         builder.AddAttribute ( 4, "Annotations", (RenderFragment)( annotations =>
         {
