@@ -48,7 +48,7 @@ namespace Dicom
             {
                 throw new DicomDataException($"Index {index} out of range for {Tag} ({Count} values)");
             }
-            object v = Text != null ? Strings()[index] : Natural(index);
+            object v = Text != null ? Strings()[index] : BinaryValue(index);
             return (T)Convert(v, typeof(T), vr);
         }
 
@@ -58,11 +58,11 @@ namespace Dicom
         {
             if (Text.Length == 0) return Array.Empty<string>();
             string[] values = vr.IsSingleValueText ? new[] { Text } : Text.Split('\\');
-            bool trimStart = vr == DicomVR.DS || vr == DicomVR.IS || vr == DicomVR.UI || vr == DicomVR.AE || vr == DicomVR.CS;
-            return values.Select(s => trimStart ? s.Trim(' ', '\0') : s.TrimEnd(' ', '\0')).ToArray();
+            bool trimBothEnds = vr == DicomVR.DS || vr == DicomVR.IS || vr == DicomVR.UI || vr == DicomVR.AE || vr == DicomVR.CS;
+            return values.Select(s => trimBothEnds ? s.Trim(' ', '\0') : s.TrimEnd(' ', '\0')).ToArray();
         }
 
-        private object Natural(int i)
+        private object BinaryValue(int i)
         {
             ReadOnlySpan<byte> b = Buffer.AsSpan(i * vr.UnitSize);
             switch (vr.Code)

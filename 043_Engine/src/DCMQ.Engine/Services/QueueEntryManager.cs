@@ -107,13 +107,13 @@ namespace RadZen.DCMQ.Engine.Services
 
                 if (!string.IsNullOrEmpty(search))
                 {
-                    string _search = search.ToLowerInvariant();
+                    string searchLower = search.ToLowerInvariant();
                     queueEntries = queueEntries.Where(e =>
-                        (!String.IsNullOrEmpty(e.PatientID) && e.PatientID.ToLower().Contains(_search)) ||
-                        (!String.IsNullOrEmpty(e.PatientName) && e.PatientName.ToLower().Contains(_search)) ||
-                        (!String.IsNullOrEmpty(e.StudyID) && e.StudyID.ToLower().Contains(_search)) ||
-                        (!String.IsNullOrEmpty(e.SourceAETitle) && e.SourceAETitle.ToLower().Contains(_search)) ||
-                        (!String.IsNullOrEmpty(e.DestAETitle) && e.DestAETitle.ToLower().Contains(_search))
+                        (!String.IsNullOrEmpty(e.PatientID) && e.PatientID.ToLower().Contains(searchLower)) ||
+                        (!String.IsNullOrEmpty(e.PatientName) && e.PatientName.ToLower().Contains(searchLower)) ||
+                        (!String.IsNullOrEmpty(e.StudyID) && e.StudyID.ToLower().Contains(searchLower)) ||
+                        (!String.IsNullOrEmpty(e.SourceAETitle) && e.SourceAETitle.ToLower().Contains(searchLower)) ||
+                        (!String.IsNullOrEmpty(e.DestAETitle) && e.DestAETitle.ToLower().Contains(searchLower))
                     );
                 }
 
@@ -271,15 +271,15 @@ namespace RadZen.DCMQ.Engine.Services
                                 throw new Exception("Assigned queue must be specified.");
                             }
 
-                            var p = db.QueueDefinitions.SingleOrDefault(r => r.QueueID == model.TargetQueueID);
-                            if (p == null)
+                            var targetQueue = db.QueueDefinitions.SingleOrDefault(r => r.QueueID == model.TargetQueueID);
+                            if (targetQueue == null)
                             {
                                 throw new Exception("Invalid queue.");
                             }
 
-                            data.QueueID = p.QueueID;
+                            data.QueueID = targetQueue.QueueID;
                             data.Status = QueueStatus.Queued;
-                            data.RetriesLeft = p.MaxRetries;
+                            data.RetriesLeft = targetQueue.MaxRetries;
                         }
                         else
                         {
@@ -329,8 +329,7 @@ namespace RadZen.DCMQ.Engine.Services
             {
                 var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
 
-                string? _queueId = queueId;
-                if (db.QueueEntries.AsNoTracking().FirstOrDefault(r => r.QueueID == _queueId && r.QueueEntryID == entryId) == null)
+                if (db.QueueEntries.AsNoTracking().FirstOrDefault(r => r.QueueID == queueId && r.QueueEntryID == entryId) == null)
                 {
                     throw new Exception("Not found.");
                 }

@@ -339,9 +339,9 @@ namespace RadZen.DCMQ.Engine
                                 .Select(r => new EmailEnvelope(r.Name, r.EmailAddress))
                         });
                     }
-                    catch (Exception clientEx)
+                    catch (Exception notificationEx)
                     {
-                        logger.LogWarning(clientEx, "[{QueueName}] Unable to send destination notification.", queueDef.Name);
+                        logger.LogWarning(notificationEx, "[{QueueName}] Unable to send destination notification.", queueDef.Name);
                     }
                 }
 
@@ -368,9 +368,9 @@ namespace RadZen.DCMQ.Engine
                                 .Select(r => new EmailEnvelope(r.Name, r.EmailAddress))
                         });
                     }
-                    catch (Exception clientEx)
+                    catch (Exception notificationEx)
                     {
-                        logger.LogWarning(clientEx, "[{QueueName}] Unable to send destination notification.", queueDef.Name);
+                        logger.LogWarning(notificationEx, "[{QueueName}] Unable to send destination notification.", queueDef.Name);
                     }
                 }
 

@@ -41,8 +41,7 @@ namespace RadZen.DCMQ.Engine
         /// <returns>The queue processor, if it exists, otherwise null is returned.</returns>
         public OutboundQueueProcessor? GetProcessor(string queueId)
         {
-            var processor = Processors.Where(p => p.QueueID == queueId).SingleOrDefault();
-            return processor;
+            return Processors.Where(p => p.QueueID == queueId).SingleOrDefault();
         }
 
         /// <summary>

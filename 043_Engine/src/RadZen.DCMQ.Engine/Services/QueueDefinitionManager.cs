@@ -114,9 +114,9 @@ namespace RadZen.DCMQ.Engine.Services
                 data.EnableTCPNoDelay = model.EnableTCPNoDelay;
                 data.MaxPDVsPerPDU = model.MaxPDVsPerPDU;
                 data.MaxRetries = model.MaxRetries;
-                data.MinSendDurationSecs = (long)model.MinSendDurationSecs;
+                data.MinSendDurationSecs = model.MinSendDurationSecs;
                 data.TransmissionRate = model.TransmissionRate;
-                data.SendTimeoutSecs = (long)model.SendTimeoutSecs;
+                data.SendTimeoutSecs = model.SendTimeoutSecs;
                 data.IdleEchoIntervalSecs = model.IdleEchoIntervalSecs;
                 data.IdleWaitIntervalMillisecs = model.IdleWaitIntervalMillisecs;
 

@@ -14,7 +14,7 @@ using RadZen.Common.StartUp;
 using Dicom;
 using Dicom.Network;
 
-using FO_DicomServer = RadZen.Common.DicomServer.IRadzenDicomServer;
+using RadZen.Common.DicomServer;
 using RadZen.DCMQ.Models;
 using RadZen.DCMQ.Engine.Services;
 
@@ -23,7 +23,7 @@ namespace RadZen.DCMQ.Engine
     public class DCMQEngine : IDCMQEngine, IApplicationEngine
     {
         private readonly ILogger _Logger;
-        private readonly FO_DicomServer _InboundServer;
+        private readonly IRadzenDicomServer _InboundServer;
         private readonly IHousekeeper _Housekeeper;
         private readonly ILicenseChecker _LicenseChecker;
         private readonly QueueDefinitionManager _QueueDefManager;
@@ -36,7 +36,7 @@ namespace RadZen.DCMQ.Engine
         private readonly Dictionary<string, CancellationToken> _ProcessorCancellationTokens = new Dictionary<string, CancellationToken>();
 
         public DCMQEngine(ILogger<DCMQEngine> logger, QueueDefinitionManager queueDefManager, QueueEntryManager queueEntryManager, RoutingRuleManager routingRuleManager, QueueProcessorManager processorManager, 
-            ILicenseChecker licenseChecker, FO_DicomServer inboundServer, IHousekeeper housekeeper, DesktopNetworkManager networkManager)
+            ILicenseChecker licenseChecker, IRadzenDicomServer inboundServer, IHousekeeper housekeeper, DesktopNetworkManager networkManager)
         {
             _Logger = logger;
             logger.LogInformation("Initialising DCMQEngine instance.");

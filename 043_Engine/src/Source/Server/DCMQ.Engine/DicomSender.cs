@@ -76,17 +76,17 @@ namespace RadZen.DCMQ.Engine
             { Options = Options };
             client.NegotiateAsyncOps(_QueueDef.MaxAsyncOpsInvoked, _QueueDef.MaxAsyncOpsPerformed);
 
-            client.AssociationRejected += (req, resp) =>
+            client.AssociationRejected += (sender, args) =>
             {
-                _Logger.LogWarning("[{QueueName}] Association rejected. Reason: {Reason}.", _QueueDef.Name, resp.Reason);
+                _Logger.LogWarning("[{QueueName}] Association rejected. Reason: {Reason}.", _QueueDef.Name, args.Reason);
             };
 
-            client.AssociationAccepted += (req, resp) =>
+            client.AssociationAccepted += (sender, args) =>
             {
                 _Logger.LogInformation("[{QueueName}] Association accepted.", _QueueDef.Name);
             };
 
-            client.AssociationReleased += (req, resp) =>
+            client.AssociationReleased += (sender, args) =>
             {
                 _Logger.LogInformation("[{QueueName}] Association released.", _QueueDef.Name);
             };
@@ -227,11 +227,11 @@ namespace RadZen.DCMQ.Engine
 
             try
             {
-                StorageObject so = await _StorageServiceManager.GetStorageService().GetObject(filename);
-                objectStream = so.ObjectStream;
+                StorageObject storageObject = await _StorageServiceManager.GetStorageService().GetObject(filename);
+                objectStream = storageObject.ObjectStream;
 
                 // Checking if the stream is gzipped
-                if (filename.EndsWith(".gz") && so.ObjectStream != null)
+                if (filename.EndsWith(".gz") && storageObject.ObjectStream != null)
                 {
                     // Creating a temporary file
                     var tempFile = Guid.NewGuid().ToString() + ".dcm";
@@ -241,16 +241,16 @@ namespace RadZen.DCMQ.Engine
                     objectStream = new FileStream(tempFilePath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
                     // Decompressing the Gzipped stream to a temporary file
-                    using (var gzStream = new GZipStream(so.ObjectStream, CompressionMode.Decompress, true))
+                    using (var gzStream = new GZipStream(storageObject.ObjectStream, CompressionMode.Decompress, true))
                     {
                         await gzStream.CopyToAsync(objectStream);
-                        await so.ObjectStream.FlushAsync();
+                        await storageObject.ObjectStream.FlushAsync();
                         gzStream.Close();
                     }
 
                     // Rewinding the temporary file and closing the source stream
                     objectStream.Seek(0, SeekOrigin.Begin);
-                    so.ObjectStream.Close();
+                    storageObject.ObjectStream.Close();
                 }
 
                 if (objectStream == null)
@@ -367,7 +367,7 @@ namespace RadZen.DCMQ.Engine
             if (_QueueDef.DataTransformRules != null && _QueueDef.DataTransformRules.Any())
             {
                 _Logger.LogInformation("[{QueueName}] Applying data transform rules.", _QueueDef.Name);
-                DicomDataTransformer dcmTransformer = new DicomDataTransformer(_QueueDef.DataTransformRules.Select(r => r as IDicomDataTransformRule).ToList());
+                DicomDataTransformer dcmTransformer = new DicomDataTransformer(_QueueDef.DataTransformRules.ToList<IDicomDataTransformRule>());
 
                 dcmTransformer.Transform(null, dataset, transformVariables);
             }

@@ -163,10 +163,10 @@ namespace RadZen.Common.WindowsServiceInstaller
                             $"Failed to stop service [{serviceName}]. {GetError()}");
                     }
 
-                    var t = DateTime.Now;
+                    var waitStart = DateTime.Now;
                     while (serviceStatus.dwCurrentState == ServiceState.SERVICE_STOP_PENDING)
                     {
-                        if ((DateTime.Now - t).TotalSeconds > 10)
+                        if ((DateTime.Now - waitStart).TotalSeconds > 10)
                         {
                             throw new TimeoutException(
                                 $"Timed out waiting for service [{serviceName}] to stop.");
