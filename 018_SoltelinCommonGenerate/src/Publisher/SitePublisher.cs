@@ -69,7 +69,7 @@ namespace Soltelin.Common.Generate.Publisher
                 HTML.HTMLDocument content = document.Value.ContentAsDocument;
                 if(content != null)
                 {
-                    await TranformDocument(document.Value.Path, context.Resources, content, resourceQueue);
+                    await TransformDocument(document.Value.Path, context.Resources, content, resourceQueue);
 
 
                     await storageLoader.Save(path, "<!DOCTYPE html>\r\n" + content.ToString());
@@ -283,7 +283,7 @@ namespace Soltelin.Common.Generate.Publisher
             }
         }
 
-        private async Task TranformDocument(TraversablePath sourcePath, IEnumerable<TraversablePath> resources, HTML.HTMLDocument document, Queue<PublishableItem> queue)
+        private async Task TransformDocument(TraversablePath sourcePath, IEnumerable<TraversablePath> resources, HTML.HTMLDocument document, Queue<PublishableItem> queue)
         {
             HashSet<string> scriptInclusions = new HashSet<string>();
 
@@ -298,7 +298,7 @@ namespace Soltelin.Common.Generate.Publisher
                     {
                         if (!scriptInclusions.Contains(srcAttribute.Value))
                         {
-                            TranformResourceAttribute(resources, srcAttribute);
+                            TransformResourceAttribute(resources, srcAttribute);
                             scriptInclusions.Add(srcAttribute.Value);
                         }
                         else
@@ -314,7 +314,7 @@ namespace Soltelin.Common.Generate.Publisher
                     {
                         if (!scriptInclusions.Contains(hrefAttribute.Value))
                         {
-                            TranformResourceAttribute(resources, hrefAttribute);
+                            TransformResourceAttribute(resources, hrefAttribute);
                             scriptInclusions.Add(hrefAttribute.Value);
                         }
                         else
@@ -328,7 +328,7 @@ namespace Soltelin.Common.Generate.Publisher
                     var srcAttribute = checkElement.Attribute("src");
                     if (srcAttribute != null)
                     {
-                        TranformResourceAttribute(resources, srcAttribute);
+                        TransformResourceAttribute(resources, srcAttribute);
                     }
                 }
                 if (checkElement != null && checkElement.Name.Equals("style", StringComparison.CurrentCultureIgnoreCase))
@@ -351,13 +351,13 @@ namespace Soltelin.Common.Generate.Publisher
                     var hrefAttribute = checkElement.Attribute("href");
                     if (hrefAttribute != null)
                     {
-                        await TranformPageAttribute(sourcePath, hrefAttribute);
+                        await TransformPageAttribute(sourcePath, hrefAttribute);
                     }
                 }
             }
         }
 
-        private async Task TranformPageAttribute(TraversablePath sourcePath, HTML.HTMLAttribute attribute)
+        private async Task TransformPageAttribute(TraversablePath sourcePath, HTML.HTMLAttribute attribute)
         {
             string href = attribute.Value;
             if (href.Contains("://") || href.StartsWith("//") || href.StartsWith("#"))
@@ -417,7 +417,7 @@ namespace Soltelin.Common.Generate.Publisher
             }
         }
 
-        private void TranformResourceAttribute(IEnumerable<TraversablePath> resources, HTML.HTMLAttribute attribute)
+        private void TransformResourceAttribute(IEnumerable<TraversablePath> resources, HTML.HTMLAttribute attribute)
         {
             string href = attribute.Value;
             if (href.Contains("://") || href.StartsWith("//"))

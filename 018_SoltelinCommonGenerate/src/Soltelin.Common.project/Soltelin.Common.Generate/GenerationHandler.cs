@@ -165,9 +165,9 @@ namespace Soltelin.Common.Generate
                 if (sources.Overrides != null && sources.Overrides.Any())
                 {
                     OverrideLoader overrideLoader = new OverrideLoader(hybridLoader);
-                    foreach (var over in sources.Overrides)
+                    foreach (var sourceOverride in sources.Overrides)
                     {
-                        overrideLoader.Override(new TraversablePath(over.Key), new TraversablePath(over.Value));
+                        overrideLoader.Override(new TraversablePath(sourceOverride.Key), new TraversablePath(sourceOverride.Value));
                     }
 
                     loader = overrideLoader;

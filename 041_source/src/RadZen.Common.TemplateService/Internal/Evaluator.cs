@@ -69,11 +69,9 @@ namespace Soltelin.Common.Generate.Evaluator
 
             return CoerceFunctions(variables, left, right, (left, right) =>
             {
-                var sourceValue = left;
-
                 foreach (var destValue in right)
                 {
-                    if (destValue == sourceValue)
+                    if (destValue == left)
                     {
                         return true;
                     }

@@ -27,8 +27,8 @@ namespace Soltelin.Common.Generate.Processors.Renderer
                 }
 
                 processOk = false;
-                var andOkay = eval is bool && eval;
-                if (andOkay || (!(eval is bool) && eval != null))
+                var conditionMet = eval is bool && eval;
+                if (conditionMet || (!(eval is bool) && eval != null))
                 {
                     processOk = true;
                 }

@@ -29,11 +29,11 @@ namespace Soltelin.Common.Generate.Processors.Renderer
                     throw new Exception($"Field {sourceExpression} is not enumerable at {element.ToString()}");
                 if (sourceValue != null)
                 {
-                    foreach (var thing in (sourceValue as IEnumerable))
+                    foreach (var item in (sourceValue as IEnumerable))
                     {
-                        pageContext.SetSubcontext(contextName, thing, contextElement);
+                        pageContext.SetSubcontext(contextName, item, contextElement);
                         dynamic parentDefinition = pageContext.GetLocal(variable);
-                        pageContext.DefineLocal(variable, thing);
+                        pageContext.DefineLocal(variable, item);
                         try
                         {
                             await base.Process(context, pageContext, contextElement, targetParentElement);
