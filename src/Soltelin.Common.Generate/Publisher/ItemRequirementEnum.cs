@@ -1,0 +1,8 @@
+namespace Soltelin.Common.Generate.Publisher
+{
+    public enum ItemRequirementEnum
+    {
+        required,
+        optional
+    }
+}
