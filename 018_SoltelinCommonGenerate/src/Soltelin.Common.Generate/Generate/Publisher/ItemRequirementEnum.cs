@@ -1,8 +1,0 @@
-namespace Soltelin.Common.Generate.Publisher
-{
-    public enum ItemRequirementEnum
-    {
-        required,
-        optional
-    }
-}
