@@ -132,19 +132,7 @@ namespace Soltelin.Common.Generate.Processors
                 context.AddPage(outputName, pageContext);
             }
 
-            context.Factory = new ConsolidateProcessorFactory();
-            foreach (var pageContext in context.Documents.Values)
-            {
-                if (pageContext.Content != null)
-                {
-                    for (var ix = 0; ix < pageContext.Content.Count; ix++)
-                    {
-                        var element = pageContext.Content[ix];
-                        var processor = await context.Factory.Find(element);
-                        await processor.Process(context, pageContext, element);
-                    }
-                }
-            }
+            await Consolidate(context);
 
             return context;
         }
@@ -170,18 +158,26 @@ namespace Soltelin.Common.Generate.Processors
 
             context.AddPage(TraversablePath.From("index.html"), pageContext);
 
-            context.Factory = new ConsolidateProcessorFactory();
-            if (pageContext.Content != null)
-            {
-                for (var ix = 0; ix < pageContext.Content.Count; ix++)
-                {
-                    var element = pageContext.Content[ix];
-                    processor = await context.Factory.Find(element);
-                    await processor.Process(context, pageContext, element);
-                }
-            }
+            await Consolidate(context);
 
             return context;
+        }
+
+        private static async Task Consolidate(ProcessorContext context)
+        {
+            context.Factory = new ConsolidateProcessorFactory();
+            foreach (var pageContext in context.Documents.Values)
+            {
+                if (pageContext.Content != null)
+                {
+                    for (var ix = 0; ix < pageContext.Content.Count; ix++)
+                    {
+                        var element = pageContext.Content[ix];
+                        var processor = await context.Factory.Find(element);
+                        await processor.Process(context, pageContext, element);
+                    }
+                }
+            }
         }
     }
 }
