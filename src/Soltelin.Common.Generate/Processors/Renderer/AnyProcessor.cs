@@ -38,10 +38,7 @@ namespace Soltelin.Common.Generate.Processors.Renderer
             if (processOk)
             {
                 var newElement = new HTMLElement(element);
-                if (attribute != null)
-                {
-                    newElement.SetAttribute("if", null);
-                }
+                newElement.SetAttribute("if", null);
                 newElement.ClearChildren();
                 pageContext.Append(newElement, targetParentElement, true);
 
