@@ -11,10 +11,10 @@ namespace RadZen.Common.Models
 
         public override bool RequiresValidationContext => true;
 
-        public RequiredIfAttribute(string propertyName, object otherPropertyValue)
+        public RequiredIfAttribute(string propertyName, object requiredValue)
         {
             Property = propertyName;
-            RequiredValue = otherPropertyValue;
+            RequiredValue = requiredValue;
         }
 
         protected override ValidationResult IsValid(object value, ValidationContext validationContext)
