@@ -31,7 +31,7 @@ namespace RadZen.ImageInterchange.Services
             connectionString = string.IsNullOrEmpty(this.databaseOptions?.ConnectionString) ? $@"Filename={Path.Combine(DefaultStoragePath, "app.db")}; Mode=Shared;" : this.databaseOptions.ConnectionString;
             if (!string.IsNullOrEmpty(connectionString))
             {
-                var re = new Regex(@"Filename\s*=\s*([^;]+)\s*;?");
+                var re = new Regex(@"Filename\s*=\s*([^;]+)\s*(?:;|$)");
                 var m = re.Match(connectionString);
                 if (m.Success && m.Groups.Count > 1)
                 {
