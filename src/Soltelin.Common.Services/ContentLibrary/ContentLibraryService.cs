@@ -88,7 +88,6 @@ namespace Soltelin.Common.Services.ContentLibrary
             this.key = options.Key ?? defaultOptions.Key;
             this.endpointUrl = options.EndpointUrl ?? defaultOptions.EndpointUrl;
             this.emailAddress = options.EmailAddress ?? defaultOptions.EmailAddress;
-            this._session = null;
         }
 
         /// <summary>
