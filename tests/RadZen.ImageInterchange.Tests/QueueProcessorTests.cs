@@ -79,8 +79,8 @@ namespace RadZen.ImageInterchange.Tests
             else
             {
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(exported)[..2]);
-                Assert.Equal("Smith^John|" + Path.GetFileName(exported), File.ReadAllText(Path.Combine(engine.Folder, "export", "1001.txt")));
             }
+            Assert.Equal("Smith^John|" + Path.GetFileName(exported), File.ReadAllText(Path.Combine(engine.Folder, "export", "1001.txt")));
         }
 
         [Fact]

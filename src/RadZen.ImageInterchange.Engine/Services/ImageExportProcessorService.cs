@@ -124,28 +124,29 @@ public class ImageExportProcessorService : QueueProcessorServiceBase, IImageExpo
             {
                 using (Stream fileStreamImage = ImageRenderingHelper.GetImageFromDicomDataset(dicomFile.Dataset, format, new FileStream(imagePath, FileMode.Create)))
                 {
-                    // Write a metadata file if required.
-                    if (configuration.IsMetadataFileRequired)
+                }
+            }
+
+            // Write a metadata file if required.
+            if (configuration.IsMetadataFileRequired)
+            {
+                Dictionary<string, object> extraDefinitions = new Dictionary<string, object>() {
+                    { "ImagePath", imagePath },
+                    { "ImageFilename", Path.GetFileName(imagePath) },
+                    { "MetadataPath", metadataPath },
+                    { "MetadataFilename", Path.GetFileName(metadataPath) }
+                };
+
+                using (FileStream fileStreamMetadata = new FileStream(metadataPath, FileMode.Create))
+                {
+                    using (StreamWriter writer = new StreamWriter(fileStreamMetadata))
                     {
-                        Dictionary<string, object> extraDefinitions = new Dictionary<string, object>() {
-                            { "ImagePath", imagePath },
-                            { "ImageFilename", Path.GetFileName(imagePath) },
-                            { "MetadataPath", metadataPath },
-                            { "MetadataFilename", Path.GetFileName(metadataPath) }
-                        };
-
-                        using (FileStream fileStreamMetadata = new FileStream(metadataPath, FileMode.Create))
-                        {
-                            using (StreamWriter writer = new StreamWriter(fileStreamMetadata))
-                            {
-                                string metadataContent = evaluator.Evaluate(ds, this.configuration.MetadataTemplate, null, extraDefinitions);
-                                writer.Write(metadataContent);
-                            }
-                        }
-
-                        logger.LogDebug("Metadata written successfully to [" + metadataPath + "]");
+                        string metadataContent = evaluator.Evaluate(ds, this.configuration.MetadataTemplate, null, extraDefinitions);
+                        writer.Write(metadataContent);
                     }
                 }
+
+                logger.LogDebug("Metadata written successfully to [" + metadataPath + "]");
             }
 
             logger.LogDebug($"Image written successfully to [" + imagePath + "].");
