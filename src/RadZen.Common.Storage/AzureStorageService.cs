@@ -205,6 +205,10 @@ namespace RadZen.Common.Storage
 		/// <returns>The object version information.</returns>
 		public async Task<StorageObjectMetadata> PutObject(string key, Stream stream)
 		{
+			if (stream.CanSeek)
+			{
+				stream.Seek(0, SeekOrigin.Begin);
+			}
 			var path = SanitizeKey(key);
 			var container = new BlobContainerClient(options.ConnectionString, options.ContainerName);
 			await container.CreateIfNotExistsAsync();			

@@ -150,6 +150,10 @@ public class FileStorageService : IStorageService
 
     public async Task<StorageObjectMetadata> PutObject(string key, Stream stream)
     {
+        if (stream.CanSeek)
+        {
+            stream.Seek(0, SeekOrigin.Begin);
+        }
         var path = NormalisePath(key);
         var directory = Path.GetDirectoryName(path);
 

@@ -12,7 +12,9 @@ namespace RadZen.Common.Storage.Tests
             using var store = new TestStore();
             var storage = store.Manager.GetStorageService();
 
-            var put = await storage.PutObject(Path.Combine("1.2.3", "a.dcm.gz"), new MemoryStream(Encoding.UTF8.GetBytes("hello")));
+            var written = new MemoryStream();
+            written.Write(Encoding.UTF8.GetBytes("hello"));
+            var put = await storage.PutObject(Path.Combine("1.2.3", "a.dcm.gz"), written);
             Assert.Equal(5, put.SizeBytes);
             Assert.True(await storage.ObjectExists(put.Key));
 

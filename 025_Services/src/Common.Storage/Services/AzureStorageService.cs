@@ -136,6 +136,10 @@ public class AzureStorageService : IStorageService
 
     public async Task<StorageObjectMetadata> PutObject(string key, Stream stream)
     {
+        if (stream.CanSeek)
+        {
+            stream.Seek(0, SeekOrigin.Begin);
+        }
         var normalPath = SanitizeKey(key);
         var container = new BlobContainerClient(options.ConnectionString, options.ContainerName);
         await container.CreateIfNotExistsAsync();
