@@ -34,8 +34,10 @@ namespace Soltelin.Common.Generate.Loaders
         public override async Task<IEnumerable<TraversablePath>> Folders(TraversablePath path, string pattern = "^.*$")
         {
             return this.contents
-                .Where(c => c.Path.ContainedIn(path) && c.Path.HasFilename)
-                .Select(r => r.Path);
+                .Where(c => c.Path.SubfolderOf(path) && c.Path.Length > path.Length + 1)
+                .Select(c => new TraversablePath(c.Path.Items.Take(path.Length + 1).ToList(), false))
+                .Where(f => Regex.IsMatch(f.Name, pattern))
+                .Distinct();
         }
 
         public override async Task<IEnumerable<TraversablePath>> Find(TraversablePath path, string pattern = "^.*$")
