@@ -62,7 +62,7 @@ namespace Soltelin.Common.StartUp
             if (minimumLevel == "Information")
                 serilogConfig.MinimumLevel.Information();
 
-            serilogConfig.WriteTo.File(pathPattern.Replace("{Date}", ""), fileSizeLimitBytes: fileSizeLimit, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: retainedFileCount, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}");
+            serilogConfig.WriteTo.File(pathPattern.Replace("{Date}", ""), fileSizeLimitBytes: fileSizeLimit, rollingInterval: RollingInterval.Day, rollOnFileSizeLimit: true, retainedFileCountLimit: retainedFileCount, shared: true, outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}");
 
             return new SerilogLogger<T>(serilogConfig.CreateLogger());
         }
