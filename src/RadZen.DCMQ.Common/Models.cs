@@ -51,9 +51,16 @@ namespace RadZen.DCMQ.Models
         public string QueueID { get; set; }
         public string FileID { get; set; }
         public QueueStatus StatusValue { get; set; }
-        public string Status => StatusValue.ToString();
+        public string Status => StatusValue switch
+        {
+            QueueStatus.Queued => nameof(QueueStatus.Queued),
+            QueueStatus.Active => nameof(QueueStatus.Active),
+            QueueStatus.Completed => nameof(QueueStatus.Completed),
+            QueueStatus.Error => nameof(QueueStatus.Error),
+            _ => StatusValue.ToString()
+        };
         public QueuePriority PriorityValue { get; set; }
-        public string Priority => PriorityValue.ToString();
+        public string Priority => PriorityValue == QueuePriority.Medium ? nameof(QueuePriority.Medium) : PriorityValue.ToString();
         public string Filename { get; set; }
         public long FileSize { get; set; }
         public string SourceAETitle { get; set; }

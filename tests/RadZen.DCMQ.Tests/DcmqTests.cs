@@ -129,7 +129,7 @@ namespace RadZen.DCMQ.Tests
             Store(Dcmq.Image("FAILS"));
             await Dcmq.Until(() => sink.Subjects.Contains("Failed to process an image from MODALITY"));
             var failed = Entries(d, queue.QueueID).Single();
-            Assert.Equal((QueueStatus.Failed, 0), (failed.StatusValue, failed.RetriesLeft));
+            Assert.Equal((QueueStatus.Failed, "Error", 0), (failed.StatusValue, failed.Status, failed.RetriesLeft));
             Assert.Contains("rejected", failed.ErrorMessage);
 
             peer.Dispose();
